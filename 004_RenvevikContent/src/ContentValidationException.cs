@@ -1,0 +1,14 @@
+namespace Renvevik.Content;
+
+using Renvevik.Content.Validation;
+
+/// <summary>
+/// Thrown when content refuses validation. Carries the validation report.
+/// </summary>
+public sealed class ContentValidationException : Exception
+{
+    /// <summary>
+    /// The validation report that caused this exception to be thrown.
+    /// </summary>
+    public ContentValidationReport Report { get; }
+}

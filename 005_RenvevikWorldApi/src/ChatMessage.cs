@@ -1,0 +1,34 @@
+using Renvevik.Sim;
+
+namespace Renvevik.WorldApi;
+
+/// <summary>
+/// World &amp; Sim API, chat: the chat log, saying or yelling a line, and GM commands.
+/// </summary>
+public interface IChat
+{
+    IReadOnlyList<ChatMessage> ChatMessages { get; }
+
+    /// <summary>Submit a chat line; <paramref name="yell"/> yells instead of saying.</summary>
+    void Say(string text, bool yell);
+
+    /// <summary><c>/gm</c> — a GM command, judged by the server.</summary>
+    void GmCommand(string text);
+}
+
+/// <summary>The recognized slash commands.</summary>
+public enum SlashCommand
+{
+    /// <summary>
+    /// None, as the default, stands for no command; Unknown is kept apart for slash text that is
+    /// not recognized.
+    /// </summary>
+    None,
+    Duel,
+    Yield,
+    Unknown,
+    Pvp,
+    Say,
+    Yell,
+    Gm,
+}
