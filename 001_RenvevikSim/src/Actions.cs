@@ -6,7 +6,7 @@ namespace Renvevik.Sim;
 public abstract record SimAction(int EntityId, uint Number)
 {
     /// <summary>Returns a copy of this action.</summary>
-    public abstract SimAction Copy();
+    public virtual SimAction Copy() => this with { };
 }
 
 /// <summary>Press an ability from the bar. Index into class abilities.</summary>

@@ -27,4 +27,4 @@ public readonly record struct CharacterSheet(
     /// <summary>Copper a re-specification would cost at the current level.</summary>
     long RespecPrice = 0,
     /// <summary>Which kind of reset that re-specification is.</summary>
-    TalentResetKind RespecKind = TalentResetKind.Talents);
+    TalentResetKind RespecKind = TalentResetKind.None);

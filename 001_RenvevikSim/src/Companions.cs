@@ -1,24 +1,5 @@
 namespace Renvevik.Sim;
 
-/// <summary>AI behavior state for a summoned follower.</summary>
-public enum CompanionStance
-{
-    /// <summary>
-    /// None is the default Stance of CompanionCommandEffect when a command sets no stance.
-    /// </summary>
-    None,
-    Follow,
-    Guard,
-}
-
-public enum CompanionCommandKind
-{
-    Follow,
-    Guard,
-    Attack,
-    Dismiss,
-}
-
 /// <summary>Server-authored summon archetype.</summary>
 public sealed record CompanionDef(
     string Id,

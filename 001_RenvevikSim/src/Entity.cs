@@ -2,7 +2,7 @@ namespace Renvevik.Sim;
 
 internal sealed class Entity
 {
-    public Entity(int id, EntityKind kind, float moveSpeed, CombatStats combat, System.Numerics.Vector3 home, MobDef mob)
+    public Entity(int id, EntityKind kind, float moveSpeed, CombatStats combat, System.Numerics.Vector3 home, MobDef? mob = null)
     {
         Id = id;
         Kind = kind;
@@ -56,7 +56,7 @@ internal sealed class Entity
     /// tethering or leashing.
     /// </summary>
     public bool InCombat =>
-        Kind == EntityKind.Player ? CombatTicksLeft > 0 : State is MobState.Tethering or MobState.Leashing;
+        Kind == EntityKind.Player ? CombatTicksLeft > 0 : State is MobState.Chasing or MobState.Attacking;
     public bool IsCompanion => OwnerId != 0;
 
     // Mutable world state advanced by simulation steps and replaced by snapshots.

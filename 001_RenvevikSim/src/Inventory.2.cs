@@ -118,8 +118,7 @@ internal sealed class Inventory
             // stack of 10 with a StackSize of 20 fails.
             if ((long)dst.Count + count > def.StackSize) return InventoryFailure.StackFull;
 
-            var merged = dst;
-            merged.Count = dst.Count + count;
+            var merged = dst with { Count = dst.Count + count };
             Set(to, merged);
             Set(from, new ItemStack(src.Item, src.Count - count));
         }
@@ -174,7 +173,7 @@ internal sealed class Inventory
         if (count < 1) return InventoryFailure.InvalidCount;
         // Room is checked before anything changes, so a failed Add leaves every place untouched.
         // With StackSize 20, a stack of 15 and two empty places, the room is 5 + 20 + 20 = 45.
-        if (Room(item, def.StackSize) < count) return InventoryFailure.NoRoom;
+        if (Room(item, def.StackSize) < count) return InventoryFailure.BagsFull;
 
         var left = count;
         // The first pass only tops up existing stacks and the second only fills empty places. For
@@ -369,22 +368,22 @@ internal sealed class Inventory
         switch (place.Area)
         {
             case InventoryArea.BagSlots:
-                if (item.Kind != ItemKind.Bag) return InventoryFailure.NotEquippable;
+                if (item.Kind != ItemKind.Bag) return InventoryFailure.WrongSlot;
                 break;
 
             case InventoryArea.Equipment:
                 // Equipment slot i holds the item whose EquipSlot value is i + 1, so EquipSlot
                 // values start at 1 and follow the equipment order. Worn and TryRestore use the
                 // same offset.
-                if (item.Slot != (EquipSlot)(place.Index + 1)) return InventoryFailure.NotEquippable;
+                if (item.Slot != (EquipSlot)(place.Index + 1)) return InventoryFailure.WrongSlot;
                 break;
 
             default:
                 return null;
         }
 
-        if (level < item.RequiredLevel) return InventoryFailure.BelowLevel;
-        if (!item.AllowsClass(cls)) return InventoryFailure.ClassNotAllowed;
+        if (level < item.RequiredLevel) return InventoryFailure.LevelTooLow;
+        if (!item.AllowsClass(cls)) return InventoryFailure.WrongClass;
         return null;
     }
 
@@ -394,7 +393,7 @@ internal sealed class Inventory
     private InventoryFailure? Leaves(ItemSlot from, ItemSlot to) => (from.Area, to.Area) switch
     {
         (InventoryArea.BagSlots, not InventoryArea.BagSlots) when to.BagIndex == from.Index =>
-            InventoryFailure.BagIntoItself,
+            InventoryFailure.BagInsideItself,
         (InventoryArea.BagSlots, not InventoryArea.BagSlots) when !BagEmpty(from.Index) => InventoryFailure.BagNotEmpty,
         _ => null,
     };

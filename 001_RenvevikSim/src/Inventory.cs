@@ -20,7 +20,7 @@ public readonly record struct ItemSlot(InventoryArea Area, int Index)
     public static ItemSlot Equipped(EquipSlot slot) => new(InventoryArea.Equipment, (int)slot - 1);
 
     /// <summary>True for the bag slots and the bags themselves.</summary>
-    public bool IsContainer => Area is >= InventoryArea.BagSlots and <= InventoryArea.BagLast;
+    public bool IsContainer => Area is >= InventoryArea.Backpack and <= InventoryArea.BagSlots;
 
     /// <summary>Which bag this is, or -1 when it is not one.</summary>
     public int BagIndex => Area is >= InventoryArea.BagFirst and <= InventoryArea.BagLast ? (int)Area - (int)InventoryArea.BagFirst : -1;

@@ -11,6 +11,8 @@ public enum InventoryArea : byte
     /// <summary>The five bag slots themselves; hold a bag, or nothing.</summary>
     BagSlots,
     Equipment,
+    BagFirst = Bag1,
+    BagLast = Bag4,
 }
 
 /// <summary>Why a move did not happen.</summary>

@@ -1,11 +1,5 @@
 namespace Renvevik.Sim;
 
-/// <summary>Ground height at a point of the world.</summary>
-public interface IGroundHeight
-{
-    float HeightAt(float x, float z);
-}
-
 /// <summary>
 /// Bits can combine, for example Moving with JumpHeld gives 5.
 /// </summary>

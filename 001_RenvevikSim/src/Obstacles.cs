@@ -297,7 +297,7 @@ public sealed class Obstacles
         var hz = prop.SizeZ * placed.Scale * 0.5f;
 
         // Round shapes use a circle of the larger half-extent; everything else a rotated box.
-        return prop.Shape == PropShape.Circle || prop.Shape == PropShape.Tree
+        return prop.Shape == PropShape.Cylinder || prop.Shape == PropShape.Cone
             ? Footprint.Circle(placed.Position.X, placed.Position.Z, Math.Max(hx, hz))
             : Footprint.Box(placed.Position.X, placed.Position.Z, placed.Yaw, hx, hz);
     }

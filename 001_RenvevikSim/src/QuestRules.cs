@@ -21,19 +21,19 @@ public static class QuestRules
         ArgumentNullException.ThrowIfNull(log);
         var def = content.QuestByNumber(quest);
         if (def is null)
-            return QuestFailure.Unknown;
+            return QuestFailure.NotThere;
         // Completion is checked before the log, so a finished quest reports Repeat rather than
         // AlreadyOnQuest.
         if (log.IsCompleted(quest))
-            return QuestFailure.Repeat;
+            return QuestFailure.AlreadyDone;
         if (log.Find(quest) is not null)
             return QuestFailure.AlreadyOnQuest;
         // The prerequisite is resolved to its number here; only a completed prerequisite passes,
         // so one still in the log fails.
         if (def.PreviousQuestId is not null && !log.IsCompleted(content.QuestNumber(def.PreviousQuestId)))
-            return QuestFailure.Prerequisite;
+            return QuestFailure.NeedPreviousQuest;
         if (level < def.MinLevel)
-            return QuestFailure.Level;
+            return QuestFailure.LevelTooLow;
         // Room is checked last, which lets AtNpc tell a log-full quest apart from every other
         // refusal.
         if (log.Entries.Count >= MaxLog)

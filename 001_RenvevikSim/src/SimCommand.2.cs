@@ -1,15 +1,5 @@
 namespace Renvevik.Sim;
 
-/// <summary>
-/// A command submitted to the simulation by the adapter layer (player input,
-/// script actions, debug console). Command application is deterministic per
-/// the determinism contract: stat changes and checks this tick are resolved
-/// BEFORE per-entity updates in the same tick.
-///
-/// Soft fail: commands referencing dead/missing entities are rejected without
-/// crashing the rest of the tick.
-/// </summary>
-public abstract record SimCommand;
 
 /// <summary>Give copper to an entity (debug "give money"). Negative = no-op. Result int unused.</summary>
 public sealed record GiveMoneyCommand(int EntityId, long Copper) : SimCommand

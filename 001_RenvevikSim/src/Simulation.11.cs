@@ -218,7 +218,7 @@ public sealed partial class Simulation
 
             // A bag's worth of leather shouldn't change how hard you hit.
             if (move.From.Area == InventoryArea.Equipment || move.To.Area == InventoryArea.Equipment)
-                ApplyLevel(player, rescale: false);
+                ApplyLevel(player, fullHealth: false);
         }
         else if (action is DestroyItemAction destroy)
         {
@@ -231,7 +231,7 @@ public sealed partial class Simulation
             Emit(SimEventKind.ItemRemoved, 0, player.Id, removed.Count, SimEventFlags.None, 0, removed.Item,
                 ItemReason.Destroyed);
             // Destroying worn gear is a move to nowhere; count it as one, or the stats it gave linger.
-            if (destroy.Slot.Area == InventoryArea.Equipment) ApplyLevel(player, rescale: false);
+            if (destroy.Slot.Area == InventoryArea.Equipment) ApplyLevel(player, fullHealth: false);
         }
     }
 
@@ -247,9 +247,9 @@ public sealed partial class Simulation
         var stats = default(StatBlock);
         var guard = 0;
         WeaponStats weapon = null;
-        // Relies on EquipSlot values from Weapon to Trinket2 being contiguous; a slot added
+        // Relies on EquipSlot values from Weapon to Feet being contiguous; a slot added
         // outside that range would never be counted.
-        for (var area = EquipSlot.Weapon; area <= EquipSlot.Trinket2; area++)
+        for (var area = EquipSlot.Weapon; area <= EquipSlot.Feet; area++)
         {
             var def = Content.ItemByNumber(inventory.Worn(area));
             if (def is null) continue;
@@ -444,7 +444,7 @@ public sealed partial class Simulation
         loot = null;
         if (!_entities.TryGetValue(corpseId, out corpse) || corpse.Loot is null ||
             !corpse.Loot.TryGetValue(player.Id, out loot))
-            return LootFailure.NotThere;
+            return LootFailure.NoLoot;
         if (player.IsDead) return LootFailure.Dead;
         // Squared distances avoid a square root; the reach is 5 units on the ground plane.
         return GroundDistanceSquared(player.Position, corpse.Position) <= Square(5f) ? null : LootFailure.TooFar;
@@ -632,20 +632,20 @@ public sealed partial class Simulation
         var vendor = Content.FindVendor(npc.VendorId);
         if (vendor is null) return NpcFailure.NotThere;
         if (buy.Entry < 0 || buy.Entry >= vendor.Items.Count)
-            return NpcFailure.BadRequest;
+            return NpcFailure.NothingThere;
 
         var item = Content.ItemNumber(vendor.Items[buy.Entry].ItemId);
         // An entry naming an item the content doesn't have is a malformed request too.
-        if (item <= 0) return NpcFailure.BadRequest;
+        if (item <= 0) return NpcFailure.NothingThere;
         var def = Content.ItemByNumber(item);
         if (buy.Count < 1 || buy.Count > def.StackSize)
-            return NpcFailure.BadRequest;
+            return NpcFailure.NothingThere;
 
         // The price is multiplied by a count capped at the stack size, so with a price of 25 and a
         // count of 20 the cost is 500.
         var cost = Content.VendorPrice(vendor, vendor.Items[buy.Entry]) * buy.Count;
         var inventory = player.Inventory;
-        if (inventory.Money < cost) return NpcFailure.TooPoor;
+        if (inventory.Money < cost) return NpcFailure.NotEnoughMoney;
         // Bags are filled before money is taken, and money is only checked beforehand, so a full
         // bag refuses the purchase with the purse untouched.
         if (inventory.Add(item, buy.Count) is not null) return NpcFailure.BagsFull;
@@ -665,7 +665,7 @@ public sealed partial class Simulation
 
         var inventory = player.Inventory;
         var stack = inventory.At(sell.Slot);
-        if (stack.IsEmpty) return NpcFailure.BadRequest;
+        if (stack.IsEmpty) return NpcFailure.NothingThere;
         // Only what sits in a bag sells; worn gear doesn't.
         if (!sell.Slot.IsContainer) return NpcFailure.CantSell;
 
@@ -673,7 +673,7 @@ public sealed partial class Simulation
         // An item with no sell price isn't bought.
         var price = (long)def.SellPrice * stack.Count;
         if (price <= 0) return NpcFailure.CantSell;
-        if (!inventory.TryChangeMoney(price)) return NpcFailure.WouldOverflow;
+        if (!inventory.TryChangeMoney(price)) return NpcFailure.PurseFull;
 
         // Money is paid before the stack is destroyed; if the purse would overflow, the sale stops
         // with the item still in its slot.
@@ -696,11 +696,11 @@ public sealed partial class Simulation
     {
         if (npc.VendorId is null) return NpcFailure.NotThere;
         var buyback = player.Buyback;
-        if (buyback is null || back.Entry < 0 || back.Entry >= buyback.Count) return NpcFailure.BadRequest;
+        if (buyback is null || back.Entry < 0 || back.Entry >= buyback.Count) return NpcFailure.NothingThere;
 
         var entry = buyback[back.Entry];
         var inventory = player.Inventory;
-        if (inventory.Money < entry.Price) return NpcFailure.TooPoor;
+        if (inventory.Money < entry.Price) return NpcFailure.NotEnoughMoney;
         // As with buying, the bags are filled before the price is charged, and the entry stays in
         // the list if there's no room.
         if (inventory.Add(entry.Item, entry.Count) is not null) return NpcFailure.BagsFull;
@@ -722,7 +722,7 @@ public sealed partial class Simulation
         if (npc.TrainerClassId is not { } trainingClassId) return NpcFailure.NotThere;
         var cls = player.Class;
         if (cls is null || !string.Equals(trainingClassId, cls.Id, StringComparison.Ordinal))
-            return NpcFailure.NotMyClass;
+            return NpcFailure.WrongClass;
 
         var ability = Content.AbilityByNumber(learn.Ability);
         if (ability is null || cls.FindAbility(ability.Id) is not { } classAbility ||
@@ -731,12 +731,12 @@ public sealed partial class Simulation
         // Ranks are learned strictly in order: with rank 2 known, only rank 3 is accepted, and
         // rank 3 also needs the class level that ability.RankLevel gives for it.
         var known = RankOf(player, learn.Ability);
-        if (learn.Rank <= known) return NpcFailure.RankKnown;
+        if (learn.Rank <= known) return NpcFailure.AlreadyKnown;
         if (learn.Rank > known + 1) return NpcFailure.NeedPreviousRank;
-        if (player.Level < ability.RankLevel(learn.Rank, classAbility.Level)) return NpcFailure.NeedClassLevel;
+        if (player.Level < ability.RankLevel(learn.Rank, classAbility.Level)) return NpcFailure.LevelTooLow;
 
         var cost = ability.RankPrice(learn.Rank);
-        if (player.Inventory.Money < cost) return NpcFailure.TooPoor;
+        if (player.Inventory.Money < cost) return NpcFailure.NotEnoughMoney;
         // A free rank changes no money and emits no MoneyChanged event.
         if (cost > 0)
         {

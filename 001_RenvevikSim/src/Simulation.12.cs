@@ -82,8 +82,6 @@ public sealed partial class Simulation
             crit,
             player.Guard,
             guardTenths,
-            Money: 0,
-            DeathPenaltyEndsAtTick: 0,
             RespecKind: TalentResetKind.None);
         if (player.TalentTree is not null)
         {
@@ -502,14 +500,14 @@ public sealed partial class Simulation
                 : 0;
         if (CheckNpc(player, action.Npc, out var npc) is { } why)
         {
-            FailQuest(player, action.Npc, questNumber, why == NpcFailure.TooFar ? QuestFailure.TooFar : why == NpcFailure.Dead ? QuestFailure.Dead : QuestFailure.UnknownNpc);
+            FailQuest(player, action.Npc, questNumber, why == NpcFailure.TooFar ? QuestFailure.TooFar : why == NpcFailure.Dead ? QuestFailure.Dead : QuestFailure.NotThere);
             return;
         }
         QuestFailure? failure = action switch
         {
             AcceptQuestAction => Accept(player, npc, questNumber),
             CompleteQuestAction c => TurnIn(player, npc, questNumber, c.Choice),
-            _ => QuestFailure.UnknownNpc,
+            _ => QuestFailure.NotThere,
         };
         if (failure is { } reason)
         {
@@ -522,7 +520,7 @@ public sealed partial class Simulation
         var def = Content.QuestByNumber(quest);
         if (def is null || !string.Equals(def.GiverNpcId, npc.Npc!.Id, StringComparison.Ordinal))
         {
-            return QuestFailure.UnknownNpc;
+            return QuestFailure.NotThere;
         }
         if (QuestRules.CanAccept(Content, quest, player.Level, QuestLogOf(player)) is { } refusal)
         {
@@ -537,7 +535,7 @@ public sealed partial class Simulation
             if (inventory.Add(Content.ItemNumber(item.ItemId), item.Count) is { } denial)
             {
                 inventory.RestoreFrom(snapshot!);
-                return QuestFailure.InventoryFull;
+                return QuestFailure.BagsFull;
             }
         }
         (player.Quests ??= []).Add(new QuestProgress(quest, def.Objectives.Count));
@@ -555,7 +553,7 @@ public sealed partial class Simulation
         var def = Content.QuestByNumber(quest);
         if (def is null || !string.Equals(def.TurnInNpcId, npc.Npc!.Id, StringComparison.Ordinal))
         {
-            return QuestFailure.UnknownNpc;
+            return QuestFailure.NotThere;
         }
         var progress = FindQuest(player, quest);
         if (progress is null)
@@ -565,12 +563,12 @@ public sealed partial class Simulation
         var inventory = player.Inventory;
         if (!QuestRules.IsDone(Content, def, progress.Counts, inventory.CountOf))
         {
-            return QuestFailure.ObjectivesIncomplete;
+            return QuestFailure.NotDone;
         }
         // With no choices the choice must be -1; otherwise it must index into the choices.
         if (def.RewardChoices.Count == 0 ? choice != -1 : choice < 0 || choice >= def.RewardChoices.Count)
         {
-            return QuestFailure.InvalidChoice;
+            return QuestFailure.ChooseReward;
         }
         // Items go before money and the log entry: a full pack leaves the quest turnable in.
         var snapshot = inventory.Copy();
@@ -592,7 +590,7 @@ public sealed partial class Simulation
             if (inventory.Add(Content.ItemNumber(reward.ItemId), reward.Count) is { } denial)
             {
                 inventory.RestoreFrom(snapshot);
-                return QuestFailure.InventoryFull;
+                return QuestFailure.BagsFull;
             }
         }
         var (rewardXp, xpMoney) = QuestRules.XpReward(Content, def, player.Level);
@@ -601,7 +599,7 @@ public sealed partial class Simulation
         if (moneyGained > 0 && !inventory.TryChangeMoney(moneyGained))
         {
             inventory.RestoreFrom(snapshot);
-            return QuestFailure.Overflow;
+            return QuestFailure.PurseFull;
         }
         player.Quests!.Remove(progress);
         (player.QuestsDone ??= []).Add(quest);

@@ -26,13 +26,13 @@ public sealed partial class Simulation
         // Checks run in order and the first failing one is reported, so the challenger's own state
         // is reported before anything about the target.
         var failure =
-            player.IsDead ? DuelFailure.SelfTooShort
-            : player.DuelId is not 0 ? DuelFailure.SelfBusy
-            : player.InCombat ? DuelFailure.SelfInCombat
+            player.IsDead ? DuelFailure.Dead
+            : player.DuelId is not 0 ? DuelFailure.InDuel
+            : player.InCombat ? DuelFailure.InCombat
             : target is null || target.Kind is not EntityKind.Player || target == player
-                ? DuelFailure.NoSuchPlayer
-            : target.IsDead ? DuelFailure.TargetTooShort
-            : target.DuelId is not 0 ? DuelFailure.TargetBusy
+                ? DuelFailure.InvalidTarget
+            : target.IsDead ? DuelFailure.TargetDead
+            : target.DuelId is not 0 ? DuelFailure.TargetInDuel
             : target.InCombat ? DuelFailure.TargetInCombat
             : GroundDistanceSquared(player.Position, target.Position) > Square(30f)
                 ? DuelFailure.TooFar
@@ -81,7 +81,7 @@ public sealed partial class Simulation
 
         // They may have walked apart, or one of them joined a fight, while it was offered.
         var lateFailure =
-            player.InCombat ? DuelFailure.SelfInCombat
+            player.InCombat ? DuelFailure.InCombat
             : challenger.InCombat ? DuelFailure.TargetInCombat
             : GroundDistanceSquared(player.Position, challenger.Position) > Square(30f)
                 ? DuelFailure.TooFar
@@ -195,7 +195,7 @@ public sealed partial class Simulation
     private void Rested(Entity e)
     {
         // Key -2 marks the weariness aura put on by Weary.
-        if (FindAura(e, -2) is { } index) RemoveAura(e, index);
+        if (FindAura(e, -2, 0) is { } index) RemoveAura(e, index);
     }
 
     /// <summary>
@@ -263,7 +263,7 @@ public sealed partial class Simulation
     private void LeaveDuelCombat(Entity e)
     {
         foreach (var mob in _mobs)
-            if (!mob.IsDead && mob.State is MobState.Aggro or MobState.Evading && (mob.Threat?.Contains(e.Id) ?? false))
+            if (!mob.IsDead && mob.State is MobState.Chasing or MobState.Attacking or MobState.Evading && (mob.Threat?.Contains(e.Id) ?? false))
                 return;
         e.CombatTicksLeft = 0;
     }

@@ -305,7 +305,7 @@ public sealed partial class Simulation
             GridOf(EntityKind.Mob).Within(center, area.Radius, _areaCandidates);
         }
 
-        if (hostile && player.Kind == EntityKind.Player && player.Faction != FactionId.None)
+        if (hostile && player.Kind == EntityKind.Player && player.Faction != 0)
         {
             GridOf(EntityKind.Player).Within(center, area.Radius, _areaCandidates);
         }
@@ -726,7 +726,7 @@ public sealed partial class Simulation
 
     private bool InDuelArena(Entity e) => e.DuelId != 0
         && _duels.TryGetValue(e.DuelId, out Duel? duel)
-        && duel.Phase is DuelPhase.Winding or DuelPhase.Fighting;
+        && duel.Phase is DuelPhase.Countdown or DuelPhase.Fighting;
 
     /// <summary>The auras on the body in their stored order, or false where no body is.</summary>
     public bool CopyAuras(int id, List<AuraView> into)

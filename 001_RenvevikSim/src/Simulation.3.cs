@@ -552,13 +552,13 @@ public sealed partial class Simulation
             switch (effect)
             {
                 case SummonCompanionEffect summon:
-                    if (Content.FindCompanion(summon.CompanionId) is null) return AbilityFailure.UnknownCompanion;
+                    if (Content.FindCompanion(summon.CompanionId) is null) return AbilityFailure.NotKnown;
                     // LostUntilTick blocks summoning and is reported as a cooldown.
-                    if (Now < user.LostUntilTick) return AbilityFailure.OnCooldown;
+                    if (Now < user.LostUntilTick) return AbilityFailure.NotReady;
                     break;
 
                 case DismissCompanionEffect or CompanionCommandEffect:
-                    if (user.Followers is null) return AbilityFailure.NoCompanion;
+                    if (user.Followers is null) return AbilityFailure.NoTarget;
                     break;
             }
         }
@@ -589,9 +589,9 @@ public sealed partial class Simulation
             }
         }
 
-        if (companion is null) return AbilityFailure.NoCompanion;
+        if (companion is null) return AbilityFailure.NoTarget;
         if (GroundDistanceSquared(user.Position, companion.Position) > Square(ability.Range)) return AbilityFailure.OutOfRange;
-        if (!InSight(user, companion)) return AbilityFailure.NoLineOfSight;
+        if (!InSight(user, companion)) return AbilityFailure.NotInLineOfSight;
         target = companion;
         return null;
     }

@@ -100,7 +100,7 @@ public sealed partial class Simulation
             if (!dasher.IsDead && TryGetLiving(targetId, out var target) && CanAttack(dasher, target))
             {
                 dasher.CombatTicksLeft = InCombatTicks; // impetus puts the attacker in combat even if it whiffs (faq #94)
-                ApplyEffects(dasher, ability, number, target, move.OnArrival, 0, asAttack: true);
+                ApplyEffects(dasher, ability, number, target, move.OnArrival, 0, arrival: true);
             }
         }
         _arrivals.Clear();

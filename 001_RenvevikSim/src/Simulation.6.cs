@@ -21,7 +21,7 @@ public sealed partial class Simulation
         // With no lockout ticks on the ability, no lockout is checked and none is stamped.
         if (ability.TargetLockoutTicks <= 0 || target.Auras is null) return null;
         var key = AuraKeys.LockoutOf(number);
-        foreach (var aura in target.Auras) if (aura.Key == key) return AbilityFailure.LockedOutTarget;
+        foreach (var aura in target.Auras) if (aura.Key == key) return AbilityFailure.TargetLockedOut;
         return null;
     }
 
@@ -31,7 +31,7 @@ public sealed partial class Simulation
         // Dead targets get no lockout.
         if (ability.TargetLockoutTicks <= 0 || target.IsDead) return;
         PutAura(target, new Aura { Key = AuraKeys.LockoutOf(number), Ability = number, SourceId = user.Id,
-            Kind = AuraKind.Lockout }, ability.TargetLockoutTicks, harmful: false);
+            Kind = AuraKind.Lockout }, ability.TargetLockoutTicks);
     }
 
     /// <summary>The cast's length after any faster-cast aura, which it consumes (faq #114).</summary>
@@ -56,7 +56,7 @@ public sealed partial class Simulation
     private static AbilityFailure? CheckCleansable(AbilityDef ability, Entity target)
     {
         foreach (var effect in ability.Effects)
-            if (effect is CleanseEffect && NewestHarmful(target) is null) return AbilityFailure.NothingToCleanse;
+            if (effect is CleanseEffect && NewestHarmful(target) is null) return AbilityFailure.NothingToRemove;
         return null;
     }
 }

@@ -771,7 +771,7 @@ public sealed partial class Simulation
             return;
         }
         var damage = WithPercent(Rng.NextInt(e.Combat.DamageMin, e.Combat.DamageMax + 1), e.Passives.AutoAttack);
-        DealDamage(e, target, damage);
+        DealDamage(e, target, damage, 0, 0, melee: true);
         // The resource gain only happens when a swing actually deals damage.
         GainResource(e, e.ResourceDef?.PerAutoAttackHit ?? 0);
     }
@@ -974,7 +974,7 @@ public sealed partial class Simulation
     {
         // Events carry Tick + 1, the tick they become visible on.
         _events.Add(new SimEvent(Tick + 1, kind, sourceId, targetId, amount, flags, ability,
-            item: item, reason: reason, quest: quest));
+            Item: item, Reason: reason, Quest: quest));
     }
 
     internal static float GroundDistanceSquared(Vector3 a, Vector3 b)

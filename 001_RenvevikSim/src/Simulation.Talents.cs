@@ -97,7 +97,7 @@ public sealed partial class Simulation
         else
         {
             Array.Clear(e.TalentRanks);
-            Emit(SimEventKind.TalentsReset, 0, e.Id, (int)TalentResetKind.Forced, SimEventFlags.None);
+            Emit(SimEventKind.TalentsReset, 0, e.Id, (int)TalentResetKind.ContentChanged, SimEventFlags.None);
         }
     }
 
@@ -106,7 +106,7 @@ public sealed partial class Simulation
         // The checks run in a fixed order, so the first failing one is the reason reported.
         TalentFailure? fail = player.IsDead ? TalentFailure.Dead
             : player.InCombat ? TalentFailure.InCombat
-            : player.TalentRanks == null ? TalentFailure.NoTree
+            : player.TalentRanks == null ? TalentFailure.NoSuchTalent
             : TalentRules.CanSpend(player.TalentTree, player.TalentRanks, spend.Talent, player.Level, Content.Progression);
         if (fail is { } reason) { Emit(SimEventKind.TalentFailed, 0, player.Id, (int)reason, SimEventFlags.None); return; }
         // CanSpend has already passed, so the tree and ranks are present and the talent number is
@@ -122,14 +122,14 @@ public sealed partial class Simulation
         // The target has to be a live NPC entry with a trainer class; anything else fails as
         // NotTrainer before any quote is made.
         if (!_entities.TryGetValue(reset.Npc, out Entity? npc) || npc.Kind != EntityKind.Npc || npc.Npc?.TrainerClassId is not { } trainerClass)
-        { Emit(SimEventKind.TalentFailed, 0, player.Id, (int)TalentFailure.NotTrainer, SimEventFlags.None); return; }
+        { Emit(SimEventKind.TalentFailed, 0, player.Id, (int)TalentFailure.NotThere, SimEventFlags.None); return; }
         // The quote comes before the checks so the money check and the charge use the same price.
         RespecQuote quote = QuoteFor(player);
         TalentFailure? fail = player.IsDead ? TalentFailure.Dead
-            : GroundDistanceSquared(player.Position, npc.Position) > Square(5f) ? TalentFailure.OutOfRange
+            : GroundDistanceSquared(player.Position, npc.Position) > Square(5f) ? TalentFailure.TooFar
             : player.Class?.Id != trainerClass ? TalentFailure.WrongClass
             : player.InCombat ? TalentFailure.InCombat
-            : player.TalentRanks is not { } r0 || TalentRules.Spent(r0) == 0 ? TalentFailure.NothingSpent
+            : player.TalentRanks is not { } r0 || TalentRules.Spent(r0) == 0 ? TalentFailure.NothingToReset
             : player.Inventory.Money < quote.Price ? TalentFailure.NotEnoughMoney
             : null;
         if (fail is { } reason) { Emit(SimEventKind.TalentFailed, npc.Id, player.Id, (int)reason, SimEventFlags.None); return; }
@@ -278,7 +278,7 @@ public sealed partial class Simulation
         if (player.TalentRanks is { } ranks && TalentRules.Spent(ranks) > TalentRules.PointsAt(Content.Progression, player.Level))
         {
             ClearTalents(player);
-            Emit(SimEventKind.TalentsReset, 0, player.Id, (int)TalentResetKind.Forced, SimEventFlags.None);
+            Emit(SimEventKind.TalentsReset, 0, player.Id, (int)TalentResetKind.ContentChanged, SimEventFlags.None);
         }
     }
 

@@ -1,6 +1,3 @@
-using Renvevik.Data;
-using Renvevik.Net;
-
 namespace Renvevik.Sim;
 
 public sealed partial class Simulation
@@ -192,6 +189,37 @@ public sealed partial class Simulation
         return first.SequenceCompareTo(second);
     }
 
+    private static void FillKey(SimAction action, Span<long> key)
+    {
+        static long Slot(ItemSlot slot) => (long)slot.Area << 32 | (uint)slot.Index;
+        key.Clear();
+        switch (action)
+        {
+            case UseAbilityAction a: key[0] = 1; key[1] = a.Ability; break;
+            case MoveItemAction a: key[0] = 2; key[1] = Slot(a.From); key[2] = Slot(a.To); key[3] = a.Count; break;
+            case DestroyItemAction a: key[0] = 3; key[1] = Slot(a.Slot); key[2] = a.Count; break;
+            case OpenLootAction a: key[0] = 4; key[1] = a.Corpse; break;
+            case TakeLootAction a: key[0] = 5; key[1] = a.Corpse; key[2] = a.Entry; break;
+            case TakeAllLootAction a: key[0] = 6; key[1] = a.Corpse; break;
+            case TalkToNpcAction a: key[0] = 7; key[1] = a.Npc; break;
+            case BuyAction a: key[0] = 8; key[1] = a.Npc; key[2] = a.Entry; key[3] = a.Count; break;
+            case SellAction a: key[0] = 9; key[1] = a.Npc; key[2] = Slot(a.Slot); break;
+            case BuybackAction a: key[0] = 10; key[1] = a.Npc; key[2] = a.Entry; break;
+            case LearnAbilityAction a: key[0] = 11; key[1] = a.Npc; key[2] = a.Ability; key[3] = a.Rank; break;
+            case AcceptQuestAction a: key[0] = 12; key[1] = a.Npc; key[2] = a.Quest; break;
+            case CompleteQuestAction a: key[0] = 13; key[1] = a.Npc; key[2] = a.Quest; key[3] = a.Choice; break;
+            case AbandonQuestAction a: key[0] = 14; key[1] = a.Quest; break;
+            case ReleaseSpiritAction: key[0] = 15; break;
+            case AnswerRaiseAction a: key[0] = 16; key[1] = a.Accept ? 1 : 0; break;
+            case SpendTalentAction a: key[0] = 17; key[1] = a.Talent; break;
+            case ResetTalentsAction a: key[0] = 18; key[1] = a.Npc; break;
+            case ChallengeDuelAction a: key[0] = 19; key[1] = a.Target; break;
+            case AnswerDuelAction a: key[0] = 20; key[1] = a.Accept ? 1 : 0; break;
+            case YieldDuelAction: key[0] = 21; break;
+            case SetPvpAction a: key[0] = 22; key[1] = a.On ? 1 : 0; break;
+        }
+    }
+
     /// <summary>The tick at which the ability may be pressed again; zero when no cooldown is recorded
     /// for it (docs/01-core-spec.md, 3.4).</summary>
     public long CooldownEnd(int playerId, int abilityNumber)
@@ -231,7 +259,7 @@ public sealed partial class Simulation
         {
             // Only the control kinds count as harmful, which governs how PutAura treats them,
             // diminishing included.
-            var harmful = kind is AuraKind.Stun or AuraKind.Incapacitate or AuraKind.Fear or AuraKind.Horror
+            var harmful = kind is AuraKind.Stun or AuraKind.Incapacitate
                 || kind == AuraKind.Root;
             PutAura(entity, new Aura
             {
@@ -566,7 +594,7 @@ public sealed partial class Simulation
         // end, since it may have been spent during the cast.
         if (error == null && caster.Resource < CostOf(caster, ability))
         {
-            error = AbilityFailure.Resource;
+            error = AbilityFailure.NotEnoughResource;
         }
 
         if (error != null)
@@ -641,7 +669,7 @@ public sealed partial class Simulation
             // succeeds. The check fails if the target has no helpful, non-lockout aura.
             if (effect is DispelEffect && NewestHelpful(target!) is null)
             {
-                return AbilityFailure.NoValidTarget;
+                return AbilityFailure.NothingToRemove;
             }
         }
 
@@ -677,7 +705,7 @@ public sealed partial class Simulation
 
         if (player.CantAct)
         {
-            return AbilityFailure.Dazed;
+            return AbilityFailure.Stunned;
         }
 
         if (player.IsSilenced)
@@ -700,7 +728,7 @@ public sealed partial class Simulation
         if ((ability.TriggersGlobalCooldown && Now < player.GcdEndsTick)
             || (player.CooldownEnds is { } ends && number < ends.Length && Now < ends[number]))
         {
-            return AbilityFailure.OnCooldown;
+            return AbilityFailure.NotReady;
         }
 
         var cost = CostOf(player, ability);
@@ -708,7 +736,7 @@ public sealed partial class Simulation
         // entity must have a resource and enough of it.
         return cost <= 0 || (player.ResourceDef is not null && player.Resource >= cost)
             ? null
-            : AbilityFailure.Resource;
+            : AbilityFailure.NotEnoughResource;
     }
 
     private AbilityFailure? CheckTarget(Entity player, AbilityDef ability, int targetId, out Entity? target)
@@ -716,7 +744,7 @@ public sealed partial class Simulation
         target = null;
 
         // Front and Around areas are centred on the caster, so they need no target at all.
-        if (ability.Area is { Shape: AreaShape.Front or AreaShape.Around })
+        if (ability.Area is { Shape: AreaShape.FrontCone or AreaShape.CircleAroundCaster })
         {
             target = player;
             return null;
@@ -738,12 +766,12 @@ public sealed partial class Simulation
                 var ahead = GroundDistanceSquared(player.Position, enemy.Position);
                 if (ahead > Square(ability.Range))
                 {
-                    return AbilityFailure.TargetRange;
+                    return AbilityFailure.OutOfRange;
                 }
 
                 if (ahead < Square(ability.MinRange))
                 {
-                    return AbilityFailure.MinRange;
+                    return AbilityFailure.TooClose;
                 }
 
                 if (!FacingRule.InFront(player.Position, player.Facing, enemy.Position))
@@ -753,7 +781,7 @@ public sealed partial class Simulation
 
                 if (!InSight(player, enemy))
                 {
-                    return AbilityFailure.OutOfSight;
+                    return AbilityFailure.NotInLineOfSight;
                 }
 
                 // An execute's window, as the player's own view of it declares (docs/01-core-spec.md,
@@ -763,7 +791,7 @@ public sealed partial class Simulation
                     && enemy.Health * ThreatPerPoint
                         >= enemy.Combat.MaxHealth * (long)ability.TargetHealthBelowPercent)
                 {
-                    return AbilityFailure.TargetHealth;
+                    return AbilityFailure.TargetHealthTooHigh;
                 }
 
                 target = enemy;
@@ -772,7 +800,7 @@ public sealed partial class Simulation
             case AbilityTarget.OwnCompanion:
                 if (player.Kind != EntityKind.Player)
                 {
-                    return AbilityFailure.NotFriendly;
+                    return AbilityFailure.InvalidTarget;
                 }
 
                 return CheckOwnCompanion(player, ability, out target);
@@ -786,17 +814,17 @@ public sealed partial class Simulation
                 if (dead.Kind != EntityKind.Player || !dead.IsDead || dead.Id == player.Id
                     || !FactionRules.MayHelp(player.Faction, dead.Faction))
                 {
-                    return AbilityFailure.NotFriendly;
+                    return AbilityFailure.InvalidTarget;
                 }
 
                 if (GroundDistanceSquared(player.Position, dead.Position) > Square(ability.Range))
                 {
-                    return AbilityFailure.TargetRange;
+                    return AbilityFailure.OutOfRange;
                 }
 
                 if (!InSight(player, dead))
                 {
-                    return AbilityFailure.OutOfSight;
+                    return AbilityFailure.NotInLineOfSight;
                 }
 
                 target = dead;
@@ -814,7 +842,7 @@ public sealed partial class Simulation
                         // on the player instead (docs/01-core-spec.md, 11.10).
                         if (!CanAttack(player, friend) && !AreDuelOpponents(player, friend))
                         {
-                            return AbilityFailure.NotFriendly;
+                            return AbilityFailure.InvalidTarget;
                         }
 
                         // The caster becomes the target only when the named player could be
@@ -826,12 +854,12 @@ public sealed partial class Simulation
 
                     if (GroundDistanceSquared(player.Position, friend.Position) > Square(ability.Range))
                     {
-                        return AbilityFailure.TargetRange;
+                        return AbilityFailure.OutOfRange;
                     }
 
                     if (!InSight(player, friend))
                     {
-                        return AbilityFailure.OutOfSight;
+                        return AbilityFailure.NotInLineOfSight;
                     }
 
                     target = friend;

@@ -25,6 +25,8 @@ public enum TalentChangeKind : byte
 /// <summary>What a detected change does.</summary>
 public enum TalentResetKind : byte
 {
+    /// <summary>No reset.</summary>
+    None = 0,
     /// <summary>The dump: charge the unlearning fee and put the points back.</summary>
     Paid = 1,
     /// <summary>A free reset: the flat amount owed, nothing taken.</summary>

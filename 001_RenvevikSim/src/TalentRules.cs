@@ -58,18 +58,18 @@ public static class TalentRules
         TalentDef? def = tree?.ByNumber(number);
         // A number past the span counts as no such rank even when the tree has it, because there
         // is no slot to raise.
-        if (def is null || number >= ranks.Length) return TalentFailure.NoSuchRank;
-        if (ranks[number] >= def.MaxRank) return TalentFailure.NoMoreRanks;
+        if (def is null || number >= ranks.Length) return TalentFailure.NoSuchTalent;
+        if (ranks[number] >= def.MaxRank) return TalentFailure.MaxRank;
         // The check is >= because this spend would add one more point; at exactly the budget
         // nothing is left.
-        if (Spent(ranks) >= PointsAt(progression, level)) return TalentFailure.NotEnoughPoints;
+        if (Spent(ranks) >= PointsAt(progression, level)) return TalentFailure.NoPoints;
         // Every point in the path counts toward opening the row, including points in the same row
         // or above it.
         if (SpentInPath(tree!, ranks, tree!.PathOf(number)) < PointsToOpen(def.Tier)) return TalentFailure.TierLocked;
         int prereq = def.Requires is { } keyword ? tree.NumberOf(keyword) : 0;
         // A required keyword that resolves to 0 or less counts as no requirement; a requirement
         // whose slot lies past the span counts as unmet.
-        return prereq <= 0 || prereq < ranks.Length && ranks[prereq] != 0 ? null : TalentFailure.PrereqUnmet;
+        return prereq <= 0 || prereq < ranks.Length && ranks[prereq] != 0 ? null : TalentFailure.NeedsTalent;
     }
 
     /// <summary>Whether a saved spend still stands at <paramref name="level"/> (<see langword="docs/talents.md"/>, Spending points and Reshuffling): inside the budget, every rank cell real and under its cap, every row opened by the points below it in its path, and every required cell spent.</summary>

@@ -38,9 +38,9 @@ public readonly record struct DuelState(
     {
         int left = OutTicksLeftOf(playerId);
         // A timer at 200 or above counts as full and shows zero, so the hud shows a countdown only
-        // once the player has started drawing it down. In any phase other than Active or Finished
+        // once the player has started drawing it down. In any phase other than Fighting
         // it also shows zero, whatever the timer holds.
-        return Phase is DuelPhase.Active or DuelPhase.Finished &&
+        return Phase is DuelPhase.Fighting &&
                left < 200
             ? left
             : 0;
