@@ -42,5 +42,5 @@ public sealed class Welcome
     /// The server's <see cref="Renvevik.Sim.RealmType"/> (key 8); Normal when a pre-type welcome
     /// decodes.
     /// </summary>
-    [Key(8)] public Renvevik.Sim.RealmType RealmType { get; set; } = Renvevik.Sim.RealmType.Normal;
+    [Key(8)] public Renvevik.Sim.RealmType RealmType { get; set; } = Renvevik.Sim.RealmType.PvE;
 }

@@ -1,8 +1,6 @@
 using MessagePack;
 using MessagePack.Formatters;
 using Renvevik.Sim;
-using Renvevik.Sim.Content;
-using Renvevik.Sim.Items;
 using System;
 using System.Buffers;
 

@@ -342,7 +342,7 @@ public static class WireMapping
                     | (e.AutoAttacking ? EntityFlags.AutoAttacking : EntityFlags.None)
                     | (e.IsStunned ? EntityFlags.Stunned : EntityFlags.None)
                     | (e.InCombat ? EntityFlags.InCombat : EntityFlags.None)
-                    | (e.InForcedMotion ? EntityFlags.ForcedMotion : EntityFlags.None)
+                    | (e.InForcedMotion ? EntityFlags.InForcedMotion : EntityFlags.None)
                     | (e.PvpFlagged ? EntityFlags.PvpFlagged : EntityFlags.None));
 
     /// <summary>
@@ -552,9 +552,9 @@ public static class WireMapping
         foreach (WireAura a in s.Auras)
             switch (a.Kind)
             {
-                // Stun and fear both map onto the held-tick counter. Overlapping auras keep the
+                // Stun and incapacitate both map onto the held-tick counter. Overlapping auras keep the
                 // longest remaining duration instead of adding up.
-                case AuraKind.Stun or AuraKind.Fear:
+                case AuraKind.Stun or AuraKind.Incapacitate:
                     m.HeldTicks = Math.Max(m.HeldTicks, a.TicksLeft); break;
                 case AuraKind.Root:
                     m.RootTicks = Math.Max(m.RootTicks, a.TicksLeft); break;

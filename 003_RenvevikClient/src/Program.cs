@@ -132,7 +132,7 @@ internal class Program
             if (realmTypeArg != null && (joinAddress != null || !(editor || offline) || !RealmRules.IsValidType(realmTypeArg)))
             { Console.Error.WriteLine(RealmRules.IsValidType(realmTypeArg) ? "--realm-type is for --offline and --editor (a realm has its own type)." : $"--realm-type must be pve or pvp, not '{realmTypeArg}'."); return 2; }
             // Any value but "pvp", including none, gives PvE.
-            RealmType realmType = realmTypeArg == "pvp" ? RealmType.Pvp : RealmType.Pve;
+            RealmType realmType = realmTypeArg == "pvp" ? RealmType.PvP : RealmType.PvE;
 
             int exitCode = 0;
             FrontendController? frontend = null;
@@ -160,7 +160,7 @@ internal class Program
                     if (choice == FrontendChoice.PlayOffline)
                     {
                         Console.WriteLine("Renvevik: playing offline as a " + frontend.ClassName(frontend.OfflineClass) + ".");
-                        return new LocalWorld(content, 1, frontend.OfflineClass, faction, RealmType.Pve);
+                        return new LocalWorld(content, 1, frontend.OfflineClass, faction, RealmType.PvE);
                     }
                     if (choice == FrontendChoice.JoinRealm)
                     {

@@ -69,7 +69,7 @@ public sealed class LocalWorld :
     private float _timeScale = 1f;
     private bool _stepRequested;
 
-    public LocalWorld(SimContent content, ulong seed = 1UL, string? classId = null, string? factionId = null, RealmType realmType = RealmType.Pve)
+    public LocalWorld(SimContent content, ulong seed = 1UL, string? classId = null, string? factionId = null, RealmType realmType = RealmType.PvE)
     {
         ArgumentNullException.ThrowIfNull(content);
         _seed = seed;
@@ -365,7 +365,7 @@ public sealed class LocalWorld :
     public long CanWhistleAtTick => _sim.TryGetCompanions(_playerId, out var c) ? c.LostUntilTick : 0;
 
     // PvP
-    public bool PvpToggle => RealmType == RealmType.Pve ? _pvpAsked ?? _sim.GetEntity(_playerId).PvpToggle : false;
+    public bool PvpToggle => RealmType == RealmType.PvE ? _pvpAsked ?? _sim.GetEntity(_playerId).PvpToggle : false;
     public bool IsPvpFlagged => _sim.GetEntity(_playerId).PvpFlagged;
     public bool AutoAttack => _autoAttack;
     public bool InCombat => _sim.GetEntity(_playerId).InCombat;
@@ -719,7 +719,7 @@ public sealed class LocalWorld :
         FollowCharacter();
         // The asked PvP value is kept until the snapshot agrees with it. On a PvP realm the toggle
         // is never shown, so the ask is dropped at once.
-        if (_pvpAsked is bool asked && (_sim.GetEntity(_playerId).PvpToggle == asked || RealmType == RealmType.Pvp))
+        if (_pvpAsked is bool asked && (_sim.GetEntity(_playerId).PvpToggle == asked || RealmType == RealmType.PvP))
             _pvpAsked = null;
         // Only teleports from this tick make a body snap. The set has to be filled before
         // BuildViews runs.

@@ -80,7 +80,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
     /// </summary>
     private long _shownTick = -1;
     private readonly CompanionTracker _companion = new();
-    private RealmType _realmType = RealmType.Normal;
+    private RealmType _realmType = RealmType.PvE;
 
     // Actions are queued in order and sent after the next input batch, stamped with
     // that batch's sequence.
@@ -361,7 +361,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
 
     /// <summary>The local player's own PvP toggle: the pending request if there is one,
     /// else what the newest snapshot says.</summary>
-    public bool PvpToggle => _realmType == RealmType.Normal
+    public bool PvpToggle => _realmType == RealmType.PvE
         ? _pvpAsked ?? _self?.PvpToggle ?? false : false;
 
     /// <summary>Whether the local player is flagged at all.</summary>
@@ -826,7 +826,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
             if (other.Kind == EntityKind.Npc && other.NpcIndex > 0) _npcKinds[other.Id] = other.NpcIndex;
         _self = snapshot.Self;
         // On a contested realm the request is dropped at once, whatever the snapshot says.
-        if (_pvpAsked is { } asked && (_self.PvpToggle == asked || _realmType == RealmType.Contested))
+        if (_pvpAsked is { } asked && (_self.PvpToggle == asked || _realmType == RealmType.PvP))
             _pvpAsked = null;                        // the server agrees; nothing left to ask
         _bar.SetGlobalCooldownEnd(snapshot.Self.GcdEndsTick);
         _bar.SetCharacter(_sheet?.ClassId is { Length: > 0 } id ? id : null, snapshot.Self.Level);

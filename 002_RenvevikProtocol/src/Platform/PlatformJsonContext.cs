@@ -3,6 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace Renvevik.Protocol.Platform;
 
+/// <summary>
+/// Source-generated System.Text.Json context for platform-API payloads.
+/// </summary>
 [JsonSourceGenerationOptions(JsonSerializerDefaults.Web)]
 [JsonSerializable(typeof(RegisterRequest))]
 [JsonSerializable(typeof(RegisterResponse))]

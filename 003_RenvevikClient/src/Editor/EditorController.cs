@@ -1246,7 +1246,7 @@ internal sealed class EditorController : IDisposable
             SetFactionCommand f => $"put {f.EntityId} in faction {f.FactionId ?? "(none)"}",
             SpawnCompanionCommand c => $"bring {c.CompanionId} to {c.OwnerId}",
             DismissCompanionsCommand c => $"send {c.OwnerId}'s companions away",
-            SetRealmTypeCommand r => $"make this a {(r.RealmType == RealmType.Pvp ? "PvP" : "PvE")} realm",
+            SetRealmTypeCommand r => $"make this a {(r.RealmType == RealmType.PvP ? "PvP" : "PvE")} realm",
             _ => result.Command.GetType().Name,
         };
 
