@@ -7,6 +7,12 @@ using Renvevik.Content.Validation;
 /// </summary>
 public sealed class ContentValidationException : Exception
 {
+    public ContentValidationException(ContentValidationReport report)
+        : base("Content failed validation:" + Environment.NewLine + report)
+    {
+        Report = report;
+    }
+
     /// <summary>
     /// The validation report that caused this exception to be thrown.
     /// </summary>

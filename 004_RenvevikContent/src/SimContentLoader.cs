@@ -91,13 +91,18 @@ public static class SimContentLoader
         var maxHealth = progression.Stats.MaxHealth(startClass.StatsAt(1));
         var playerDef = new PlayerDef(player.Id, player.MoveSpeed, player.StartZone,
             MapCombat(player, maxHealth), JumpStats.FromHeight(player.JumpHeight, player.Gravity, player.AirControl),
-            player.StartClass) { AutoReturnTicks = player.AutoReturnTicks };
-        // Zero or a negative value falls back to 300 seconds.
-        playerDef.PvpFlagSeconds = player.PvpFlagSeconds > 0 ? player.PvpFlagSeconds : 300;
+            player.StartClass)
+        {
+            AutoReturnTicks = player.AutoReturnTicks,
+            // Zero or a negative value falls back to 300 seconds.
+            PvpFlagSeconds = player.PvpFlagSeconds > 0 ? player.PvpFlagSeconds : 300,
+        };
         var zoneDef = new ZoneDef(zone.Id, zone.Name, zone.SizeX, zone.SizeZ, MapPoint(zone.PlayerSpawn), spawns,
-            placements, points);
-        // NPC placements are read from the same start zone as everything else.
-        zoneDef.Npcs = MapNpcPlacements(zone);
+            placements, points)
+        {
+            // NPC placements are read from the same start zone as everything else.
+            Npcs = MapNpcPlacements(zone),
+        };
         return new SimContent(playerDef, zoneDef, mobs, props)
         {
             Classes = classes,
@@ -171,10 +176,10 @@ public static class SimContentLoader
         "autoAttackDamage" => TalentStat.AutoAttackDamage,
         "companionHealth" => TalentStat.CompanionHealth,
         "companionDamage" => TalentStat.CompanionDamage,
-        _ => TalentStat.Attack,
+        _ => TalentStat.CritChance,
     };
 
-    /// <summary>The number a talent change moves, by its content id; unknown ids default to the amount.</summary>
+    /// <summary>The number a talent change moves, by its content id; unknown ids default to the damage percent.</summary>
     public static TalentChangeKind TalentChangeKindOf(string number) => number switch
     {
         "healPercent" => TalentChangeKind.HealPercent,
@@ -191,7 +196,7 @@ public static class SimContentLoader
         "auraPercent" => TalentChangeKind.AuraPercent,
         "perExtra" => TalentChangeKind.PerExtra,
         "lockoutTicks" => TalentChangeKind.LockoutTicks,
-        _ => TalentChangeKind.Amount,
+        _ => TalentChangeKind.DamagePercent,
     };
 
     /// <summary>Maps one quest, resolving its objectives' kinds from their content ids (§8.41).</summary>
@@ -324,7 +329,7 @@ public static class SimContentLoader
         _ => ItemQuality.Common,
     };
 
-    /// <summary>Unknown ids fall to <see cref="ItemKind.Misc"/>, the validator having already warned on them.</summary>
+    /// <summary>Unknown ids fall to <see cref="ItemKind.Junk"/>, the validator having already warned on them.</summary>
     public static ItemKind ItemKindOf(string kind) => kind switch
     {
         "weapon" => ItemKind.Weapon,
@@ -332,7 +337,7 @@ public static class SimContentLoader
         "bag" => ItemKind.Bag,
         "consumable" => ItemKind.Consumable,
         "quest" => ItemKind.Quest,
-        _ => ItemKind.Misc,
+        _ => ItemKind.Junk,
     };
 
     /// <summary>Unknown or absent slots fall to <see cref="EquipSlot.None"/>, the validator having already warned.</summary>
@@ -435,9 +440,9 @@ public static class SimContentLoader
     /// <summary>The content name of an area shape as an <see cref="AreaShape"/>, falling back to a cone for an unknown name.</summary>
     public static AreaShape AreaShapeOf(string shape) => shape switch
     {
-        "circleAroundCaster" => AreaShape.Circle,
+        "circleAroundCaster" => AreaShape.CircleAroundCaster,
         "circleAtTarget" => AreaShape.CircleAtTarget,
-        _ => AreaShape.Cone,
+        _ => AreaShape.FrontCone,
     };
 
     /// <summary>The content name of a target rule as an <see cref="AbilityTarget"/>, falling back to self for an unknown name.</summary>
@@ -447,7 +452,7 @@ public static class SimContentLoader
         "friendly" => AbilityTarget.Friendly,
         "deadFriendly" => AbilityTarget.DeadFriendly,
         "ownCompanion" => AbilityTarget.OwnCompanion,
-        _ => AbilityTarget.SelfOnly,
+        _ => AbilityTarget.Self,
     };
 
     /// <summary>An effect multiplier as the whole percent it is stored as (<c>1.1f</c> is 110), rounded at the written
@@ -483,14 +488,14 @@ public static class SimContentLoader
             {
                 "attack" => CompanionCommandKind.Attack,
                 "recall" => CompanionCommandKind.Recall,
-                _ => CompanionCommandKind.Hold,
+                _ => CompanionCommandKind.SetStance,
             },
             e.Stance switch
             {
                 "guarding" => CompanionStance.Guarding,
                 "hunting" => CompanionStance.Hunting,
                 "holding" => CompanionStance.Holding,
-                _ => CompanionStance.Assisting,
+                _ => CompanionStance.None,
             }),
         "reviveCompanion" => new ReviveCompanionEffect(e.Percent),
         "applyAura" => new ApplyAuraEffect(AuraKindOf(e.Aura), e.DurationTicks, e.PeriodTicks,
@@ -505,8 +510,8 @@ public static class SimContentLoader
         _ => new SlowEffect(e.Percent, e.Ticks),
     };
 
-    /// <summary>A forced-motion kind by its content id; every id reads as <see cref="ForcedMotionKind.Charge"/>.</summary>
-    public static ForcedMotionKind MotionKindOf(string motion) => ForcedMotionKind.Charge;
+    /// <summary>A forced-motion kind by its content id; every id reads as <see cref="ForcedMotionKind.DashToTarget"/>.</summary>
+    public static ForcedMotionKind MotionKindOf(string motion) => ForcedMotionKind.DashToTarget;
 
     /// <summary>Maps the progression's numbers as loaded.</summary>
     public static ProgressionDef MapProgression(ProgressionDto p)
@@ -571,17 +576,17 @@ public static class SimContentLoader
 
     private static StatBlock MapStats(StatsDto s) => new(s.Brawn, s.Grace, s.Heart, s.Wits);
 
-    /// <summary>Maps a prop declaration; an unknown shape is a sphere.</summary>
+    /// <summary>Maps a prop declaration; an unknown shape is a rock.</summary>
     internal static PropDef MapProp(PropDto p)
     {
         // Shape names are matched exactly; any other name, including different casing, becomes a
-        // sphere.
+        // rock.
         PropShape shape = p.Shape switch
         {
             "box" => PropShape.Box,
             "cone" => PropShape.Cone,
             "cylinder" => PropShape.Cylinder,
-            _ => PropShape.Sphere,
+            _ => PropShape.Rock,
         };
         // As with faction colour, the parse result is ignored and the out value is used as the
         // prop's colour.

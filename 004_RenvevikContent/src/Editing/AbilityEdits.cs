@@ -218,64 +218,64 @@ public static class AbilityEdits
                 : WeaponFields,
 
             "flatDamage" => [
-                ContentForms.IntField("min", "Damage min", 1, 500, "Smallest roll.", e => e.Min, (e, v) => e with { Min = v }),
-                ContentForms.IntField("max", "Damage max", 1, 500, "Largest roll; at least min.", e => e.Max, (e, v) => e with { Max = v }),
+                ContentForms.IntField<AbilityEffectDto>("min", "Damage min", 1, 500, "Smallest roll.", e => e.Min, (e, v) => e with { Min = v }),
+                ContentForms.IntField<AbilityEffectDto>("max", "Damage max", 1, 500, "Largest roll; at least min.", e => e.Max, (e, v) => e with { Max = v }),
                 WitsField],
 
             "heal" => [
-                ContentForms.IntField("min", "Heal min", 1, 500, "Smallest roll (never above the target's max health; heals don't crit).", e => e.Min, (e, v) => e with { Min = v }),
-                ContentForms.IntField("max", "Heal max", 1, 500, "Largest roll; at least min.", e => e.Max, (e, v) => e with { Max = v }),
+                ContentForms.IntField<AbilityEffectDto>("min", "Heal min", 1, 500, "Smallest roll (never above the target's max health; heals don't crit).", e => e.Min, (e, v) => e with { Min = v }),
+                ContentForms.IntField<AbilityEffectDto>("max", "Heal max", 1, 500, "Largest roll; at least min.", e => e.Max, (e, v) => e with { Max = v }),
                 WitsField],
 
             "scaleThreat" => [
-                ContentForms.IntField("percent", "Threat becomes %", 0, 99, "Your threat on every mob becomes this percent of what it was (Go Unnoticed: 50, half). Self abilities only.", e => e.Percent, (e, v) => e with { Percent = v })],
+                ContentForms.IntField<AbilityEffectDto>("percent", "Threat becomes %", 0, 99, "Your threat on every mob becomes this percent of what it was (Go Unnoticed: 50, half). Self abilities only.", e => e.Percent, (e, v) => e with { Percent = v })],
 
             "raise" => [
-                ContentForms.IntField("percent", "Comes back with % health", 1, 100, "If the dead player accepts, they stand up where they lie with this much of their max health (Shaken stays as it was). Needs target \"deadFriendly\".", e => e.Percent, (e, v) => e with { Percent = v })],
+                ContentForms.IntField<AbilityEffectDto>("percent", "Comes back with % health", 1, 100, "If the dead player accepts, they stand up where they lie with this much of their max health (Shaken stays as it was). Needs target \"deadFriendly\".", e => e.Percent, (e, v) => e with { Percent = v })],
 
             "interrupt" => [
-                ContentForms.IntField("ticks", "Silence after (ticks)", 1, 600, "Stops the target's cast; then it can't use abilities this long (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
+                ContentForms.IntField<AbilityEffectDto>("ticks", "Silence after (ticks)", 1, 600, "Stops the target's cast; then it can't use abilities this long (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
 
             "incapacitate" => [
-                ContentForms.IntField("ticks", "Can't act (ticks)", 1, 600, "The target can't move, swing or use abilities this long; any damage ends it (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
+                ContentForms.IntField<AbilityEffectDto>("ticks", "Can't act (ticks)", 1, 600, "The target can't move, swing or use abilities this long; any damage ends it (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
 
             "detonate" => [
-                ContentForms.LongTextField("ability", "Burn to set off", 64, "The ability id whose damage over time (yours, on the target) deals all it has left at once.", e => e.Ability ?? "", (e, v) => e with { Ability = v })],
+                ContentForms.LongTextField<AbilityEffectDto>("ability", "Burn to set off", 64, "The ability id whose damage over time (yours, on the target) deals all it has left at once.", e => e.Ability ?? "", (e, v) => e with { Ability = v })],
 
             "gainResource" => [
-                ContentForms.IntField("amount", "Resource gained", 1, 100, "Goes to the user, never above the maximum.", e => e.Amount, (e, v) => e with { Amount = v })],
+                ContentForms.IntField<AbilityEffectDto>("amount", "Resource gained", 1, 100, "Goes to the user, never above the maximum.", e => e.Amount, (e, v) => e with { Amount = v })],
 
             "stun" => [
-                ContentForms.IntField("ticks", "Stun (ticks)", 1, 600, "The target can't move or swing (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
+                ContentForms.IntField<AbilityEffectDto>("ticks", "Stun (ticks)", 1, 600, "The target can't move or swing (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
 
-            "root" => [ContentForms.IntField(
+            "root" => [ContentForms.IntField<AbilityEffectDto>(
                 "ticks", "Root (ticks)", 1, 600,
                "The target can't run, steer, jump or dash; it still turns, swings, casts and uses abilities (20 ticks = 1 s; up to 600). Its own diminishing returns.", e => e.Ticks, (e, v) => e with { Ticks = v })],
 
             "slow" => [
-                ContentForms.IntField("percent", "Slow %", 1, 99, "How much slower the target moves.", e => e.Percent, (e, v) => e with { Percent = v }),
-                ContentForms.IntField("ticks", "Slow (ticks)", 1, 600, "How long (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
+                ContentForms.IntField<AbilityEffectDto>("percent", "Slow %", 1, 99, "How much slower the target moves.", e => e.Percent, (e, v) => e with { Percent = v }),
+                ContentForms.IntField<AbilityEffectDto>("ticks", "Slow (ticks)", 1, 600, "How long (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
 
             "taunt" => [
-                ContentForms.IntField("ticks", "Taunt (ticks)", 1, 600, "Your threat becomes the top's +10%, and the mob attacks you this long (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
+                ContentForms.IntField<AbilityEffectDto>("ticks", "Taunt (ticks)", 1, 600, "Your threat becomes the top's +10%, and the mob attacks you this long (20 ticks = 1 s).", e => e.Ticks, (e, v) => e with { Ticks = v })],
 
             "extraThreat" => [
-                ContentForms.IntField("percent", "Extra threat %", 1, 300, "This ability's damage makes this much more threat (needs damage in the same ability).", e => e.Percent, (e, v) => e with { Percent = v })],
+                ContentForms.IntField<AbilityEffectDto>("percent", "Extra threat %", 1, 300, "This ability's damage makes this much more threat (needs damage in the same ability).", e => e.Percent, (e, v) => e with { Percent = v })],
 
             "area" => AreaFields(effect),
 
             "applyAura" => AuraFields(effect, ability),
 
             "radiance" => [
-                ContentForms.FloatField("radius", "Glow reaches (m)", 1f, 40f, "You and every friendly player this near get the ability's auras, renewed every second; a friend who leaves the circle keeps them until they run out (from 1 m up to 40 m). Self abilities only; one glow at a time.", e => e.Radius, (e, v) => e with { Radius = MathF.Round(v, 1) })],
+                ContentForms.FloatField<AbilityEffectDto>("radius", "Glow reaches (m)", 1f, 40f, "You and every friendly player this near get the ability's auras, renewed every second; a friend who leaves the circle keeps them until they run out (from 1 m up to 40 m). Self abilities only; one glow at a time.", e => e.Radius, (e, v) => e with { Radius = MathF.Round(v, 1) })],
 
             "summonCompanion" => [
                 companionIds is { Count: > 0 }
-                    ? ContentForms.ChoiceField("companion", "Companion", companionIds, "The kind that comes to the user's side (content/companions). Beyond its limit the oldest goes. Self abilities only.", e => e.Companion ?? "", (e, v) => e with { Companion = v })
-                    : ContentForms.LongTextField("companion", "Companion", 64, "The companion kind's id (content/companions). Self abilities only.", e => e.Companion ?? "", (e, v) => e with { Companion = v })],
+                    ? ContentForms.ChoiceField<AbilityEffectDto>("companion", "Companion", companionIds, "The kind that comes to the user's side (content/companions). Beyond its limit the oldest goes. Self abilities only.", e => e.Companion ?? "", (e, v) => e with { Companion = v })
+                    : ContentForms.LongTextField<AbilityEffectDto>("companion", "Companion", 64, "The companion kind's id (content/companions). Self abilities only.", e => e.Companion ?? "", (e, v) => e with { Companion = v })],
             "companionCommand" => CompanionCommandFields(effect),
             "reviveCompanion" => [
-                ContentForms.IntField("percent", "Comes back with % health", 1, 100, "If its companion is down it stands up with this much of its max health. Needs target \"ownCompanion\".", e => e.Percent, (e, v) => e with { Percent = v })],
+                ContentForms.IntField<AbilityEffectDto>("percent", "Comes back with % health", 1, 100, "If its companion is down it stands up with this much of its max health. Needs target \"ownCompanion\".", e => e.Percent, (e, v) => e with { Percent = v })],
 
             "move" => MoveFields(effect),
 
@@ -285,7 +285,7 @@ public static class AbilityEdits
 
     private static IReadOnlyList<FormField<AbilityEffectDto>> CompanionCommandFields(AbilityEffectDto effect)
     {
-        FormField<AbilityEffectDto> command = ContentForms.ChoiceField(
+        FormField<AbilityEffectDto> command = ContentForms.ChoiceField<AbilityEffectDto>(
             "command", "Command", AbilityValidator.CompanionCommands,
             "attack: Send In, at the enemy target in any stance. recall: To Me, drops the order and goes back to Guarding. stance: sets the stance and drops the order.",
             e => e.Command ?? "", (e, v) => e with { Command = v, Stance = v == "stance" ? (e.Stance ?? "guarding") : null });
@@ -295,7 +295,7 @@ public static class AbilityEdits
             :
             [
                 command,
-                ContentForms.ChoiceField("stance", "Stance", AbilityValidator.CompanionStances,
+                ContentForms.ChoiceField<AbilityEffectDto>("stance", "Stance", AbilityValidator.CompanionStances,
                     "guarding: fights what attacks its owner or itself. hunting: attacks its owner's target. holding: stays put and fights only what attacks it within reach.",
                     e => e.Stance ?? "", (e, v) => e with { Stance = v }),
             ];
@@ -582,46 +582,46 @@ public static class AbilityEdits
     /// <summary>The fields one class list entry has (its level and its key slot), without the ability id.</summary>
     public static IReadOnlyList<FormField<ClassAbilityDto>> ClassAbilityFields { get; } = new FormField<ClassAbilityDto>[]
     {
-        ContentForms.IntField("level", "Learned at level", 1, 60, "The level it is learned at.",
+        ContentForms.IntField<ClassAbilityDto>("level", "Learned at level", 1, 60, "The level it is learned at.",
             a => a.Level, (a, v) => a with { Level = v }),
-        ContentForms.IntField("slot", "Key", 1, 36, "Its action-bar slot, 1 to 36 (each once): 1-12 are the keys 1-9, 0, - and =; 13-24 the same keys with Shift; 25-36 (the second bar) the same keys with Ctrl.",
+        ContentForms.IntField<ClassAbilityDto>("slot", "Key", 1, 36, "Its action-bar slot, 1 to 36 (each once): 1-12 are the keys 1-9, 0, - and =; 13-24 the same keys with Shift; 25-36 (the second bar) the same keys with Ctrl.",
             a => a.Slot, (a, v) => a with { Slot = v }),
     };
 
     private static IReadOnlyList<FormField<AbilityEffectDto>> WeaponFields { get; } = new FormField<AbilityEffectDto>[]
     {
-        ContentForms.FloatField("multiplier", "x weapon damage", 0.01f, 5f, "Times the weapon swing's roll (steps of 0.01): 0.5 is half a swing.", e => e.Multiplier, (e, v) => e with { Multiplier = MathF.Round(v, 2) }),
-        ContentForms.IntField("bonus", "+ bonus", 0, 200, "Added after the multiplier.", e => e.Bonus, (e, v) => e with { Bonus = v }),
+        ContentForms.FloatField<AbilityEffectDto>("multiplier", "x weapon damage", 0.01f, 5f, "Times the weapon swing's roll (steps of 0.01): 0.5 is half a swing.", e => e.Multiplier, (e, v) => e with { Multiplier = MathF.Round(v, 2) }),
+        ContentForms.IntField<AbilityEffectDto>("bonus", "+ bonus", 0, 200, "Added after the multiplier.", e => e.Bonus, (e, v) => e with { Bonus = v }),
     };
 
-    private static FormField<AbilityEffectDto> PerExtraField { get; } = ContentForms.IntField("perExtra", "+ per extra point", 0, 20, "Damage added per point of the ability's extra cost spent (Finishing Blow: 2).", e => e.PerExtra, (e, v) => e with { PerExtra = v });
+    private static FormField<AbilityEffectDto> PerExtraField { get; } = ContentForms.IntField<AbilityEffectDto>("perExtra", "+ per extra point", 0, 20, "Damage added per point of the ability's extra cost spent (Finishing Blow: 2).", e => e.PerExtra, (e, v) => e with { PerExtra = v });
 
     private static IReadOnlyList<FormField<AbilityEffectDto>> MoveFields(AbilityEffectDto effect) =>
         [
-            ContentForms.ChoiceField("motion", "Motion", AbilityValidator.MotionKinds, "dashToTarget: straight at your target along the ground, following it if it moves (Charge). Leaps and knockbacks come later.", e => e.Motion ?? "", (e, v) => e with { Motion = v }),
-            ContentForms.FloatField("speed", "Speed (m/s)", 1f, 40f, "How fast (Charge: 24; running is 7).", e => e.Speed, (e, v) => e with { Speed = MathF.Round(v, 1) }),
-            ContentForms.FloatField("maxDistance", "Max distance (m)", 0.5f, 40f, "The longest dash, at most the ability's range; sets how long it may take.", e => e.MaxDistance, (e, v) => e with { MaxDistance = MathF.Round(v, 1) }),
-            ContentForms.BoolField("stopAtReach", "Stop at melee reach", "On: stops where a melee swing reaches (98% of the attack range). Off: stops at the distance below.", e => e.StopAtReach, (e, v) => e with { StopAtReach = v, StopDistance = v ? 0f : e.StopDistance }),
+            ContentForms.ChoiceField<AbilityEffectDto>("motion", "Motion", AbilityValidator.MotionKinds, "dashToTarget: straight at your target along the ground, following it if it moves (Charge). Leaps and knockbacks come later.", e => e.Motion ?? "", (e, v) => e with { Motion = v }),
+            ContentForms.FloatField<AbilityEffectDto>("speed", "Speed (m/s)", 1f, 40f, "How fast (Charge: 24; running is 7).", e => e.Speed, (e, v) => e with { Speed = MathF.Round(v, 1) }),
+            ContentForms.FloatField<AbilityEffectDto>("maxDistance", "Max distance (m)", 0.5f, 40f, "The longest dash, at most the ability's range; sets how long it may take.", e => e.MaxDistance, (e, v) => e with { MaxDistance = MathF.Round(v, 1) }),
+            ContentForms.BoolField<AbilityEffectDto>("stopAtReach", "Stop at melee reach", "On: stops where a melee swing reaches (98% of the attack range). Off: stops at the distance below.", e => e.StopAtReach, (e, v) => e with { StopAtReach = v, StopDistance = v ? 0f : e.StopDistance }),
             .. effect.StopAtReach ? Array.Empty<FormField<AbilityEffectDto>>() :
             [
-                ContentForms.FloatField("stopDistance", "Stop short by (m)", 0f, 40f, "Meters short of the target where it stops; 0 = on the target.", e => e.StopDistance, (e, v) => e with { StopDistance = MathF.Round(v, 1) }),
+                ContentForms.FloatField<AbilityEffectDto>("stopDistance", "Stop short by (m)", 0f, 40f, "Meters short of the target where it stops; 0 = on the target.", e => e.StopDistance, (e, v) => e with { StopDistance = MathF.Round(v, 1) }),
             ],
-            ContentForms.BoolField("needsClearPath", "Needs a clear way", "On: refused (\"Something is in the way\") if a prop taller than 0.5 m or ground too steep is on the straight line, and it stops if one gets in the way. Players and mobs never block.", e => e.NeedsClearPath, (e, v) => e with { NeedsClearPath = v }),
+            ContentForms.BoolField<AbilityEffectDto>("needsClearPath", "Needs a clear way", "On: refused (\"Something is in the way\") if a prop taller than 0.5 m or ground too steep is on the straight line, and it stops if one gets in the way. Players and mobs never block.", e => e.NeedsClearPath, (e, v) => e with { NeedsClearPath = v }),
         ];
 
     private static IReadOnlyList<FormField<AbilityEffectDto>> AreaFields(AbilityEffectDto effect)
     {
         var fields = new List<FormField<AbilityEffectDto>>
         {
-            ContentForms.ChoiceField("shape", "Shape", AbilityValidator.Shapes, "frontCone: in front of you, the angle wide. circleAroundCaster: all around you. circleAtTarget: around your target (in range, and in front for an attack). Required.", e => e.Shape ?? "", AbilityEdits.ChangeShape),
+            ContentForms.ChoiceField<AbilityEffectDto>("shape", "Shape", AbilityValidator.Shapes, "frontCone: in front of you, the angle wide. circleAroundCaster: all around you. circleAtTarget: around your target (in range, and in front for an attack). Required.", e => e.Shape ?? "", AbilityEdits.ChangeShape),
         };
         if (effect.Shape == "frontCone")
         {
-            fields.Add(ContentForms.IntField("angle", "Angle (degrees)", 1, 180, "The cone's full width, centered on your facing (180 = everything in front).", e => e.Angle, (e, v) => e with { Angle = v }));
+            fields.Add(ContentForms.IntField<AbilityEffectDto>("angle", "Angle (degrees)", 1, 180, "The cone's full width, centered on your facing (180 = everything in front).", e => e.Angle, (e, v) => e with { Angle = v }));
         }
 
-        fields.Add(ContentForms.FloatField("radius", "Radius (m)", 0.5f, 40f, "How far from its center it reaches.", e => e.Radius, (e, v) => e with { Radius = MathF.Round(v, 1) }));
-        fields.Add(ContentForms.IntField("maxTargets", "Max targets", 1, 40, "It lands on at most this many, nearest first.", e => e.MaxTargets, (e, v) => e with { MaxTargets = v }));
+        fields.Add(ContentForms.FloatField<AbilityEffectDto>("radius", "Radius (m)", 0.5f, 40f, "How far from its center it reaches.", e => e.Radius, (e, v) => e with { Radius = MathF.Round(v, 1) }));
+        fields.Add(ContentForms.IntField<AbilityEffectDto>("maxTargets", "Max targets", 1, 40, "It lands on at most this many, nearest first.", e => e.MaxTargets, (e, v) => e with { MaxTargets = v }));
         return fields;
     }
 
@@ -633,11 +633,11 @@ public static class AbilityEdits
     {
         var fields = new List<FormField<AbilityEffectDto>>
         {
-            ContentForms.ChoiceField("aura", "Aura", AbilityValidator.AuraKinds, "What the aura does. Picking another kind starts its numbers over.", e => e.Aura ?? "", AbilityEdits.ChangeAura),
+            ContentForms.ChoiceField<AbilityEffectDto>("aura", "Aura", AbilityValidator.AuraKinds, "What the aura does. Picking another kind starts its numbers over.", e => e.Aura ?? "", AbilityEdits.ChangeAura),
         };
         if (effect.Aura == "statPercent")
         {
-            fields.Add(ContentForms.ChoiceField("stat", "Stat", AbilityValidator.AuraStats, "Which number it changes: one stat, all four, or max health itself.", e => e.Stat ?? "", (e, v) => e with { Stat = v }));
+            fields.Add(ContentForms.ChoiceField<AbilityEffectDto>("stat", "Stat", AbilityValidator.AuraStats, "Which number it changes: one stat, all four, or max health itself.", e => e.Stat ?? "", (e, v) => e with { Stat = v }));
         }
 
         int limit = AuraDurationLimit(ability);
@@ -646,63 +646,63 @@ public static class AbilityEdits
         string durationHelp = limit != 72000
             ? $"How long it lasts (20 ticks = 1 s; up to {limit} in an ability with a glow, which renews it every second: it ends this long after a friend leaves the glow)."
             : "How long it lasts (20 ticks = 1 s; up to 72000, one hour).";
-        fields.Add(ContentForms.IntField("durationTicks", "Duration (ticks)", 1, limit, durationHelp, e => e.DurationTicks, (e, v) => e with { DurationTicks = v }));
+        fields.Add(ContentForms.IntField<AbilityEffectDto>("durationTicks", "Duration (ticks)", 1, limit, durationHelp, e => e.DurationTicks, (e, v) => e with { DurationTicks = v }));
         if (AbilityValidator.IsOverTime(effect.Aura))
         {
             // The period's upper bound is the hour cap and does not follow the duration limit. The
             // divisibility rule is checked elsewhere, not by this field.
-            fields.Add(ContentForms.IntField("periodTicks", "Every (ticks)", 1, 72000,
+            fields.Add(ContentForms.IntField<AbilityEffectDto>("periodTicks", "Every (ticks)", 1, 72000,
                 "Ticks between two ticks of it; must divide the duration, at most 100 ticks of it (up to 72000, one tick at the end of a one-hour aura).",
                 e => e.PeriodTicks, (e, v) => e with { PeriodTicks = v }));
         }
         switch (effect.Aura)
         {
             case "damageOverTime":
-                fields.Add(ContentForms.FloatField("multiplier", "x weapon damage (total)", 0f, 5f, "The whole aura's damage, times the user's weapon roll (steps of 0.01); 0 = none.", e => e.Multiplier, (e, v) => e with { Multiplier = MathF.Round(v, 2) }));
-                fields.Add(ContentForms.IntField("amount", "+ damage (total)", 0, 500, "Added to the total; split evenly over the ticks.", e => e.Amount, (e, v) => e with { Amount = v }));
+                fields.Add(ContentForms.FloatField<AbilityEffectDto>("multiplier", "x weapon damage (total)", 0f, 5f, "The whole aura's damage, times the user's weapon roll (steps of 0.01); 0 = none.", e => e.Multiplier, (e, v) => e with { Multiplier = MathF.Round(v, 2) }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("amount", "+ damage (total)", 0, 500, "Added to the total; split evenly over the ticks.", e => e.Amount, (e, v) => e with { Amount = v }));
                 fields.Add(WitsField);
                 break;
             case "healOverTime":
-                fields.Add(ContentForms.IntField("percent", "% of max health (total)", 0, 100, "The whole aura's healing, in percent of the user's max health.", e => e.Percent, (e, v) => e with { Percent = v }));
-                fields.Add(ContentForms.IntField("amount", "+ healing (total)", 0, 500, "Added to the total; split evenly over the ticks.", e => e.Amount, (e, v) => e with { Amount = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "% of max health (total)", 0, 100, "The whole aura's healing, in percent of the user's max health.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("amount", "+ healing (total)", 0, 500, "Added to the total; split evenly over the ticks.", e => e.Amount, (e, v) => e with { Amount = v }));
                 fields.Add(WitsField);
                 break;
             case "fasterCast":
-                fields.Add(ContentForms.IntField("percent", "Cast time -%", 1, 90, "The next cast of the ability below takes this much less time; that cast uses it up.", e => e.Percent, (e, v) => e with { Percent = v }));
-                fields.Add(ContentForms.LongTextField("ability", "Ability sped up", 64, "The ability id whose next cast is faster (it must have a cast time).", e => e.Ability ?? "", (e, v) => e with { Ability = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "Cast time -%", 1, 90, "The next cast of the ability below takes this much less time; that cast uses it up.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.LongTextField<AbilityEffectDto>("ability", "Ability sped up", 64, "The ability id whose next cast is faster (it must have a cast time).", e => e.Ability ?? "", (e, v) => e with { Ability = v }));
                 break;
             case "absorb":
-                fields.Add(ContentForms.IntField("percent", "% of max health", 0, 100, "Damage it takes before health does, in percent of the user's max health.", e => e.Percent, (e, v) => e with { Percent = v }));
-                fields.Add(ContentForms.IntField("amount", "+ damage", 0, 500, "Added to what it absorbs.", e => e.Amount, (e, v) => e with { Amount = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "% of max health", 0, 100, "Damage it takes before health does, in percent of the user's max health.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("amount", "+ damage", 0, 500, "Added to what it absorbs.", e => e.Amount, (e, v) => e with { Amount = v }));
                 fields.Add(WitsField);
                 break;
             case "resourceOverTime":
-                fields.Add(ContentForms.IntField("percent", "% of the resource (total)", 1, 100, "How much of the bearer's resource maximum comes back in all, split evenly over the ticks.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "% of the resource (total)", 1, 100, "How much of the bearer's resource maximum comes back in all, split evenly over the ticks.", e => e.Percent, (e, v) => e with { Percent = v }));
                 break;
             case "instantCasts":
-                fields.Add(ContentForms.IntField("amount", "Instant casts", 1, 10, "How many of the next casts are instant.", e => e.Amount, (e, v) => e with { Amount = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("amount", "Instant casts", 1, 10, "How many of the next casts are instant.", e => e.Amount, (e, v) => e with { Amount = v }));
                 break;
             case "statPercent" or "damageTakenPercent" or "damageDealtPercent":
-                fields.Add(ContentForms.IntField("percent", "Percent (+/-)", -90, 100, "Signed, not 0. Harmful: a stat or damage dealt below 0, damage taken above 0 (enemy abilities); the rest is helpful (friendly and self).", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "Percent (+/-)", -90, 100, "Signed, not 0. Harmful: a stat or damage dealt below 0, damage taken above 0 (enemy abilities); the rest is helpful (friendly and self).", e => e.Percent, (e, v) => e with { Percent = v }));
                 break;
             case "slow":
-                fields.Add(ContentForms.IntField("percent", "Slow %", 1, 99, "How much slower the target moves (the strongest slow counts).", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "Slow %", 1, 99, "How much slower the target moves (the strongest slow counts).", e => e.Percent, (e, v) => e with { Percent = v }));
                 break;
             case "redirect":
-                fields.Add(ContentForms.IntField("percent", "Share to protector %", 1, 100, "This much of every hit the bearer takes goes to you (the caster) instead, before either side's Guard; up to 100.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "Share to protector %", 1, 100, "This much of every hit the bearer takes goes to you (the caster) instead, before either side's Guard; up to 100.", e => e.Percent, (e, v) => e with { Percent = v }));
                 break;
             case "healingTakenPercent":
-                fields.Add(ContentForms.IntField("percent", "Healing received +%", 1, 100, "The bearer receives this much more healing (from 1 up to 100). Helpful auras of this kind add up; Weariness in a duel still lowers it.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "Healing received +%", 1, 100, "The bearer receives this much more healing (from 1 up to 100). Helpful auras of this kind add up; Weariness in a duel still lowers it.", e => e.Percent, (e, v) => e with { Percent = v }));
                 break;
             case "reflect":
-                fields.Add(ContentForms.IntField("percent", "Dealt back %", 1, 100, "This much of the melee damage that lands on the bearer is dealt back to the attacker; up to 100.", e => e.Percent, (e, v) => e with { Percent = v }));
+                fields.Add(ContentForms.IntField<AbilityEffectDto>("percent", "Dealt back %", 1, 100, "This much of the melee damage that lands on the bearer is dealt back to the attacker; up to 100.", e => e.Percent, (e, v) => e with { Percent = v }));
                 break;
         }
 
         return fields;
     }
 
-    private static FormField<AbilityEffectDto> WitsField { get; } = ContentForms.FloatField("wits", "+ Wits x", 0f, 5f, "The user's Wits times this is added (steps of 0.01; 0.3 is \"Wits x 1.5 / 5\"); 0 = none.", e => e.Wits, (e, v) => e with { Wits = MathF.Round(v, 2) });
+    private static FormField<AbilityEffectDto> WitsField { get; } = ContentForms.FloatField<AbilityEffectDto>("wits", "+ Wits x", 0f, 5f, "The user's Wits times this is added (steps of 0.01; 0.3 is \"Wits x 1.5 / 5\"); 0 = none.", e => e.Wits, (e, v) => e with { Wits = MathF.Round(v, 2) });
 
     /// <summary>The name a stat-percent aura shows for its stat.</summary>
     private static string StatName(string stat) => stat switch
@@ -871,8 +871,8 @@ public static class AbilityEdits
         string prefix = $"ranks[{index}]";
         var fields = new List<FormField<AbilityRankDto>>
         {
-            ContentForms.IntField(prefix, "Level", 1, 60, index == 0 ? "Rank 1 is learned at the level the class lists it at (they must be the same)." : "The level it can be learned from; above the rank before's.", r => r.Level, (r, v) => r with { Level = v }),
-            ContentForms.IntField(prefix, "Price (copper)", 0, 100000, "What the trainer charges, in copper (100 copper = 1 silver); 0 = free. \"Suggest price\" uses the progression file's guideline.", r => r.Price, (r, v) => r with { Price = v }),
+            ContentForms.IntField<AbilityRankDto>(prefix, "Level", 1, 60, index == 0 ? "Rank 1 is learned at the level the class lists it at (they must be the same)." : "The level it can be learned from; above the rank before's.", r => r.Level, (r, v) => r with { Level = v }),
+            ContentForms.IntField<AbilityRankDto>(prefix, "Price (copper)", 0, 100000, "What the trainer charges, in copper (100 copper = 1 silver); 0 = free. \"Suggest price\" uses the progression file's guideline.", r => r.Price, (r, v) => r with { Price = v }),
         };
         // Rank 1 (index 0) is the ability's own values, so it only gets level and price. An index
         // past the list gets those two as well and no per-number switches.
@@ -901,14 +901,14 @@ public static class AbilityEdits
             // stores 0, which may be below the field's low bound. Save validation is what rejects
             // that.
             int start = NumberOf(prior, number) ?? 0;
-            fields.Add(ContentForms.BoolField(prefix, $"Changes {label.ToLowerInvariant()}", $"On: this rank sets a new value (it starts at the rank before's, {start}). Off: unchanged from the rank before.",
+            fields.Add(ContentForms.BoolField<AbilityRankDto>(prefix, $"Changes {label.ToLowerInvariant()}", $"On: this rank sets a new value (it starts at the rank before's, {start}). Off: unchanged from the rank before.",
                 r => RankValue(r, number) is not null,
                 (r, v) => WithRankValue(r, number, v ? start : null)));
             // The number field appears only while the stored rank sets a value. The check reads
             // ability.Ranks, not the form's working copy.
             if (RankValue(ability.Ranks[index], number) is not null)
             {
-                fields.Add(ContentForms.IntField(prefix, label, low, high,
+                fields.Add(ContentForms.IntField<AbilityRankDto>(prefix, label, low, high,
                     number == "durationTicks"
                         ? $"The new value from this rank on (rank before: {start}; up to {high}, the effect's own limit)."
                         : $"The new value from this rank on (rank before: {start}).",

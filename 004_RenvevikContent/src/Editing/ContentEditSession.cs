@@ -115,49 +115,49 @@ public sealed class ContentEditSession
             var zones = Typed<ZoneDto>("zones").ToArray();
             // A miss returns the default tuple with a null Zone, which the pattern rejects. First
             // throws when there are no zones at all.
-            return zones.FirstOrDefault(z => z.Zone.Id == startZone) is { Zone: not null } hit
+            return zones.FirstOrDefault(z => z.Document.Id == startZone) is { Document: not null } hit
                 ? hit
                 : zones.First();
         }
     }
 
     public IReadOnlyList<(string Path, MobDto Mob)> Mobs =>
-        Typed<MobDto>("mobs").OrderBy(m => m.Mob.Id, StringComparer.Ordinal).ToArray();
+        Typed<MobDto>("mobs").OrderBy(m => m.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, ClassDto Class)> Classes =>
-        Typed<ClassDto>("classes").OrderBy(c => c.Class.Id, StringComparer.Ordinal).ToArray();
+        Typed<ClassDto>("classes").OrderBy(c => c.Document.Id, StringComparer.Ordinal).ToArray();
 
     public (string Path, ProgressionDto Progression) Progression => Typed<ProgressionDto>("progression").First();
 
     public IReadOnlyList<(string Path, AbilityDto Ability)> Abilities =>
-        Typed<AbilityDto>("abilities").OrderBy(a => a.Ability.Id, StringComparer.Ordinal).ToArray();
+        Typed<AbilityDto>("abilities").OrderBy(a => a.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, ItemDto Item)> Items =>
-        Typed<ItemDto>("items").OrderBy(i => i.Item.Id, StringComparer.Ordinal).ToArray();
+        Typed<ItemDto>("items").OrderBy(i => i.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, LootTableDto Table)> LootTables =>
-        Typed<LootTableDto>("loot").OrderBy(t => t.Table.Id, StringComparer.Ordinal).ToArray();
+        Typed<LootTableDto>("loot").OrderBy(t => t.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, NpcDto Npc)> Npcs =>
-        Typed<NpcDto>("npcs").OrderBy(n => n.Npc.Id, StringComparer.Ordinal).ToArray();
+        Typed<NpcDto>("npcs").OrderBy(n => n.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, VendorDto Vendor)> Vendors =>
-        Typed<VendorDto>("vendors").OrderBy(v => v.Vendor.Id, StringComparer.Ordinal).ToArray();
+        Typed<VendorDto>("vendors").OrderBy(v => v.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, QuestDto Quest)> Quests =>
-        Typed<QuestDto>("quests").OrderBy(q => q.Quest.Id, StringComparer.Ordinal).ToArray();
+        Typed<QuestDto>("quests").OrderBy(q => q.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, TalentTreeDto Tree)> TalentTrees =>
-        Typed<TalentTreeDto>("talents").OrderBy(t => t.Tree.Id, StringComparer.Ordinal).ToArray();
+        Typed<TalentTreeDto>("talents").OrderBy(t => t.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, ZoneDto Zone)> Zones =>
-        Typed<ZoneDto>("zones").OrderBy(z => z.Zone.Id, StringComparer.Ordinal).ToArray();
+        Typed<ZoneDto>("zones").OrderBy(z => z.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, CompanionDto Companion)> Companions =>
-        Typed<CompanionDto>("companions").OrderBy(c => c.Companion.Id, StringComparer.Ordinal).ToArray();
+        Typed<CompanionDto>("companions").OrderBy(c => c.Document.Id, StringComparer.Ordinal).ToArray();
 
     public IReadOnlyList<(string Path, FactionDto Faction)> Factions =>
-        Typed<FactionDto>("factions").OrderBy(f => f.Faction.Id, StringComparer.Ordinal).ToArray();
+        Typed<FactionDto>("factions").OrderBy(f => f.Document.Id, StringComparer.Ordinal).ToArray();
 
     /// <summary>
     /// The cast to a nullable tuple makes a missing rules file come back as null rather than a
@@ -183,7 +183,7 @@ public sealed class ContentEditSession
 
     /// <summary>The props kept under props/, sorted by id.</summary>
     public IReadOnlyList<(string Path, PropDto Prop)> Props =>
-        Typed<PropDto>("props").OrderBy(p => p.Prop.Id, StringComparer.Ordinal).ToArray();
+        Typed<PropDto>("props").OrderBy(p => p.Document.Id, StringComparer.Ordinal).ToArray();
 
     #endregion
 

@@ -20,4 +20,4 @@ public sealed record SaveResult(
     IReadOnlyList<string> Written,
     IReadOnlyList<string> Deleted,
     ContentValidationReport Report,
-    string? Error);
+    string? Error = null);

@@ -24,7 +24,7 @@ public static class FactionEdits
     /// <summary>A field, for a mob form, over which faction the mob belongs to (none = an ordinary mob). Its guards' rules are slice 5.12 Part B.</summary>
     public static FormField<MobDto> MobField(IReadOnlyList<string> factionIds)
         => ContentForms.ChoiceField<MobDto>("faction", "Faction", Options(factionIds), "The faction it belongs to (a camp's guards), or (none) for an ordinary mob. Guards' rules come with slice 5.12 Part B.",
-            get: mob => mob.Faction ?? None, set: (mob, value) => SetMobFaction(mob, value));
+            get: mob => mob.Faction ?? None, with: (mob, value) => SetMobFaction(mob, value));
 
     /// <summary>The mob, belonging to <paramref name="factionId"/> (or to no faction, for <see cref="None"/>).</summary>
     public static MobDto SetMobFaction(MobDto mob, string factionId)
@@ -75,31 +75,31 @@ public static class FactionEdits
         {
             ContentForms.LongTextField<FactionDto>("name", "Name", 40,
                 "Display name. Never the same as another faction's, nor a talent path's id or name.",
-                get: f => f.Name, set: (f, v) => f with { Name = v }),
+                get: f => f.Name, with: (f, v) => f with { Name = v }),
             ContentForms.LongTextField<FactionDto>("description", "Description", 300,
                 "One or two sentences for the faction choice at character creation.",
-                get: f => f.Description, set: (f, v) => f with { Description = v }),
+                get: f => f.Description, with: (f, v) => f with { Description = v }),
             ContentForms.LongTextField<FactionDto>("capital", "Capital", 40,
                 "Its capital's name (lore; no zone yet).",
-                get: f => f.Capital, set: (f, v) => f with { Capital = v }),
+                get: f => f.Capital, with: (f, v) => f with { Capital = v }),
             ContentForms.LongTextField<FactionDto>("startArea", "Start area", 40,
                 "Its starting area's name (a placeholder camp until Phase 10).",
-                get: f => f.StartArea, set: (f, v) => f with { StartArea = v }),
+                get: f => f.StartArea, with: (f, v) => f with { StartArea = v }),
             ContentForms.LongTextField<FactionDto>("color", "Color", 7,
                 "Its banner color, #rrggbb in lowercase hex (not a nameplate color: those say who may attack whom).",
-                get: f => f.Color, set: (f, v) => f with { Color = v }),
+                get: f => f.Color, with: (f, v) => f with { Color = v }),
             ContentForms.ChoiceField<FactionDto>("startZone", "Start zone", zoneIds,
                 "The zone its new characters start in.",
-                get: f => f.StartZone, set: (f, v) => f with { StartZone = v }),
+                get: f => f.StartZone, with: (f, v) => f with { StartZone = v }),
             ContentForms.FloatField<FactionDto>("startPosition", "Start X", 0f, 2000f,
                 "Where its new characters start, inside the zone and not inside a prop.",
-                get: f => f.StartPosition.X, set: (f, v) => f with { StartPosition = f.StartPosition with { X = v } }),
+                get: f => f.StartPosition.X, with: (f, v) => f with { StartPosition = f.StartPosition with { X = v } }),
             ContentForms.FloatField<FactionDto>("startPosition", "Start Z", 0f, 2000f,
                 "Where its new characters start, inside the zone and not inside a prop.",
-                get: f => f.StartPosition.Z, set: (f, v) => f with { StartPosition = f.StartPosition with { Z = v } }),
+                get: f => f.StartPosition.Z, with: (f, v) => f with { StartPosition = f.StartPosition with { Z = v } }),
             ContentForms.FloatField<FactionDto>("startFacingDeg", "Start facing (deg)", 0f, 359.9f,
                 "Which way they face, degrees in [0, 360) (0 = +Z, 90 = +X).",
-                get: f => f.StartFacingDeg, set: (f, v) => f with { StartFacingDeg = v }),
+                get: f => f.StartFacingDeg, with: (f, v) => f with { StartFacingDeg = v }),
         };
     }
 

@@ -51,29 +51,29 @@ public static class QuestEdits
         var choices = others.ToArray();
         return
         [
-            ContentForms.LongTextField("name", "Name", 60, "The quest's title in the log and the dialog.",
+            ContentForms.LongTextField<QuestDto>("name", "Name", 60, "The quest's title in the log and the dialog.",
                 static q => q.Name, static (q, v) => q with { Name = v }),
-            ContentForms.ChoiceField("giver", "Given by", npcIds, "The NPC that offers it (shows \"!\" over its head).",
+            ContentForms.ChoiceField<QuestDto>("giver", "Given by", npcIds, "The NPC that offers it (shows \"!\" over its head).",
                 static q => q.Giver, static (q, v) => q with { Giver = v }),
-            ContentForms.ChoiceField("turnIn", "Turned in at", npcIds, "The NPC it ends at (\"?\"): the giver, or another for a deliver quest.",
+            ContentForms.ChoiceField<QuestDto>("turnIn", "Turned in at", npcIds, "The NPC it ends at (\"?\"): the giver, or another for a deliver quest.",
                 static q => q.TurnIn, static (q, v) => q with { TurnIn = v }),
-            ContentForms.IntField("level", "Quest level", 1, cap, "How hard it is. Six or more levels below a player, its \"!\" is dim gray (it still works).",
+            ContentForms.IntField<QuestDto>("level", "Quest level", 1, cap, "How hard it is. Six or more levels below a player, its \"!\" is dim gray (it still works).",
                 static q => q.Level, static (q, v) => q with { Level = v }),
-            ContentForms.IntField("minLevel", "Level needed", 1, cap, "The level needed to accept it (at most the quest's level).",
+            ContentForms.IntField<QuestDto>("minLevel", "Level needed", 1, cap, "The level needed to accept it (at most the quest's level).",
                 static q => q.MinLevel, static (q, v) => q with { MinLevel = v }),
-            ContentForms.ChoiceField("previous", "After quest", choices, "The quest to finish first (a chain), or (none).",
+            ContentForms.ChoiceField<QuestDto>("previous", "After quest", choices, "The quest to finish first (a chain), or (none).",
                 static q => q.Previous ?? None, static (q, v) => SetPrevious(q, v == None ? null : v)),
-            ContentForms.LongTextField("summary", "Summary", 200, "The short line in the log and the tracker.",
+            ContentForms.LongTextField<QuestDto>("summary", "Summary", 200, "The short line in the log and the tracker.",
                 static q => q.Summary, static (q, v) => q with { Summary = v }),
-            ContentForms.LongTextField("offerText", "Offer text", 2000, "What the giver says when offering it.",
+            ContentForms.LongTextField<QuestDto>("offerText", "Offer text", 2000, "What the giver says when offering it.",
                 static q => q.OfferText, static (q, v) => q with { OfferText = v }),
-            ContentForms.LongTextField("progressText", "Progress text", 2000, "What the turn-in NPC says while it isn't done.",
+            ContentForms.LongTextField<QuestDto>("progressText", "Progress text", 2000, "What the turn-in NPC says while it isn't done.",
                 static q => q.ProgressText, static (q, v) => q with { ProgressText = v }),
-            ContentForms.LongTextField("doneText", "Done text", 2000, "What the turn-in NPC says when it is done.",
+            ContentForms.LongTextField<QuestDto>("doneText", "Done text", 2000, "What the turn-in NPC says when it is done.",
                 static q => q.DoneText, static (q, v) => q with { DoneText = v }),
-            ContentForms.IntField("xp", "Reward XP", 0, 1000000, "XP at turn-in (at the level cap it is paid as coins).",
+            ContentForms.IntField<QuestDto>("xp", "Reward XP", 0, 1000000, "XP at turn-in (at the level cap it is paid as coins).",
                 static q => q.Rewards.Xp, static (q, v) => q with { Rewards = q.Rewards with { Xp = v } }),
-            ContentForms.IntField("money", "Reward copper", 0, 1000000, "Copper at turn-in (100 copper = 1 silver).",
+            ContentForms.IntField<QuestDto>("money", "Reward copper", 0, 1000000, "Copper at turn-in (100 copper = 1 silver).",
                 static q => q.Rewards.Money, static (q, v) => q with { Rewards = q.Rewards with { Money = v } }),
         ];
     }
@@ -145,7 +145,7 @@ public static class QuestEdits
         var fields = new List<FormField<QuestObjectiveDto>>
         {
             // Changing the kind re-picks the target from the new kind's world (the old target is meaningless then).
-            ContentForms.ChoiceField("kind", "Kind", QuestValidator.Kinds,
+            ContentForms.ChoiceField<QuestObjectiveDto>("kind", "Kind", QuestValidator.Kinds,
                 "Kill a mob kind, collect an item (counted from the bags), or talk to an NPC.",
                 static o => o.Kind,
                 (o, v) => v == o.Kind
@@ -156,7 +156,7 @@ public static class QuestEdits
                         Target = KindTargets(v).FirstOrDefault() ?? string.Empty,
                         Count = v == "talkTo" ? 1 : o.Count,
                     }),
-            ContentForms.ChoiceField("target", objective.Kind switch { "collect" => "Item", "talkTo" => "NPC", _ => "Mob" },
+            ContentForms.ChoiceField<QuestObjectiveDto>("target", objective.Kind switch { "collect" => "Item", "talkTo" => "NPC", _ => "Mob" },
                 KindTargets(objective.Kind), "What it counts.",
                 static o => o.Target, static (o, v) => o with { Target = v }),
         };
@@ -164,7 +164,7 @@ public static class QuestEdits
         // count never asks for more than one talk.
         if (objective.Kind != "talkTo")
         {
-            fields.Add(ContentForms.IntField("count", "Count", 1, 100, "How many.",
+            fields.Add(ContentForms.IntField<QuestObjectiveDto>("count", "Count", 1, 100, "How many.",
                 static o => o.Count, static (o, v) => o with { Count = v }));
         }
 
@@ -257,9 +257,9 @@ public static class QuestEdits
     /// <summary>An item row's fields.</summary>
     public static IReadOnlyList<FormField<QuestItemDto>> ItemFields(IReadOnlyList<string> itemIds) => new[]
     {
-        ContentForms.ChoiceField("item", "Item", itemIds, "The item.",
+        ContentForms.ChoiceField<QuestItemDto>("item", "Item", itemIds, "The item.",
             static i => i.Item, static (i, v) => i with { Item = v }),
-        ContentForms.IntField("count", "Count", 1, 1000, "How many (at most the item's stack size).",
+        ContentForms.IntField<QuestItemDto>("count", "Count", 1, 1000, "How many (at most the item's stack size).",
             static i => i.Count, static (i, v) => i with { Count = v }),
     };
 

@@ -176,26 +176,26 @@ public static class TalentEdits
     public static IReadOnlyList<FormField<TalentPathDto>> PathFields { get; } =
     [
         ContentForms.LongTextField<TalentPathDto>(
-            id: "id",
+            json: "id",
             label: "Path id",
             maxLength: 48,
             help: "snake_case, unique in the tree. Not in saved data or on the wire (renaming it resets nobody's talents).",
-            read: path => path.Id,
-            write: (path, value) => path with { Id = value }),
+            get: path => path.Id,
+            with: (path, value) => path with { Id = value }),
         ContentForms.LongTextField<TalentPathDto>(
-            id: "name",
+            json: "name",
             label: "Path name",
             maxLength: 40,
             help: "What the talent window shows. Never a faction's id or name.",
-            read: path => path.Name,
-            write: (path, value) => path with { Name = value }),
+            get: path => path.Name,
+            with: (path, value) => path with { Name = value }),
         ContentForms.LongTextField<TalentPathDto>(
-            id: "description",
+            json: "description",
             label: "Description",
             maxLength: 200,
             help: "One plain sentence on what the path is for.",
-            read: path => path.Description,
-            write: (path, value) => path with { Description = value }),
+            get: path => path.Description,
+            with: (path, value) => path with { Description = value }),
     ];
 
     /// <summary>
@@ -228,49 +228,49 @@ public static class TalentEdits
         return
         [
             ContentForms.LongTextField<TalentDto>(
-                id: "id",
+                json: "id",
                 label: "Talent id",
                 maxLength: 48,
                 help: "snake_case, unique across every tree. Saved characters hold it: changing it raises the tree version (a free reset).",
-                read: each => each.Id,
-                write: (each, value) => each with { Id = value }),
+                get: each => each.Id,
+                with: (each, value) => each with { Id = value }),
             ContentForms.LongTextField<TalentDto>(
-                id: "name",
+                json: "name",
                 label: "Talent name",
                 maxLength: 40,
                 help: "What the talent window shows.",
-                read: each => each.Name,
-                write: (each, value) => each with { Name = value }),
+                get: each => each.Name,
+                with: (each, value) => each with { Name = value }),
             ContentForms.IntField<TalentDto>(
-                id: "tier",
+                json: "tier",
                 label: "Tier",
                 min: 1,
                 max: 6,
                 help: "1 to 6. Tier n opens at 5 x (n - 1) points in the path. Tiers 2, 4 and 6 hold the path's one unlock.",
-                read: each => each.Tier,
-                write: (each, value) => each with { Tier = value }),
+                get: each => each.Tier,
+                with: (each, value) => each with { Tier = value }),
             ContentForms.IntField<TalentDto>(
-                id: "ranks",
+                json: "ranks",
                 label: "Ranks",
                 min: 1,
                 max: 5,
                 help: "1 to 5; an unlock has one.",
-                read: each => each.Ranks,
-                write: (each, value) => each with { Ranks = value }),
+                get: each => each.Ranks,
+                with: (each, value) => each with { Ranks = value }),
             ContentForms.ChoiceField<TalentDto>(
-                id: "requires",
+                json: "requires",
                 label: "Requires",
-                values: requiresValues,
+                options: requiresValues,
                 help: "A talent of an earlier tier of the same path that needs a rank first, or (none).",
-                read: each => each.Requires ?? None,
-                write: (each, value) => each with { Requires = value == None ? null : value }),
+                get: each => each.Requires ?? None,
+                with: (each, value) => each with { Requires = value == None ? null : value }),
             ContentForms.ChoiceField<TalentDto>(
-                id: "kind",
+                json: "kind",
                 label: "Kind",
-                values: Kinds,
+                options: Kinds,
                 help: "passive: a stat bonus. changes: numbers on abilities. unlocks: teaches an ability (one no class trains).",
-                read: KindOf,
-                write: (each, value) => SetKind(each, value, first)),
+                get: KindOf,
+                with: (each, value) => SetKind(each, value, first)),
         ];
     }
 
@@ -278,32 +278,32 @@ public static class TalentEdits
     public static FormField<TalentDto> UnlockField(IReadOnlyList<string> abilityIds)
     {
         return ContentForms.ChoiceField<TalentDto>(
-            id: Unlock,
+            json: Unlock,
             label: "Unlocks ability",
-            values: abilityIds,
+            options: abilityIds,
             help: "The ability it teaches: one no class trains, no other talent teaches, and without trainer ranks.",
-            read: talent => talent.Unlocks ?? string.Empty,
-            write: (talent, value) => talent with { Unlocks = value });
+            get: talent => talent.Unlocks ?? string.Empty,
+            with: (talent, value) => talent with { Unlocks = value });
     }
 
     /// <summary>A passive talent's fields, once its passive block exists.</summary>
     public static IReadOnlyList<FormField<TalentPassiveDto>> PassiveFields { get; } =
     [
         ContentForms.ChoiceField<TalentPassiveDto>(
-            id: "stat",
+            json: "stat",
             label: "Stat",
-            values: TalentTreeValidator.Stats,
+            options: TalentTreeValidator.Stats,
             help: "The stat it raises (or lowers).",
-            read: passive => passive.Stat,
-            write: (passive, value) => passive with { Stat = value }),
+            get: passive => passive.Stat,
+            with: (passive, value) => passive with { Stat = value }),
         ContentForms.IntField<TalentPassiveDto>(
-            id: "percentPerRank",
+            json: "percentPerRank",
             label: "% per rank",
             min: -50,
             max: 50,
             help: "-50 to 50, not 0.",
-            read: passive => passive.PercentPerRank,
-            write: (passive, value) => passive with { PercentPerRank = value }),
+            get: passive => passive.PercentPerRank,
+            with: (passive, value) => passive with { PercentPerRank = value }),
     ];
 
     /// <summary>
@@ -314,27 +314,27 @@ public static class TalentEdits
         return
         [
             ContentForms.ChoiceField<TalentChangeDto>(
-                id: "ability",
+                json: "ability",
                 label: "Ability",
-                values: abilityIds,
+                options: abilityIds,
                 help: "An ability the class has by the tier's level (on its list, or taught by its talents).",
-                read: change => change.Ability,
-                write: (change, value) => change with { Ability = value }),
+                get: change => change.Ability,
+                with: (change, value) => change with { Ability = value }),
             ContentForms.ChoiceField<TalentChangeDto>(
-                id: "number",
+                json: "number",
                 label: "Number",
-                values: TalentTreeValidator.Numbers,
+                options: TalentTreeValidator.Numbers,
                 help: "Which of its numbers changes. Every row of one talent gets the same number and amount.",
-                read: change => change.Number,
-                write: (change, value) => change with { Number = value }),
+                get: change => change.Number,
+                with: (change, value) => change with { Number = value }),
             ContentForms.IntField<TalentChangeDto>(
-                id: "perRank",
+                json: "perRank",
                 label: "Per rank",
                 min: -100,
                 max: 100,
                 help: "Added per rank: percent for the ...Percent numbers, else ticks, meters or points. Not 0.",
-                read: change => change.PerRank,
-                write: (change, value) => change with { PerRank = value }),
+                get: change => change.PerRank,
+                with: (change, value) => change with { PerRank = value }),
         ];
     }
 

@@ -33,10 +33,10 @@ public static class VendorEdits
         var overriding = entry.Price is not null;
         var fields = new List<FormField<VendorItemDto>>
         {
-            ContentForms.ChoiceField(
+            ContentForms.ChoiceField<VendorItemDto>(
                 "item", "Item", itemIds, "What it sells (unlimited stock).",
                 e => e.Item, (e, v) => e with { Item = v }),
-            ContentForms.BoolField(
+            ContentForms.BoolField<VendorItemDto>(
                 "price", "Own price", "Off: the item's buy price. On: this vendor's own price for one.",
                 e => e.Price is not null,
                 (e, v) => e with { Price = v ? start : null }),
@@ -45,7 +45,7 @@ public static class VendorEdits
         // the toggle and shows up after a rebuild once the toggle has turned the override on.
         if (overriding)
         {
-            fields.Add(ContentForms.IntField(
+            fields.Add(ContentForms.IntField<VendorItemDto>(
                 "price", "Price (copper)", 1, 100_000, "This vendor's price for one, in copper (100 copper = 1 silver).",
                 e => e.Price ?? 0, (e, v) => e with { Price = v }));
         }

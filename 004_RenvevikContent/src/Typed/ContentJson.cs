@@ -97,7 +97,7 @@ internal static class ContentJson
     ///   fields.
     /// </summary>
     public static IEnumerable<ContentFile> InCategory(
-        ContentSet content, string category) =>
+        this ContentSet content, string category) =>
         content.Files.Where(f => f.Category == category);
 
     /// <summary>
@@ -106,7 +106,7 @@ internal static class ContentJson
     ///   report them.
     /// </summary>
     public static IEnumerable<(ContentFile File, T Value)> ReadValid<T>(
-        ContentSet content, string category)
+        this ContentSet content, string category)
         where T : class
     {
         // Lazy: files are read again each time the sequence is enumerated.

@@ -18,7 +18,7 @@ public sealed record MonsterDto
     /// </summary>
     public string Term { get; init; } = "";
     public bool AntiPlayer { get; init; }
-    public required PointDto Spawn { get; init; }
+    public required GroundPointDto Spawn { get; init; }
     public int Hp { get; init; }
     public int Damage { get; init; }
     public float Speed { get; init; }

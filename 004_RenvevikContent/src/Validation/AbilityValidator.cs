@@ -341,6 +341,10 @@ public sealed partial class AbilityValidator
         bool AnyAuraUses(string field) => all.Any(e => e.Kind == "applyAura" && FieldsOf("applyAura", e.Aura).Contains(field));
     }
 
+    /// <summary>Whether a rank sets any number of its own.</summary>
+    private static bool Changes(AbilityRankDto r) => r.Cost is not null || r.Bonus is not null || r.Min is not null
+        || r.Max is not null || r.Gain is not null || r.DurationTicks is not null || r.AuraAmount is not null || r.AuraPercent is not null;
+
     /// <summary>Each rank's own level, price and changes — a rank's changes reuse <see cref="RankChangeProblems"/>, and the ability a
     /// rank makes is then checked as the ability would actually stand.</summary>
     /// <returns>One message per problem, prefixed with the rank it is about; empty when the ranks are as they should be.</returns>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Renvevik.Content.Typed;
 
 namespace Renvevik.Content.Validation;
 

@@ -97,7 +97,7 @@ public sealed class PlayerDefaultsValidator : IContentValidator
         {
             // Air time in seconds times the tick rate gives ticks; for example 0.1 s at 20 ticks a
             // second is 2 ticks, under MinAirTimeTicks of 4.
-            float ticksInAir = JumpStats.FromHeight(player.JumpHeight, player.Gravity, 0f).AirTimeSeconds * GameLoop.TickRate;
+            float ticksInAir = JumpStats.FromHeight(player.JumpHeight, player.Gravity, 0f).AirTimeSeconds * Simulation.TickRate;
             if (ticksInAir < MinAirTimeTicks)
                 report.Add(this, file.RelativePath,
                     $"a jump of {player.JumpHeight} m under gravity {player.Gravity} lasts {ticksInAir:F1} ticks; " +

@@ -473,16 +473,16 @@ public sealed class TalentTreeValidator : IContentValidator
             TalentChangeKind.DamagePercent => a.Effects.Any(e => e is WeaponDamageEffect or FlatDamageEffect or ApplyAuraEffect { Kind: AuraKind.DamageOverTime }),
             TalentChangeKind.HealPercent => a.Effects.Any(e => e is HealEffect or ApplyAuraEffect { Kind: AuraKind.HealOverTime }),
             TalentChangeKind.AbsorbPercent => a.Effects.Any(e => e is ApplyAuraEffect { Kind: AuraKind.Absorb }),
-            TalentChangeKind.CostPercent or TalentChangeKind.FlatCost => a.Cost > 0,
+            TalentChangeKind.CostPercent or TalentChangeKind.Cost => a.Cost > 0,
             TalentChangeKind.CooldownTicks => a.CooldownTicks > 0,
             TalentChangeKind.DurationTicks => a.Effects.Any(e => e is ApplyAuraEffect or StunEffect or SlowEffect or TauntEffect or InterruptEffect or IncapacitateEffect),
             TalentChangeKind.CastTicks => a.CastTicks > 0,
             TalentChangeKind.Range => a.Range > 0,
-            TalentChangeKind.AreaRadius or TalentChangeKind.AreaMaxTargets => a.Area is not null,
-            TalentChangeKind.ResourceGain => a.Effects.Any(e => e is GainResourceEffect),
+            TalentChangeKind.Radius or TalentChangeKind.MaxTargets => a.Area is not null,
+            TalentChangeKind.Gain => a.Effects.Any(e => e is GainResourceEffect),
             TalentChangeKind.AuraPercent => a.Effects.Any(e => e is ApplyAuraEffect { Percent: not 0 }),
-            TalentChangeKind.HitSpread => a.Effects.Any(e => e is WeaponDamageEffect { BonusPerExtra: > 0 }),
-            TalentChangeKind.TargetLockout => a.TargetLockoutTicks > 0,
+            TalentChangeKind.PerExtra => a.Effects.Any(e => e is WeaponDamageEffect { BonusPerExtra: > 0 }),
+            TalentChangeKind.LockoutTicks => a.TargetLockoutTicks > 0,
             _ => false,
         };
     }
@@ -542,9 +542,9 @@ public sealed class TalentTreeValidator : IContentValidator
                     yield return $"{label}: the talents take its cooldown to {now.CooldownTicks + Sum(TalentChangeKind.CooldownTicks)} ticks; it must stay at least 1.";
                 }
 
-                if (now.Cost > 0 && now.Cost + Sum(TalentChangeKind.FlatCost) < 1)
+                if (now.Cost > 0 && now.Cost + Sum(TalentChangeKind.Cost) < 1)
                 {
-                    yield return $"{label}: the talents take its cost to {now.Cost + Sum(TalentChangeKind.FlatCost)}; it must stay at least 1.";
+                    yield return $"{label}: the talents take its cost to {now.Cost + Sum(TalentChangeKind.Cost)}; it must stay at least 1.";
                 }
 
                 // Percent changes scale the ability's value. At -100% or below, the value would
@@ -584,7 +584,7 @@ public sealed class TalentTreeValidator : IContentValidator
                     // other aura with a percent must stay within it after the aura-percent total
                     // is added.
                     if (effect is ApplyAuraEffect { Percent: not 0 } pct && pct.Percent + percentDelta is < 1 or > 100
-                        && pct.Kind is not (AuraKind.DamageTaken or AuraKind.DamageDealt))
+                        && pct.Kind is not (AuraKind.DamageTakenPercent or AuraKind.DamageDealtPercent))
                     {
                         yield return $"{label}: the talents take its aura's percent to {pct.Percent + percentDelta}; it must stay from 1 to 100.";
                     }

@@ -40,8 +40,8 @@ public sealed class WearinessValidator : IContentValidator
                 $"startAfterTicks must be from 0 to {MaxStartAfterTicks} (10 minutes), was {dto.StartAfterTicks}.");
             // The lower bound of one tick-rate's worth of ticks makes the shortest step one
             // second.
-            Need(dto.StepTicks is >= GameLoop.TickRate and <= MaxStepTicks,
-                $"stepTicks must be from {GameLoop.TickRate} (1 s) to {MaxStepTicks} (5 minutes), was {dto.StepTicks}.");
+            Need(dto.StepTicks is >= Simulation.TickRate and <= MaxStepTicks,
+                $"stepTicks must be from {Simulation.TickRate} (1 s) to {MaxStepTicks} (5 minutes), was {dto.StepTicks}.");
             Need(dto.StepPercent is >= 1 and <= 100,
                 $"stepPercent must be from 1 to 100, was {dto.StepPercent}.");
             Need(dto.FloorPercent is >= 1 and <= 100,
