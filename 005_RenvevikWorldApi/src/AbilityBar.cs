@@ -332,7 +332,7 @@ public sealed class AbilityBar
 
 	public void OnEvent(in SimEvent e, int self)
 	{
-		if (e.Kind == SimEventKind.AbilityCooldownBegan && e.SourceId == self)
+		if (e.Kind == SimEventKind.AbilityUsed && e.SourceId == self)
 		{
 			// The global cooldown end is counted from the event's tick, plus 30 ticks.
 			if (_content.AbilityByNumber(e.Ability)?.TriggersGlobalCooldown is true) SetGlobalCooldownEnd(e.Tick + GlobalCooldownTicks);
@@ -341,24 +341,24 @@ public sealed class AbilityBar
 		}
 		// A failed cast answers the press; every reason but the quest
 		// requirement is kept as the last refusal.
-		else if (e.Kind == SimEventKind.AbilityCastFailed && e.TargetId == self)
+		else if (e.Kind == SimEventKind.AbilityFailed && e.TargetId == self)
 		{
 			if (KeyOf(e.Ability) is int s) Answered(s);
 			// Only the low byte of Amount carries the reason.
 			var f = (AbilityFailure)(byte)e.Amount;
-			if (f != AbilityFailure.QuestKillRequirement) LastRefusal = new AbilityRefusal(e.Ability, f, ++_serial);
+			if (f != AbilityFailure.Replaced) LastRefusal = new AbilityRefusal(e.Ability, f, ++_serial);
 		}
 		// A cast that went through answers the press too.
-		else if (e.Kind == SimEventKind.AbilityCastAnswered && e.SourceId == self)
+		else if (e.Kind == SimEventKind.CastStarted && e.SourceId == self)
 		{
 			if (KeyOf(e.Ability) is int s) Answered(s);
 			if (_content.AbilityByNumber(e.Ability)?.TriggersGlobalCooldown is true) SetGlobalCooldownEnd(e.Tick + GlobalCooldownTicks);
 		}
-		else if (e.Kind == SimEventKind.AbilityFailureHeard && e.TargetId == self)
+		else if (e.Kind == SimEventKind.CastInterrupted && e.TargetId == self)
 		{
 			var f = (AbilityFailure)(byte)e.Amount;
 			// A missing line of sight is kept as an invalid target.
-			LastRefusal = new AbilityRefusal(e.Ability, f == AbilityFailure.NoLineOfSight ? AbilityFailure.InvalidTarget : f, ++_serial);
+			LastRefusal = new AbilityRefusal(e.Ability, f == AbilityFailure.NotInLineOfSight ? AbilityFailure.InvalidTarget : f, ++_serial);
 		}
 	}
 

@@ -17,26 +17,26 @@ public static class AbilityText
     {
         AbilityFailure.Dead => "You are dead.",
         AbilityFailure.Stunned => "You are stunned.",
-        AbilityFailure.UnknownAbility => "You haven't learned that yet.",
-        AbilityFailure.OnCooldown => "Not ready yet.",
-        AbilityFailure.NoResource => $"Not enough {(string.IsNullOrEmpty(resourceName) ? "resource" : resourceName)}.",
+        AbilityFailure.NotKnown => "You haven't learned that yet.",
+        AbilityFailure.NotReady => "Not ready yet.",
+        AbilityFailure.NotEnoughResource => $"Not enough {(string.IsNullOrEmpty(resourceName) ? "resource" : resourceName)}.",
         AbilityFailure.NoTarget => "You have no target.",
         AbilityFailure.InvalidTarget => "Invalid target.",
         AbilityFailure.OutOfRange => "Out of range.",
-        AbilityFailure.NotInFrontArc => "Target must be in front of you.",
-        AbilityFailure.TargetTooHealthy => "Your target's health is too high.",
+        AbilityFailure.NotInFront => "Target must be in front of you.",
+        AbilityFailure.TargetHealthTooHigh => "Your target's health is too high.",
         AbilityFailure.Moving => "You can't do that while moving.",
-        AbilityFailure.AlreadyCasting => "You are already casting.",
+        AbilityFailure.Casting => "You are already casting.",
         AbilityFailure.Silenced => "You are silenced.",
         AbilityFailure.NothingToRemove => "Your target has nothing to remove.",
         AbilityFailure.Interrupted => "Interrupted.",
         AbilityFailure.InCombat => "You can't do that in combat.",
         AbilityFailure.TargetLockedOut => "Your target can't get that again yet.",
-        AbilityFailure.NothingToAnswer => "There is nothing to answer.",
-        AbilityFailure.TargetTooClose => "Too close.",
+        AbilityFailure.NoOffer => "There is nothing to answer.",
+        AbilityFailure.TooClose => "Too close.",
         AbilityFailure.PathBlocked => "Something is in the way.",
-        AbilityFailure.TargetUnseen => "Target not in line of sight.",
-        AbilityFailure.PveTargetNeedsFlag => "You can't attack them unless they're flagged for PvP.",
+        AbilityFailure.NotInLineOfSight => "Target not in line of sight.",
+        AbilityFailure.TargetNotAttackable => "You can't attack them unless they're flagged for PvP.",
         AbilityFailure.Rooted => "Rooted.",
         _ => string.Empty,
     };
@@ -127,8 +127,8 @@ public static class AbilityText
                 DismissCompanionEffect => "sends your companions away",
                 CompanionCommandEffect command => command.Command switch
                 {
-                    CompanionCommandKind.SendToHostile => "sends your companion at the target",
-                    CompanionCommandKind.CallBack => "calls your companion back to your side, guarding",
+                    CompanionCommandKind.Attack => "sends your companion at the target",
+                    CompanionCommandKind.Recall => "calls your companion back to your side, guarding",
                     _ when command.Stance is { } stance => $"your companion is {stance.ToString().ToLowerInvariant()}",
                     _ => "?",
                 },
@@ -209,8 +209,8 @@ public static class AbilityText
     /// <summary>The area an ability reaches: its shape, radius and how many it hits.</summary>
     public static string Area(AreaEffect area) => area.Shape switch
     {
-        AreaShape.Cone => string.Create(CultureInfo.InvariantCulture, $"on up to {area.MaxTargets} in a {area.AngleDegrees}-degree cone within {area.Radius:0.#} m"),
-        AreaShape.CasterRadius => string.Create(CultureInfo.InvariantCulture, $"on up to {area.MaxTargets} within {area.Radius:0.#} m of you"),
+        AreaShape.FrontCone => string.Create(CultureInfo.InvariantCulture, $"on up to {area.MaxTargets} in a {area.AngleDegrees}-degree cone within {area.Radius:0.#} m"),
+        AreaShape.CircleAroundCaster => string.Create(CultureInfo.InvariantCulture, $"on up to {area.MaxTargets} within {area.Radius:0.#} m of you"),
         _ => string.Create(CultureInfo.InvariantCulture, $"on up to {area.MaxTargets} within {area.Radius:0.#} m of the target"),
     };
 
@@ -230,7 +230,7 @@ public static class AbilityText
             AuraKind.StatPercent => AuraText.StatName(a.Stat) + " " + signed + "%",
             AuraKind.DamageTakenPercent => "damage taken " + signed + "%",
             AuraKind.DamageDealtPercent => "damage dealt " + signed + "%",
-            AuraKind.HealingReceivedPercent => "healing received " + signed + "%",
+            AuraKind.HealingTakenPercent => "healing received " + signed + "%",
             _ => Aura(a),
         };
     }
@@ -253,7 +253,7 @@ public static class AbilityText
         // Percent counts as a share of max health only for heal-over-time and shield auras. Other
         // kinds read Percent as a stat change, slow, reflect or share, so it must not enter their
         // amount.
-        var fracture = (a.Kind is AuraKind.HealOverTime or AuraKind.Shield) && a.Percent > 0
+        var fracture = (a.Kind is AuraKind.HealOverTime or AuraKind.Absorb) && a.Percent > 0
             ? string.Create(CultureInfo.InvariantCulture, $"{a.Percent}% of max health")
             : null;
         var wits = a.WitsPercent > 0
@@ -265,24 +265,24 @@ public static class AbilityText
         var amount = string.Join(" + ", new[] { delta, flat, fracture, wits }.Where(p => p is not null));
         return a.Kind switch
         {
-            AuraKind.Periodic => amount + " damage over " + duration,
+            AuraKind.DamageOverTime => amount + " damage over " + duration,
             AuraKind.HealOverTime => "heals " + amount + " over " + duration,
-            AuraKind.Shield => "absorbs " + amount + " for " + duration,
+            AuraKind.Absorb => "absorbs " + amount + " for " + duration,
             AuraKind.StatPercent => string.Create(CultureInfo.InvariantCulture, $"{AuraText.StatName(a.Stat)} {signed}% for {duration}"),
             AuraKind.DamageTakenPercent => "damage taken " + signed + "% for " + duration,
             AuraKind.DamageDealtPercent => "damage dealt " + signed + "% for " + duration,
             AuraKind.Stun => "stuns " + duration,
-            AuraKind.RestoreCapacityPercent => string.Create(CultureInfo.InvariantCulture, $"restores {a.Percent}% of your resource over {duration}"),
+            AuraKind.ResourceOverTime => string.Create(CultureInfo.InvariantCulture, $"restores {a.Percent}% of your resource over {duration}"),
             AuraKind.InstantCasts => string.Create(CultureInfo.InvariantCulture, $"your next {a.Amount} casts are instant (within {duration})"),
-            AuraKind.CastSpeedForAbility => string.Create(CultureInfo.InvariantCulture, $"your next {IdAsName(a.AbilityId)} casts {a.Percent}% faster (within {duration})"),
-            AuraKind.FreeCast => "your heals cost nothing for " + duration,
+            AuraKind.FasterCast => string.Create(CultureInfo.InvariantCulture, $"your next {IdAsName(a.AbilityId)} casts {a.Percent}% faster (within {duration})"),
+            AuraKind.FreeHeals => "your heals cost nothing for " + duration,
             AuraKind.Root => "roots for " + duration,
-            AuraKind.Immunity => "immune to stuns, slows and roots for " + duration,
-            AuraKind.ShareDamage => string.Create(CultureInfo.InvariantCulture, $"{a.Percent}% of a friend's damage comes to you for {duration}"),
-            AuraKind.ReflectDamagePercent => string.Create(CultureInfo.InvariantCulture, $"reflects {a.Percent}% of melee damage for {duration}"),
-            AuraKind.ReflectSpell => "mirrors the next spell aimed at you for " + duration,
-            AuraKind.DeathShield => "the first blow that would kill you leaves you at 1 health, for " + duration,
-            AuraKind.HealingReceivedPercent => "healing received " + signed + "% for " + duration,
+            AuraKind.ControlImmune => "immune to stuns, slows and roots for " + duration,
+            AuraKind.Redirect => string.Create(CultureInfo.InvariantCulture, $"{a.Percent}% of a friend's damage comes to you for {duration}"),
+            AuraKind.Reflect => string.Create(CultureInfo.InvariantCulture, $"reflects {a.Percent}% of melee damage for {duration}"),
+            AuraKind.SpellReflect => "mirrors the next spell aimed at you for " + duration,
+            AuraKind.CheatDeath => "the first blow that would kill you leaves you at 1 health, for " + duration,
+            AuraKind.HealingTakenPercent => "healing received " + signed + "% for " + duration,
             _ => string.Create(CultureInfo.InvariantCulture, $"slows {a.Percent}% for {duration}"),
         };
     }

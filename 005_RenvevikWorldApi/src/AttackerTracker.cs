@@ -35,7 +35,7 @@ public sealed class AttackerTracker
         {
             switch (e.Kind)
             {
-                case SimEventKind.DamageDealt: // a mob hit something
+                case SimEventKind.Hit: // a mob hit something
                     if (e.TargetId == me)
                     {
                         _attackers.Add(e.SourceId);
@@ -48,7 +48,7 @@ public sealed class AttackerTracker
                     }
 
                     break;
-                case SimEventKind.ControlApplied: // a mob caused a lockout on something
+                case SimEventKind.Stunned: // a mob caused a lockout on something
                     // The self check and the mob check keep the character's own lockouts and those
                     // from other players out of the set.
                     if (e.TargetId == me && e.SourceId != me && IsMob(entities, e.SourceId))
@@ -57,12 +57,12 @@ public sealed class AttackerTracker
                     }
 
                     break;
-                case SimEventKind.ControlExpired: // and it worked itself off
+                case SimEventKind.StunEnded: // and it worked itself off
                     // Removes by source, so the set loses that attacker when any lockout it caused
                     // wears off, including lockouts on others.
                     _attackers.Remove(e.SourceId);
                     break;
-                case SimEventKind.Death: // someone died
+                case SimEventKind.Died: // someone died
                     _attackers.Remove(e.TargetId);
                     if (e.TargetId == me)
                     {
@@ -93,7 +93,7 @@ public sealed class AttackerTracker
                     }
 
                     break;
-                case SimEventKind.EntityRemoved:
+                case SimEventKind.Left:
                     _attackers.Remove(e.TargetId); // they walked away or a scripted despawn ended the fight
                     break;
             }

@@ -18,15 +18,15 @@ public static class AuraText
         {
             -1 => "Shaken",
             -2 => "Weary",
-            _ when aura.Kind == AuraKind.LockoutInflict && content.AbilityByNumber(AuraKeys.AbilityOfLockout(aura.Key)) is { } lockedAbility
+            _ when aura.Kind == AuraKind.Lockout && content.AbilityByNumber(AuraKeys.AbilityOfLockout(aura.Key)) is { } lockedAbility
                 => lockedAbility.Name + " (recently)",
             _ => content.AbilityByNumber(aura.Key) is { } ability ? ability.Name
                  : aura.Kind switch
                  {
-                     AuraKind.Stunned => "Stunned",
-                     AuraKind.Silenced => "Silenced",
-                     AuraKind.Feared => "Dazzled",
-                     AuraKind.Rooted => "Rooted",
+                     AuraKind.Stun => "Stunned",
+                     AuraKind.Silence => "Silenced",
+                     AuraKind.Incapacitate => "Dazzled",
+                     AuraKind.Root => "Rooted",
                      _ => "Aura",
                  },
         };
@@ -40,7 +40,7 @@ public static class AuraText
     {
         ArgumentNullException.ThrowIfNull(nameOf);
         var name = Name(aura, content);
-        return aura.Kind == AuraKind.Redirecting
+        return aura.Kind == AuraKind.Redirect
             && nameOf(aura.SourceId) is { Length: > 0 } giver
                 ? name + " (from " + giver + ")"
                 : name;
@@ -54,27 +54,27 @@ public static class AuraText
     public static string Effect(AuraView aura) => aura.Kind switch
     {
         AuraKind.DamageOverTime => string.Create(CultureInfo.InvariantCulture, $"{aura.Value} damage per tick"),
-        AuraKind.HealingOverTime => string.Create(CultureInfo.InvariantCulture, $"heals {aura.Value} per tick"),
-        AuraKind.Shield => string.Create(CultureInfo.InvariantCulture, $"absorbs {aura.Value} more"),
-        AuraKind.Stat => string.Create(CultureInfo.InvariantCulture, $"{StatName(aura.Stat)} {Signed(aura.Value)}%"),
-        AuraKind.DamageTaken => string.Create(CultureInfo.InvariantCulture, $"damage taken {Signed(aura.Value)}%"),
-        AuraKind.OutgoingDamage => string.Create(CultureInfo.InvariantCulture, $"damage dealt {Signed(aura.Value)}%"),
-        AuraKind.Stunned => "stunned",
-        AuraKind.Slowed => string.Create(CultureInfo.InvariantCulture, $"{aura.Value}% slower"),
-        AuraKind.Silenced => "can't use abilities",
-        AuraKind.Feared => "can't act; damage ends it",
-        AuraKind.DamageOverTimeRising => string.Create(CultureInfo.InvariantCulture, $"+{aura.Value} per tick"),
+        AuraKind.HealOverTime => string.Create(CultureInfo.InvariantCulture, $"heals {aura.Value} per tick"),
+        AuraKind.Absorb => string.Create(CultureInfo.InvariantCulture, $"absorbs {aura.Value} more"),
+        AuraKind.StatPercent => string.Create(CultureInfo.InvariantCulture, $"{StatName(aura.Stat)} {Signed(aura.Value)}%"),
+        AuraKind.DamageTakenPercent => string.Create(CultureInfo.InvariantCulture, $"damage taken {Signed(aura.Value)}%"),
+        AuraKind.DamageDealtPercent => string.Create(CultureInfo.InvariantCulture, $"damage dealt {Signed(aura.Value)}%"),
+        AuraKind.Stun => "stunned",
+        AuraKind.Slow => string.Create(CultureInfo.InvariantCulture, $"{aura.Value}% slower"),
+        AuraKind.Silence => "can't use abilities",
+        AuraKind.Incapacitate => "can't act; damage ends it",
+        AuraKind.ResourceOverTime => string.Create(CultureInfo.InvariantCulture, $"+{aura.Value} per tick"),
         AuraKind.InstantCasts => string.Create(CultureInfo.InvariantCulture, $"{aura.Value} instant casts left"),
-        AuraKind.LockoutInflict => "can't get it again yet",
-        AuraKind.CastTimeModifier => string.Create(CultureInfo.InvariantCulture, $"next cast {aura.Value}% faster"),
-        AuraKind.FreeCasts => "heals cost nothing",
-        AuraKind.IncomingHealing => string.Create(CultureInfo.InvariantCulture, $"healing received {Signed(aura.Value)}%"),
-        AuraKind.Rooted => "can't move",
-        AuraKind.Tenacity => "immune to stuns, slows and roots",
-        AuraKind.Redirecting => string.Create(CultureInfo.InvariantCulture, $"takes {aura.Value}% of your damage"),
+        AuraKind.Lockout => "can't get it again yet",
+        AuraKind.FasterCast => string.Create(CultureInfo.InvariantCulture, $"next cast {aura.Value}% faster"),
+        AuraKind.FreeHeals => "heals cost nothing",
+        AuraKind.HealingTakenPercent => string.Create(CultureInfo.InvariantCulture, $"healing received {Signed(aura.Value)}%"),
+        AuraKind.Root => "can't move",
+        AuraKind.ControlImmune => "immune to stuns, slows and roots",
+        AuraKind.Redirect => string.Create(CultureInfo.InvariantCulture, $"takes {aura.Value}% of your damage"),
         AuraKind.Reflect => string.Create(CultureInfo.InvariantCulture, $"reflects {aura.Value}% of melee damage"),
-        AuraKind.ReplayNextCast => "mirrors the next spell",
-        AuraKind.Cheated => "survives a killing blow",
+        AuraKind.SpellReflect => "mirrors the next spell",
+        AuraKind.CheatDeath => "survives a killing blow",
         _ => string.Empty,
     };
 

@@ -16,19 +16,3 @@ public interface IChat
     void GmCommand(string text);
 }
 
-/// <summary>The recognized slash commands.</summary>
-public enum SlashCommand
-{
-    /// <summary>
-    /// None, as the default, stands for no command; Unknown is kept apart for slash text that is
-    /// not recognized.
-    /// </summary>
-    None,
-    Duel,
-    Yield,
-    Unknown,
-    Pvp,
-    Say,
-    Yell,
-    Gm,
-}

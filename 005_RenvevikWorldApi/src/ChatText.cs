@@ -23,7 +23,7 @@ public static class ChatText
     /// </summary>
     public static string Line(in ChatMessage message, int? selfId)
     {
-        if (message.Kind == ChatKind.Refused) return TooFast;
+        if (message.Kind == ChatKind.TooFast) return TooFast;
         if (message.Kind == ChatKind.System) return SystemPrefix + " " + message.Text;
         var mine = message.SpeakerId == selfId;
         var verb = message.Kind == ChatKind.Yell ? "yells" : "says";

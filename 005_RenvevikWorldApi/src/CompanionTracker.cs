@@ -43,19 +43,19 @@ public sealed class CompanionTracker
         {
             // The first pet gives the stance Defending. Later pets keep whatever stance is already
             // set.
-            case SimEventKind.FollowerAdded when e.SourceId == self
+            case SimEventKind.Spawned when e.SourceId == self
                 && e.TargetId != 0 && e.TargetId != self:
                 _followers.Add(e.TargetId);
-                if (Stance == CompanionStance.Absent) Stance = CompanionStance.Defending;
+                if (Stance == CompanionStance.None) Stance = CompanionStance.Guarding;
                 break;
             // Remove runs in the guard, so a loss of an unknown id falls through untouched. The
             // stance goes back to Absent only when the last pet is gone.
-            case SimEventKind.FollowerLost when _followers.Remove(e.TargetId):
-                if (_followers.Count == 0) Stance = CompanionStance.Absent;
+            case SimEventKind.Left when _followers.Remove(e.TargetId):
+                if (_followers.Count == 0) Stance = CompanionStance.None;
                 break;
             // A pet we know of died: the lost/wait countdown, sized to its kind
             // (<c>docs/features.md</c> "Death and mortality").
-            case SimEventKind.DeathWarning when _followers.Contains(e.TargetId):
+            case SimEventKind.Died when _followers.Contains(e.TargetId):
                 // Worked example: a death at tick 1000 with LostWaitTicks 200 sets LostUntilTick
                 // to 1200.
                 if (kindOf?.Invoke(e.TargetId) is { } k)
@@ -68,16 +68,16 @@ public sealed class CompanionTracker
                 if (used is null) break;
                 foreach (var effect in used.Effects)
                     if (effect is CompanionCommandEffect { Command: CompanionCommandKind.Attack })
-                        Stance = CompanionStance.Defending;
+                        Stance = CompanionStance.Guarding;
                     else if (effect is CompanionCommandEffect { Command: CompanionCommandKind.SetStance,
-                             Stance: not CompanionStance.Absent } cmd)
+                             Stance: not CompanionStance.None } cmd)
                         Stance = cmd.Stance;
                 break;
         }
     }
 
     /// <summary>Forgets every pet, the stance and the lost countdown.</summary>
-    public void Clear() { _followers.Clear(); Stance = CompanionStance.Absent; LostUntilTick = 0; }
+    public void Clear() { _followers.Clear(); Stance = CompanionStance.None; LostUntilTick = 0; }
 
     public bool Has(int id) => _followers.Contains(id);
 

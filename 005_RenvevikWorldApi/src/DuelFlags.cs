@@ -28,11 +28,11 @@ public sealed class DuelFlags
                 _flags.RemoveAll(f => f.Involves(a) || f.Involves(b));
                 _flags.Add(new DuelFlag(a, b, DuelRules.FlagOf(in e)));
                 break;
-            case SimEventKind.DuelDissolved:
+            case SimEventKind.DuelDeclined:
             case SimEventKind.DuelEnded:
                 // Either outcome ends the duel (`docs/features.md`, "Dueling") and its
                 // flag with it.
-                var id = e.Kind == SimEventKind.DuelDissolved ? e.TargetId : e.SourceId;
+                var id = e.Kind == SimEventKind.DuelDeclined ? e.TargetId : e.SourceId;
                 var other = e.TargetId;
                 _flags.RemoveAll(f => f.Involves(id) || f.Involves(other));
                 break;

@@ -18,10 +18,10 @@ public readonly record struct DuelView(
     int OutOfBoundsTicksLeft)
 {
     /// <summary>Someone is challenging you, and you have not answered.</summary>
-    public bool ChallengeWaiting => Phase == DuelPhase.Challenging && !YouChallenged;
+    public bool ChallengeWaiting => Phase == DuelPhase.Offered && !YouChallenged;
 
     /// <summary>You challenged someone, and they have not answered.</summary>
-    public bool WaitingForAnswer => Phase == DuelPhase.Challenging && YouChallenged;
+    public bool WaitingForAnswer => Phase == DuelPhase.Offered && YouChallenged;
 
     /// <summary>You are beyond the duel area, with a countdown to get back.</summary>
     public bool OutOfBounds => OutOfBoundsTicksLeft > 0;
@@ -70,16 +70,16 @@ public static class DuelText
     public static string Refusal(DuelFailure why, string name)
         => why switch
         {
-            DuelFailure.NotPlayer => "You can only challenge another player.",
+            DuelFailure.InvalidTarget => "You can only challenge another player.",
             DuelFailure.TooFar => Who(name) + " is too far away.",
-            DuelFailure.YouInCombat => "You can't duel while in combat.",
-            DuelFailure.TheyInCombat => Who(name) + " is in combat.",
-            DuelFailure.YouDead => "You can't duel while dead.",
-            DuelFailure.TheyDead => Who(name) + " is dead.",
-            DuelFailure.AlreadyDueling => "You are already in a duel.",
-            DuelFailure.TheyAlreadyDueling => Who(name) + " is already in a duel.",
+            DuelFailure.InCombat => "You can't duel while in combat.",
+            DuelFailure.TargetInCombat => Who(name) + " is in combat.",
+            DuelFailure.Dead => "You can't duel while dead.",
+            DuelFailure.TargetDead => Who(name) + " is dead.",
+            DuelFailure.InDuel => "You are already in a duel.",
+            DuelFailure.TargetInDuel => Who(name) + " is already in a duel.",
             DuelFailure.NoChallenge => "Nobody has challenged you.",
-            DuelFailure.NotDueling => "You are not in a duel.",
+            DuelFailure.NotInDuel => "You are not in a duel.",
             _ => "You can't do that now.",
         };
 
@@ -97,9 +97,9 @@ public static class DuelText
                 ? "You challenged " + Who(me) + " to a duel."
                 : Who(me) + " challenges you to a duel.",
             SimEventKind.DuelRefused => Refusal((DuelFailure)e.Amount, nameOf(e.SourceId)),
-            SimEventKind.DuelDissolved => (DuelDeclineReason)e.Amount switch
+            SimEventKind.DuelDeclined => (DuelDeclineReason)e.Amount switch
             {
-                DuelDeclineReason.Refused => "The duel with " + Who(me) + " was declined.",
+                DuelDeclineReason.Declined => "The duel with " + Who(me) + " was declined.",
                 DuelDeclineReason.TimedOut => "The duel challenge with " + Who(me) + " ran out.",
                 DuelDeclineReason.Withdrawn => "The duel challenge with " + Who(me) + " was withdrawn.",
                 _ => "The duel challenge with " + Who(me) + " was cancelled.",

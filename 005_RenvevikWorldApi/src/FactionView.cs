@@ -27,7 +27,7 @@ public static class FactionView
 
     /// <summary>
     /// The relation to the entity <paramref name="entityId"/> in
-    /// <paramref name="views"/>, or <see cref="FactionRelation.Cross"/> when it
+    /// <paramref name="views"/>, or <see cref="FactionRelation.Neutral"/> when it
     /// is not among them. The minimap asks this: it has a target as an id and
     /// the views to hand, and should not search for the entity itself.
     /// </summary>
@@ -48,6 +48,6 @@ public static class FactionView
 
         // An id missing from the views is coloured Cross rather than throwing, so a stale minimap
         // target still gets a colour.
-        return FactionRelation.Cross;
+        return FactionRelation.Neutral;
     }
 }

@@ -37,7 +37,7 @@ public interface ITrainer
 {
     IReadOnlyList<TrainingRow> Training { get; }
 
-    TrainerView Trainer { get; }
+    TrainerView? Trainer { get; }
 
     /// <summary>
     /// Learning is per rank, so each rank of an ability is a separate request.
@@ -48,7 +48,7 @@ public interface ITrainer
 /// <summary>The vendor window: buy, sell and buy back.</summary>
 public interface IVendor
 {
-    VendorView Vendor { get; }
+    VendorView? Vendor { get; }
 
     /// <summary>
     /// Takes an entry and a count, so a stack can be bought in one call.

@@ -63,14 +63,14 @@ public static class ItemText
     /// </summary>
     public static string Refusal(InventoryFailure reason) => reason switch
     {
-        InventoryFailure.CannotDrop => "You can't put that there.",
-        InventoryFailure.NothingThere => "There is nothing there.",
-        InventoryFailure.NotEnough => "You don't have that many.",
-        InventoryFailure.WrongPlace => "That doesn't go there.",
-        InventoryFailure.TooLowLevel => "Your level is too low to use that.",
-        InventoryFailure.ClassForbidden => "Your class can't use that.",
-        InventoryFailure.NotEmpty => "Empty the bag first.",
-        InventoryFailure.BagInBag => "A bag can't go inside itself.",
+        InventoryFailure.InvalidSlot => "You can't put that there.",
+        InventoryFailure.EmptySlot => "There is nothing there.",
+        InventoryFailure.InvalidCount => "You don't have that many.",
+        InventoryFailure.WrongSlot => "That doesn't go there.",
+        InventoryFailure.LevelTooLow => "Your level is too low to use that.",
+        InventoryFailure.WrongClass => "Your class can't use that.",
+        InventoryFailure.BagNotEmpty => "Empty the bag first.",
+        InventoryFailure.BagInsideItself => "A bag can't go inside itself.",
         InventoryFailure.StackFull => "That stack is full.",
         InventoryFailure.BagsFull => "Your bags are full.",
         _ => string.Empty,
@@ -90,7 +90,7 @@ public static class ItemText
         InventoryArea.Backpack => $"Backpack {slot.Index + 1}",
         InventoryArea.Bag1 or InventoryArea.Bag2 or InventoryArea.Bag3 or InventoryArea.Bag4
             => $"Bag {slot.BagIndex + 1} slot {slot.Index + 1}",
-        InventoryArea.BagsArea => $"Bag slot {slot.Index + 1}",
+        InventoryArea.BagSlots => $"Bag slot {slot.Index + 1}",
         InventoryArea.Equipment => SlotName((EquipSlot)(byte)(slot.Index + 1)),
         _ => string.Empty,
     };
@@ -210,7 +210,7 @@ public static class ItemText
         {
             return FirstEmptyPlace(
                 inventory,
-                except: from.Area == InventoryArea.BagsArea ? from.Index : -1);
+                except: from.Area == InventoryArea.BagSlots ? from.Index : -1);
         }
 
         // A wearable goes to its definition's slot; this does not check whether that slot is

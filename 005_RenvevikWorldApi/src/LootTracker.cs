@@ -36,7 +36,7 @@ public sealed class LootTracker
 
         switch (e.Kind)
         {
-            case SimEventKind.GroundItems:
+            case SimEventKind.LootAvailable:
             {
                 // Kept ascending by corpse id.
                 int at = _corpses.BinarySearch(e.SourceId);
@@ -50,7 +50,7 @@ public sealed class LootTracker
                 return 0;
             }
 
-            case SimEventKind.GroundItemsClosed:
+            case SimEventKind.LootGone:
                 Forget(e.SourceId);
                 return 0;
 
@@ -58,14 +58,14 @@ public sealed class LootTracker
                 // The viewer selects the corpse whose loot was opened.
                 return e.SourceId;
 
-            case SimEventKind.LootClaimFailed:
+            case SimEventKind.LootFailed:
                 // The failure code travels in Amount and is narrowed to a byte before being read
                 // as a LootFailure.
                 byte v = (byte)e.Amount;
                 // The serial grows on every failure, so two identical reasons in a row still read
                 // as two refusals; the first is 1.
                 LastRefusal = new LootRefusal((LootFailure)v, (LastRefusal?.Serial ?? 0) + 1);
-                if (v == (byte)LootFailure.NothingThere)
+                if (v == (byte)LootFailure.NoLoot)
                 {
                     // Nothing is left there for this client.
                     Forget(e.SourceId);
@@ -73,15 +73,15 @@ public sealed class LootTracker
 
                 // For these reasons the corpse still matters, so the viewer is told to reselect it
                 // and refresh the window.
-                return (LootFailure)v is LootFailure.Empty
-                    or LootFailure.NotEmpty or LootFailure.MoneyFull
+                return (LootFailure)v is LootFailure.AlreadyTaken
+                    or LootFailure.BagsFull or LootFailure.PurseFull
                     ? e.SourceId
                     : 0;
 
-            case SimEventKind.ItemAdded:
+            case SimEventKind.ItemGained:
             case SimEventKind.ItemRemoved:
                 // Something was looted out of the window's corpse.
-                if (e.Reason == ItemReason.Looting && Window?.CorpseId == e.SourceId)
+                if (e.Reason == ItemReason.Loot && Window?.CorpseId == e.SourceId)
                 {
                     // The window's corpse is returned so the viewer re-reads its changed contents.
                     return e.SourceId;

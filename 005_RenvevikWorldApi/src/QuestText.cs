@@ -15,19 +15,19 @@ namespace Renvevik.WorldApi;
 public static class QuestText {
     /// <summary>What a refusal is saying to the player, as the log prints it red.</summary>
     public static string Refusal(QuestFailure reason) => reason switch {
-        QuestFailure.UnknownQuest => "They don't have that quest for you.",
-        QuestFailure.OutOfRange => "You are too far away.",
+        QuestFailure.NotThere => "They don't have that quest for you.",
+        QuestFailure.TooFar => "You are too far away.",
         QuestFailure.Dead => "You can't do that while you are dead.",
-        QuestFailure.LevelRange => "Your level is too low for that quest.",
-        QuestFailure.NotRewarded => "You must finish another quest first.",
-        QuestFailure.AlreadyRewarded => "You have already finished that quest.",
-        QuestFailure.AlreadyActive => "You are already on that quest.",
+        QuestFailure.LevelTooLow => "Your level is too low for that quest.",
+        QuestFailure.NeedPreviousQuest => "You must finish another quest first.",
+        QuestFailure.AlreadyDone => "You have already finished that quest.",
+        QuestFailure.AlreadyOnQuest => "You are already on that quest.",
         QuestFailure.LogFull => "Your quest log is full (25 quests).",
-        QuestFailure.NotInLog => "That quest isn't in your log.",
-        QuestFailure.NotComplete => "That quest isn't done yet.",
-        QuestFailure.InventoryFull => "Your bags are full.",
-        QuestFailure.NoChoice => "Choose a reward first.",
-        QuestFailure.MoneyFull => "Your purse can't hold any more money.",
+        QuestFailure.NotOnQuest => "That quest isn't in your log.",
+        QuestFailure.NotDone => "That quest isn't done yet.",
+        QuestFailure.BagsFull => "Your bags are full.",
+        QuestFailure.ChooseReward => "Choose a reward first.",
+        QuestFailure.PurseFull => "Your purse can't hold any more money.",
         _ => string.Empty,
     };
 
@@ -102,8 +102,8 @@ public static class QuestText {
 
     /// <summary>The glyph a client floats above a head, as text; empty when there is no mark.</summary>
     public static string MarkerGlyph(QuestMarker marker) => marker switch {
-        QuestMarker.Available or QuestMarker.Trivial => "!",
-        QuestMarker.Reward or QuestMarker.Incomplete => "?",
+        QuestMarker.Available or QuestMarker.AvailableLow => "!",
+        QuestMarker.ReadyToTurnIn or QuestMarker.InProgress => "?",
         _ => string.Empty,
     };
 }

@@ -22,7 +22,7 @@ public sealed class QuestTracker {
     public void OnEvent(in SimEvent e, int selfId) {
         // A zero self id matches no player, so nothing is recorded before the player is known; the
         // serial grows by one per refusal so a repeat of an identical refusal still reads as new.
-        if (selfId != 0 && e.Kind == SimEventKind.QuestRefused && e.TargetId == selfId) {
+        if (selfId != 0 && e.Kind == SimEventKind.QuestFailed && e.TargetId == selfId) {
             // The failure code travels in the event's Amount field and is cast back here; a value
             // outside the enum falls through to the empty text in QuestText.Refusal.
             LastRefusal = new QuestRefusal((QuestFailure) e.Amount, e.Quest, (LastRefusal?.Serial ?? 0) + 1);

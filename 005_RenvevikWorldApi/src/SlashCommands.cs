@@ -9,6 +9,10 @@ namespace Renvevik.WorldApi;
 /// </summary>
 public enum SlashCommand
 {
+    /// <summary>
+    /// None, as the default, stands for no command; Unknown is kept apart for slash text that is
+    /// not recognized.
+    /// </summary>
     None,
     Say,
     Yell,

@@ -46,11 +46,11 @@ public static class TalentText
                 Sim.TalentStat.Guard => Invariant($"{Signed(total)}% Guard."),
                 Sim.TalentStat.MaxHealth => Invariant($"{Signed(total)}% max health."),
                 Sim.TalentStat.MaxResource => Invariant($"{Signed(total)}% max {resource}."),
-                Sim.TalentStat.ThreatGenerated => total < 0
+                Sim.TalentStat.Threat => total < 0
                     ? Invariant($"You cause {-total}% less threat.")
                     : Invariant($"You cause {total}% more threat."),
                 Sim.TalentStat.HealingReceived => Invariant($"{Signed(total)}% healing received."),
-                Sim.TalentStat.CompanionMaxHealth => Invariant($"{Signed(total)}% companion health."),
+                Sim.TalentStat.CompanionHealth => Invariant($"{Signed(total)}% companion health."),
                 Sim.TalentStat.CompanionDamage => Invariant($"{Signed(total)}% companion damage."),
                 _ => Invariant($"{Signed(total)}% auto-attack damage.")
             };
@@ -83,28 +83,28 @@ public static class TalentText
     {
         Sim.TalentChangeKind.DamagePercent => Invariant($"{ability} deals {Signed(v)}% damage."),
         Sim.TalentChangeKind.HealPercent => Invariant($"{ability} heals {Signed(v)}%."),
-        Sim.TalentChangeKind.ShieldPercent => Invariant($"{ability} absorbs {Signed(v)}%."),
+        Sim.TalentChangeKind.AbsorbPercent => Invariant($"{ability} absorbs {Signed(v)}%."),
         Sim.TalentChangeKind.CostPercent => v < 0
             ? Invariant($"{ability} costs {-v}% less {resource}.")
             : Invariant($"{ability} costs {v}% more {resource}."),
-        Sim.TalentChangeKind.CostFlat => v < 0
+        Sim.TalentChangeKind.Cost => v < 0
             ? Invariant($"{ability} costs {-v} less {resource}.")
             : Invariant($"{ability} costs {v} more {resource}."),
-        Sim.TalentChangeKind.CooldownMs => v < 0
+        Sim.TalentChangeKind.CooldownTicks => v < 0
             ? $"{ability}'s cooldown is {AbilityText.Seconds(-v)} shorter."
             : $"{ability}'s cooldown is {AbilityText.Seconds(v)} longer.",
-        Sim.TalentChangeKind.DurationMs => v < 0
+        Sim.TalentChangeKind.DurationTicks => v < 0
             ? $"{ability} lasts {AbilityText.Seconds(-v)} less."
             : $"{ability} lasts {AbilityText.Seconds(v)} longer.",
-        Sim.TalentChangeKind.CastMs => v < 0
+        Sim.TalentChangeKind.CastTicks => v < 0
             ? $"{ability} casts {AbilityText.Seconds(-v)} faster."
             : $"{ability} casts {AbilityText.Seconds(v)} slower.",
-        Sim.TalentChangeKind.RangeCm => Invariant($"{ability} reaches {v} m farther."),
-        Sim.TalentChangeKind.ChargeRangeCm => Invariant($"{ability} reaches {v} m farther."),
+        Sim.TalentChangeKind.Range => Invariant($"{ability} reaches {v} m farther."),
+        Sim.TalentChangeKind.Radius => Invariant($"{ability} reaches {v} m farther."),
         Sim.TalentChangeKind.MaxTargets => Invariant($"{ability} hits {v} more targets."),
-        Sim.TalentChangeKind.ResourceReturn => Invariant($"{ability} gives {v} more {resource}."),
+        Sim.TalentChangeKind.Gain => Invariant($"{ability} gives {v} more {resource}."),
         Sim.TalentChangeKind.AuraPercent => AuraPercent(ability, v, def),
-        Sim.TalentChangeKind.ComboBonus => Invariant($"{ability} deals {v} more damage per extra {resource}."),
+        Sim.TalentChangeKind.PerExtra => Invariant($"{ability} deals {v} more damage per extra {resource}."),
         _ => v < 0
             ? $"{ability} can be put on the same target again {AbilityText.Seconds(-v)} sooner."
             : $"{ability}'s repeat limit is {AbilityText.Seconds(v)} longer."
@@ -118,12 +118,12 @@ public static class TalentText
         // fallback "Ability: +v%" wording is used.
         return aura?.Kind switch
         {
-            Sim.AuraKind.DebugDamageTaken => Invariant($"{ability} absorbs {v}% more of max health."),
-            Sim.AuraKind.DebugHealReceived => Invariant($"{ability} heals {v}% more of max health."),
-            Sim.AuraKind.StatModifier => Invariant(
+            Sim.AuraKind.Absorb => Invariant($"{ability} absorbs {v}% more of max health."),
+            Sim.AuraKind.HealOverTime => Invariant($"{ability} heals {v}% more of max health."),
+            Sim.AuraKind.StatPercent => Invariant(
                 $"{ability} gives {v}% more {(aura!.Stat == Sim.AuraStat.MaxHealth ? "max health" : aura.Stat.ToString())}."),
-            Sim.AuraKind.DebugHasteFromNextSpell => Invariant($"{ability} makes the next cast {v}% faster still."),
-            Sim.AuraKind.DebugBonusHeal => Invariant($"{ability} restores {v}% more."),
+            Sim.AuraKind.FasterCast => Invariant($"{ability} makes the next cast {v}% faster still."),
+            Sim.AuraKind.ResourceOverTime => Invariant($"{ability} restores {v}% more."),
             _ => Invariant($"{ability}: {Signed(v)}%.")
         };
     }
@@ -151,12 +151,12 @@ public static class TalentText
     /// Both a free first reset and a zero price show the same "free" label.
     /// </summary>
     public static string RespecButton(long price, Sim.TalentResetKind kind)
-        => kind == Sim.TalentResetKind.FreeFirstReset ? "Reset talents (free)" : price == 0 ? "Reset talents (free)" : $"Reset talents ({ItemText.Money(price)})";
+        => kind == Sim.TalentResetKind.Free ? "Reset talents (free)" : price == 0 ? "Reset talents (free)" : $"Reset talents ({ItemText.Money(price)})";
 
     public static string Reset(Sim.TalentResetKind kind) => kind switch
     {
-        Sim.TalentResetKind.FreeFirstReset => "Your talents are reset: every point is back (the first time is free).",
-        Sim.TalentResetKind.TreeChangedFreeReset => "Your talents changed with an update: every point is back, free.",
+        Sim.TalentResetKind.Free => "Your talents are reset: every point is back (the first time is free).",
+        Sim.TalentResetKind.ContentChanged => "Your talents changed with an update: every point is back, free.",
         _ => "Your talents are reset: every point is back."
     };
 
@@ -164,12 +164,12 @@ public static class TalentText
     {
         Sim.TalentFailure.Dead => "You can't do that while dead.",
         Sim.TalentFailure.InCombat => "You can't change talents in combat.",
-        Sim.TalentFailure.UnknownTalent => "That talent isn't in your tree.",
-        Sim.TalentFailure.AlreadyMax => "You have every rank of that talent.",
-        Sim.TalentFailure.NoPointsAvailable => "You have no talent points to spend.",
-        Sim.TalentFailure.PathLocked => "Spend more points in that path first.",
-        Sim.TalentFailure.MissingPrerequisite => "Learn the talent it needs first.",
-        Sim.TalentFailure.NoTrainer => "There is no trainer here.",
+        Sim.TalentFailure.NoSuchTalent => "That talent isn't in your tree.",
+        Sim.TalentFailure.MaxRank => "You have every rank of that talent.",
+        Sim.TalentFailure.NoPoints => "You have no talent points to spend.",
+        Sim.TalentFailure.TierLocked => "Spend more points in that path first.",
+        Sim.TalentFailure.NeedsTalent => "Learn the talent it needs first.",
+        Sim.TalentFailure.NotThere => "There is no trainer here.",
         Sim.TalentFailure.TooFar => "You are too far away.",
         Sim.TalentFailure.WrongClass => "This trainer teaches another class.",
         Sim.TalentFailure.NotEnoughMoney => "You don't have enough money.",

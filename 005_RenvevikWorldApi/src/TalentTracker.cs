@@ -22,12 +22,12 @@ public sealed class TalentTracker {
         if (e.TargetId != selfId || selfId == 0) {
             return;
         }
-        if (e.Kind == SimEventKind.TalentRefused) {
+        if (e.Kind == SimEventKind.TalentFailed) {
             // Refusals and resets keep separate serials, each starting at 1 and growing by one, so
             // equal records in a row can still be told apart.
             LastRefusal = new TalentRefusal((TalentFailure) e.Amount, (LastRefusal?.Serial ?? 0) + 1);
         }
-        else if (e.Kind == SimEventKind.TalentReset) {
+        else if (e.Kind == SimEventKind.TalentsReset) {
             LastReset = new TalentReset((TalentResetKind) e.Amount, (LastReset?.Serial ?? 0) + 1);
         }
     }

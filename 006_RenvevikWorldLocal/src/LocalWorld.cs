@@ -360,7 +360,7 @@ public sealed class LocalWorld :
 
     // ICompanion
     public int? CompanionId => _sim.TryGetCompanions(_playerId, out var c) && c.Followers.Count > 0 ? c.Followers[0] : null;
-    public CompanionStance Stance => _sim.TryGetCompanions(_playerId, out var c) ? c.Stance : CompanionStance.Follow;
+    public CompanionStance Stance => _sim.TryGetCompanions(_playerId, out var c) ? c.Stance : CompanionStance.None;
     public bool IsDown => CompanionId is int id && _sim.TryGetEntity(id, out var body) && body.IsDead;
     public long CanWhistleAtTick => _sim.TryGetCompanions(_playerId, out var c) ? c.LostUntilTick : 0;
 
@@ -387,7 +387,7 @@ public sealed class LocalWorld :
         if (line.Length == 0 || line.Length > 120) return;
         _chatWaiting.Add(_speech.TryTake(_sim.Tick)
             ? new ChatMessage(_playerId, null, yell ? ChatKind.Yell : ChatKind.Say, line)
-            : new ChatMessage(_playerId, null, ChatKind.SpamBlocked, string.Empty));
+            : new ChatMessage(_playerId, null, ChatKind.TooFast, string.Empty));
     }
     public void GmCommand(string text)
     {
@@ -691,9 +691,9 @@ public sealed class LocalWorld :
         // The sequence goes up once for each tick this seat sends, paused single steps included.
         _sequence++;
         var flags = InputFlags.None;
-        if (_moving) flags |= InputFlags.Move;
+        if (_moving) flags |= InputFlags.Moving;
         if (_autoAttack) flags |= InputFlags.AutoAttack;
-        if (_jump.NextInput()) flags |= InputFlags.Jump;
+        if (_jump.NextInput()) flags |= InputFlags.JumpHeld;
         return new SimInput(_playerId, _sequence, _moveDir, _facing, flags, _targetId);
     }
 
@@ -707,7 +707,7 @@ public sealed class LocalWorld :
         {
             var e = sim;
             _bar.OnEvent(in e, _playerId);
-            if (e.Kind == SimEventKind.InventoryRefused && e.TargetId == _playerId)
+            if (e.Kind == SimEventKind.InventoryFailed && e.TargetId == _playerId)
                 _inventoryRefusal = new((InventoryFailure)(byte)e.Amount, (_inventoryRefusal?.Serial ?? 0) + 1);
             int corpse = _loot.OnEvent(in e, _playerId);
             if (corpse != 0)

@@ -772,7 +772,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
             // Trackers take the event by ref and may rewrite it before the next one sees it, so
             // their order matters.
             _bar.OnEvent(ref simEvent, self);
-            if (simEvent.Kind == SimEventKind.InventoryRefusal && simEvent.TargetId == self)
+            if (simEvent.Kind == SimEventKind.InventoryFailed && simEvent.TargetId == self)
             {
                 // The serial grows with each refusal, so the same failure twice in a row still
                 // reads as new.
@@ -783,7 +783,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
             // This shows whatever contents arrived for that corpse. If no window message came,
             // default contents are shown.
             if (opened != 0) _loot.Show(_lootContents.GetValueOrDefault(opened));
-            if (simEvent.Kind == SimEventKind.LootClosed && simEvent.TargetId == self)
+            if (simEvent.Kind == SimEventKind.LootGone && simEvent.TargetId == self)
                 _lootContents.Remove(simEvent.SourceId);
             _npc.OnEvent(ref simEvent, self);
             _quests.OnEvent(ref simEvent, self);
@@ -886,7 +886,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
         _sequence++;
         InputFlags flags = InputFlags.None;
         if (_moving) flags |= InputFlags.Moving;
-        if (_jump.NextInput()) flags |= InputFlags.Jump;
+        if (_jump.NextInput()) flags |= InputFlags.JumpHeld;
         if (_autoAttack) flags |= InputFlags.AutoAttack;
         var input = new WireInput { Sequence = _sequence, MoveDir = _moveDir, Facing = _facing,
             Flags = flags, TargetId = _targetId };
