@@ -98,7 +98,7 @@ public sealed class LiteNetClientTransport : IClientTransport, IDisposable
             _pending.Add(new TransportEvent(
                 TransportEventKind.Disconnected,
                 LocalReason: $"Can't find the address '{_host}'. Check the realm's host name.",
-                End: ConnectionEnd.UnknownHost));
+                End: ConnectionEnd.AddressNotFound));
             return;
         }
 
@@ -114,7 +114,7 @@ public sealed class LiteNetClientTransport : IClientTransport, IDisposable
         {
             _pending.Add(new TransportEvent(TransportEventKind.Disconnected,
                 LocalReason: "Could not open a UDP socket on this PC.",
-                End: ConnectionEnd.NetworkError));
+                End: ConnectionEnd.LocalProblem));
             return;
         }
 
@@ -209,7 +209,7 @@ public sealed class LiteNetClientTransport : IClientTransport, IDisposable
             // The realm's notice carries its own words; these labels only tell
             // a refusal before connecting from a closure afterwards.
             return wasConnected
-                ? (ConnectionEnd.Closed, "The realm closed the connection.")
+                ? (ConnectionEnd.ClosedByRealm, "The realm closed the connection.")
                 : (ConnectionEnd.Refused, "The realm refused the connection.");
         }
 
@@ -217,15 +217,15 @@ public sealed class LiteNetClientTransport : IClientTransport, IDisposable
         // player.
         return reason switch
         {
-            DisconnectReason.ConnectionFailed => (ConnectionEnd.Unreachable, "The realm didn't answer. Is it running, and is the address and port right?"),
+            DisconnectReason.ConnectionFailed => (ConnectionEnd.NoAnswer, "The realm didn't answer. Is it running, and is the address and port right?"),
             DisconnectReason.Timeout => wasConnected
                 ? (ConnectionEnd.Lost, "Lost the connection to the realm: it stopped answering (it may have stopped, or the network dropped).")
-                : (ConnectionEnd.Unreachable, "The realm didn't answer. Is it running, and is the address and port right?"),
-            DisconnectReason.HostUnreachable or DisconnectReason.NetworkUnreachable => (ConnectionEnd.NetworkError, "The realm can't be reached from this network."),
-            DisconnectReason.RemoteConnectionClose => (ConnectionEnd.Closed, "The realm closed the connection."),
-            DisconnectReason.DisconnectPeerCalled => (ConnectionEnd.LocalDisconnect, "Disconnected."),
+                : (ConnectionEnd.NoAnswer, "The realm didn't answer. Is it running, and is the address and port right?"),
+            DisconnectReason.HostUnreachable or DisconnectReason.NetworkUnreachable => (ConnectionEnd.LocalProblem, "The realm can't be reached from this network."),
+            DisconnectReason.RemoteConnectionClose => (ConnectionEnd.ClosedByRealm, "The realm closed the connection."),
+            DisconnectReason.DisconnectPeerCalled => (ConnectionEnd.Left, "Disconnected."),
             DisconnectReason.ConnectionRejected => (ConnectionEnd.Refused, "The realm refused the connection."),
-            _ => (wasConnected ? ConnectionEnd.Lost : ConnectionEnd.Unreachable, $"Disconnected ({reason}).")
+            _ => (wasConnected ? ConnectionEnd.Lost : ConnectionEnd.NoAnswer, $"Disconnected ({reason}).")
         };
     }
 }

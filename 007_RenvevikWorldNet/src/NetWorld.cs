@@ -98,7 +98,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
     private int _targetOfTarget;
     private readonly ItemStack[] _backpack = new ItemStack[InventoryView.MaxSlots(InventoryArea.Backpack)];
     private readonly ItemStack[] _bagSlots = new ItemStack[InventoryView.MaxSlots(InventoryArea.BagSlots)];
-    private readonly ItemStack[][] _bags = Enumerable.Range(0, 4).Select(_ => new ItemStack[InventoryView.MaxSlots(InventoryArea.Bag)]).ToArray();
+    private readonly ItemStack[][] _bags = Enumerable.Range(0, 4).Select(_ => new ItemStack[InventoryView.MaxSlots(InventoryArea.Bag1)]).ToArray();
     private readonly ItemStack[] _equipment = new ItemStack[InventoryView.MaxSlots(InventoryArea.Equipment)];
     private readonly Dictionary<int, string> _names = new();
     private readonly List<ChatMessage> _chatMessages = new();
@@ -223,7 +223,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
     {
         // Presses made before the Welcome, or while not in the world, are ignored entirely. They
         // are neither queued nor predicted.
-        if (State != ConnectionState.World || _playerId == null) return;
+        if (State != ConnectionState.Connected || _playerId == null) return;
         int ability = _bar.Press(key, AbilityClock);
         if (ability <= 0) return;
         _unsentActions.Add(new WireAction { Number = ++_actionNumber, Kind = ActionKind.UseAbility, Ability = ability });
@@ -277,7 +277,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
 
     private void QueueAction(WireAction action)
     {
-        if (State != ConnectionState.World || _playerId == null) return;
+        if (State != ConnectionState.Connected || _playerId == null) return;
         // Numbers are assigned at queue time, so they rise in the order actions were requested.
         action.Number = ++_actionNumber;
         _unsentActions.Add(action);
@@ -386,7 +386,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
         string clean = FactionSpeech.Clean(text);
         // The length limit applies to the cleaned text, so text that cleans down to nothing is not
         // sent.
-        if (State != ConnectionState.World || clean.Length == 0 || clean.Length > 120) return;
+        if (State != ConnectionState.Connected || clean.Length == 0 || clean.Length > 120) return;
         // Ordered: a chat line must not be the unreliable channel's casualty.
         _transport.Send(Protocol.WireFormat.Write(MessageType.Say, new WireSay
         {
@@ -399,7 +399,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
     public void GmCommand(string text)
     {
         string clean = FactionSpeech.Clean(text);
-        if (State != ConnectionState.World || clean.Length == 0 || clean.Length > 240) return;
+        if (State != ConnectionState.Connected || clean.Length == 0 || clean.Length > 240) return;
         _transport.Send(Protocol.WireFormat.Write(MessageType.GmCommand, new WireGmCommand
         {
             Text = clean,
@@ -479,7 +479,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
         // Polling comes first, so snapshots received this frame shape the inputs sent and the
         // views built below.
         Poll();
-        if (State == ConnectionState.World && _playerId != null) RunInputClock(elapsed);
+        if (State == ConnectionState.Connected && _playerId != null) RunInputClock(elapsed);
         // The realm clock advances only after a snapshot has set it.
         if (_haveClock) _realmTicks += elapsed / TickLength;
         _prediction.Update(elapsed);
@@ -545,7 +545,15 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
         State = ConnectionState.Disconnected;
         // The ??= keeps a reason already set when the server ended the connection.
         DisconnectReason ??= "You left the realm.";
-        End = ConnectionEnd.LocalClosed;
+        End = ConnectionEnd.Left;
+    }
+
+    private void OnDisconnected(TransportEvent item)
+    {
+        if (State == ConnectionState.Disconnected) return;
+        State = ConnectionState.Disconnected;
+        DisconnectReason ??= item.LocalReason;
+        End = item.End;
     }
 
     public void Dispose()
@@ -577,7 +585,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
         MessageType type = default;
         // A packet whose type cannot be read is dropped. In each case below, a message that fails
         // to decode falls through and is dropped as well.
-        if (!WireFormat.TryPeekType(packet, ref type)) return;
+        if (!WireFormat.TryPeekType(packet, out type)) return;
         switch (type)
         {
             case MessageType.Welcome when WireFormat.TryRead<Welcome>(packet, MessageType.Welcome, MaxPendingEvents, out Welcome welcome, out _):
@@ -588,7 +596,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
                 CharacterName = welcome.CharacterName;
                 // This is the only place the state becomes World. Until then, actions, chat and
                 // inputs are not sent.
-                State = ConnectionState.World;
+                State = ConnectionState.Connected;
                 break;
             case MessageType.Snapshot when WireFormat.TryRead<Snapshot>(packet, MessageType.Snapshot, MaxPendingEvents, out Snapshot snapshot, out _):
                 OnSnapshot(snapshot);
@@ -596,7 +604,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
             case MessageType.EventBatch when WireFormat.TryRead<EventBatch>(packet, MessageType.EventBatch, MaxPendingEvents, out EventBatch batch, out _):
                 OnEvents(batch);
                 break;
-            case MessageType.SelfUpdate when WireFormat.TryRead<WireCharacterSheet>(packet, MessageType.SelfUpdate, MaxPendingEvents, out WireCharacterSheet sheet, out _):
+            case MessageType.CharacterSheet when WireFormat.TryRead<WireCharacterSheet>(packet, MessageType.CharacterSheet, MaxPendingEvents, out WireCharacterSheet sheet, out _):
                 _sheet = sheet;
                 // The snapshot's level is preferred over the sheet's, since snapshots arrive more
                 // often.
@@ -613,7 +621,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
                     _bar.SetKnown(known);
                 }
                 break;
-            case MessageType.InventoryUpdate when WireFormat.TryRead<WireInventory>(packet, MessageType.InventoryUpdate, MaxPendingEvents, out WireInventory wireInventory, out _):
+            case MessageType.InventoryState when WireFormat.TryRead<WireInventory>(packet, MessageType.InventoryState, MaxPendingEvents, out WireInventory wireInventory, out _):
                 OnInventory(wireInventory);
                 break;
             case MessageType.EntityNames when WireFormat.TryRead<WireEntityNames>(packet, MessageType.EntityNames, MaxPendingEvents, out WireEntityNames wireNames, out _):
@@ -640,7 +648,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
         // positive speaker. Emotes must have empty text. All other lines must be non-blank and
         // free of control characters. No line may exceed 240 characters.
         if (!Enum.IsDefined(line.Kind) || (line.Kind == ChatKind.System ? line.SpeakerId != 0 : line.SpeakerId <= 0)
-            || line.Text is not { Length: <= 240 } || (line.Kind == ChatKind.Emote
+            || line.Text is not { Length: <= 240 } || (line.Kind == ChatKind.TooFast
                 ? line.Text.Length != 0 : string.IsNullOrWhiteSpace(line.Text) || line.Text.Any(char.IsControl)))
             return;
         if (line.Kind == ChatKind.System)
@@ -718,7 +726,7 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
                 InventoryArea.Backpack => _backpack,
                 InventoryArea.BagSlots => _bagSlots,
                 InventoryArea.Equipment => _equipment,
-                _ => _bags[slot.Area - InventoryArea.Bag],
+                _ => _bags[slot.Area - InventoryArea.Bag1],
             };
             area[slot.Index] = new ItemStack(slot.Item, slot.Count);
         }

@@ -158,7 +158,7 @@ internal sealed class Prediction
         var target = state.Forced.IsActive ? _targetPosition(state.Forced.TargetId) : null;
         ForcedMotionEnd end = default;
         // A fresh end value each step keeps one replayed input's end from leaking into the next.
-        return outcome | _motion.Move(ref state, target, ref end);
+        return outcome | _motion.Move(ref state, target, out end);
     }
 
     /// <summary>

@@ -153,7 +153,7 @@ internal sealed class SnapshotTimeline
                 state.CastAbility,
                 state.CastAbility == 0 ? 0f : progress,
                 (int)state.Faction,
-                (state.Flags & EntityFlags.Hostile) != 0,
+                (state.Flags & EntityFlags.PvpFlagged) != 0,
                 IsCompanionMob(state.MobIndex)));
         }
     }
