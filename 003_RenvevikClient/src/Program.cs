@@ -34,7 +34,7 @@ internal class Program
         string? refused = null;
         // The address is parsed in every mode, but a refusal stops the client only when it will
         // sign in.
-        Uri? apiAddress = PlatformClient.TryParseApiAddress(Arg(args, "--api") ?? "https://login.example/", ref refused);
+        Uri? apiAddress = PlatformClient.TryParseApiAddress(Arg(args, "--api") ?? "https://login.example/", out refused);
         if (platformLogin && apiAddress == null)
         {
             Console.Error.WriteLine("--api: " + refused);
@@ -151,7 +151,7 @@ internal class Program
                 string? refusal = null;
                 string? realmHash = ContentHash.Compute(contentRoot);
 
-                frontend = new FrontendController(platform, new ClientPreferences(preferencesPath), refusal, realmHash, content.Mobs.Select(m => m.Name).ToArray(), keysOnly: false, ClassChoice.From(content), FactionChoice.From(content));
+                frontend = new FrontendController(platform, new ClientPreferences(preferencesPath), devRealmText, realmHash, content.Mobs.Select(m => m.Name).ToArray(), offlineAvailable: true, ClassChoice.From(content), FactionChoice.From(content));
                 // The frontend calls this for its choice. Offline play is always PvE whatever
                 // --realm-type says. A realm join without a ticket yields null, and any other
                 // choice joins the dev realm.
@@ -199,7 +199,7 @@ internal class Program
 
             try
             {
-                using var game = new RenvevikGame(display: connectedWorld, debugTools: args.Contains("--debug"), editorContent: editorContent, frontend: frontend, connectToRealm: connect2, content: content, actionBarLayouts: new ActionBarLayouts(ActionBarLayouts.NextTo(preferencesPath)), gameOptions: new GameOptions(GameOptions.NextTo(preferencesPath)), trackedQuests: new TrackedQuests(TrackedQuests.NextTo(preferencesPath)));
+                using var game = new RenvevikGame(world: connectedWorld, debugTitle: args.Contains("--debug"), editorSession: editorContent, frontend: frontend, openWorld: connect2, content: content, barLayouts: new ActionBarLayouts(ActionBarLayouts.NextTo(preferencesPath)), options: new GameOptions(GameOptions.NextTo(preferencesPath)), trackedQuests: new TrackedQuests(TrackedQuests.NextTo(preferencesPath)));
                 try
                 {
                     game.Run();

@@ -1033,7 +1033,7 @@ internal sealed class RenvevikGame : Game
     {
         foreach (SimEvent simEvent in World.Events)
         {
-            if (simEvent.Kind == SimEventKind.Jump && simEvent.TargetId == player.Id)
+            if (simEvent.Kind == SimEventKind.Jumped && simEvent.TargetId == player.Id)
             {
                 _debugJumps++;
                 _debugApex = 0f;

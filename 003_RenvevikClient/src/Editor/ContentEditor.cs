@@ -333,7 +333,7 @@ internal sealed class ContentEditor
     {
         // The class is found by its Id field, not by its path, so a class file whose id differs
         // from its file name still counts.
-        if (!Session.Classes.Any(c => c.Value.Id == classId))
+        if (!Session.Classes.Any(c => c.Class.Id == classId))
             return $"'{classId}' is not a class; a talent tree is named after its class.";
         var path = TalentEdits.TreePath(classId);
         if (Session.Exists(path)) return $"The class '{classId}' already has a talent tree.";

@@ -47,8 +47,8 @@ internal sealed class EditorController : IDisposable
         // Each default falls back to an empty id when its list is empty; the place and spawn paths
         // check for that and then place nothing.
         SpawnMobId = Inspector.Mobs.Count > 0 ? Inspector.Mobs[0].Id : string.Empty;
-        PlacePropId = session.Props.Count > 0 ? session.Props[0].Document.Id : string.Empty;
-        PlaceNpcId = session.Npcs.Count > 0 ? session.Npcs[0].Document.Id : string.Empty;
+        PlacePropId = session.Props.Count > 0 ? session.Props[0].Prop.Id : string.Empty;
+        PlaceNpcId = session.Npcs.Count > 0 ? session.Npcs[0].Npc.Id : string.Empty;
     }
 
     private readonly IWorld _world;

@@ -16,8 +16,14 @@ public enum SelectionKind
     /// <summary>A spawn point; Key holds its zone-local id.</summary>
     SpawnPoint,
 
+    /// <summary>The zone's player spawn.</summary>
+    PlayerSpawn,
+
     /// <summary>A prop; Key holds its zone-local id.</summary>
     Prop,
+
+    /// <summary>The zone itself: its far corner sets its size.</summary>
+    Zone,
 
     /// <summary>A buried spirit point; Key holds its zone-local id.</summary>
     SpiritPoint,

@@ -1304,10 +1304,10 @@ internal sealed class FrontendController
 
     internal static string DescribeJoinFailure(JoinTarget target, ConnectionEnd end, string? reason) => end switch
     {
-        ConnectionEnd.Unreachable when target.IsDevRealm =>
+        ConnectionEnd.NoAnswer when target.IsDevRealm =>
             $"No realm is running at {target.Address}. Start one in a second window with:\n" +
             "dotnet run --project src/Renvevik.Realm -- --dev",
-        ConnectionEnd.Unreachable =>
+        ConnectionEnd.NoAnswer =>
             $"Nothing answered at {target.Address}: {target.Name} may have just stopped. Pick a realm again.",
         ConnectionEnd.Refused => $"{Capitalize(target.Name)} refused to let you in: {reason}",
         ConnectionEnd.Lost => $"Lost the connection to {target.Name} while joining. It may have just stopped; try again.",

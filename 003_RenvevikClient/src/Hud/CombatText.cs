@@ -109,19 +109,19 @@ internal sealed class CombatText
     {
         switch (e.Kind)
         {
-            case SimEventKind.Saved:
+            case SimEventKind.CheatedDeath:
                 // Both directions float the text over the target, whichever side the local
                 // character is on.
                 if (e.SourceId == me || e.TargetId == me)
                     return (e.TargetId, CombatTextKind.Saved, SavedText(e, content));
                 return null;
 
-            case SimEventKind.Mirrored:
+            case SimEventKind.SpellMirrored:
                 if (e.SourceId == me || e.TargetId == me)
                     return (e.TargetId, CombatTextKind.Mirrored, "Mirrored!");
                 return null;
 
-            case SimEventKind.Resolved:
+            case SimEventKind.Hit:
                 // A hit on the local character is reported from its own side, even when it is also
                 // the source. A zero amount with no Absorbed flag still shows as "-0".
                 if (e.TargetId == me)
@@ -134,24 +134,24 @@ internal sealed class CombatText
                 {
                     if (e.Amount == 0 && (e.Flags & SimEventFlags.Absorbed) != 0)
                         return (e.TargetId, CombatTextKind.Absorbed, "Absorbed");
-                    return (e.Flags & SimEventFlags.Critical) != 0
+                    return (e.Flags & SimEventFlags.Crit) != 0
                         ? (e.TargetId, CombatTextKind.Crit, Number(e.Amount) + "!")
                         : (e.TargetId, CombatTextKind.Damage, Number(e.Amount));
                 }
                 return null;
 
-            case SimEventKind.HealResolved:
+            case SimEventKind.Healed:
                 // Only positive heals the local character received or cast.
                 return e.Amount > 0 && (e.TargetId == me || e.SourceId == me)
                     ? (e.TargetId, CombatTextKind.Heal, "+" + Number(e.Amount))
                     : null;
 
-            case SimEventKind.EvadeResolved:
+            case SimEventKind.Evade:
                 // This appears only for the local character's own attacks. An evade by the local
                 // character as target produces nothing.
                 return e.SourceId == me ? (e.TargetId, CombatTextKind.Evade, "Evade") : null;
 
-            case SimEventKind.Blocked:
+            case SimEventKind.ControlImmune:
                 return e.SourceId == me || e.TargetId == me
                     ? (e.TargetId, CombatTextKind.Immune, "Immune")
                     : null;

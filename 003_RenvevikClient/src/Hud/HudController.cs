@@ -209,9 +209,9 @@ internal sealed class HudController
     /// </summary>
     public static string StanceText(CompanionStance stance) => stance switch
     {
-        CompanionStance.Guard => "Guarding",
-        CompanionStance.Hunt => "Hunting",
-        CompanionStance.Hold => "Holding",
+        CompanionStance.Guarding => "Guarding",
+        CompanionStance.Hunting => "Hunting",
+        CompanionStance.Holding => "Holding",
         _ => string.Empty
     };
 
@@ -276,9 +276,9 @@ internal sealed class HudController
     public static HudColor MarkerColor(QuestMarker marker) => marker switch
     {
         QuestMarker.Available => new HudColor(0.8509804f, 0.8627451f, 0.84705883f),
-        QuestMarker.LowLevel => new HudColor(0.42f, 0.42f, 0.42f),
+        QuestMarker.AvailableLow => new HudColor(0.42f, 0.42f, 0.42f),
         QuestMarker.InProgress => new HudColor(0.58f, 0.58f, 0.58f),
-        QuestMarker.Ready => new HudColor(0.18431373f, 0.6117647f, 0.5882353f),
+        QuestMarker.ReadyToTurnIn => new HudColor(0.18431373f, 0.6117647f, 0.5882353f),
         _ => White
     };
 
@@ -502,9 +502,9 @@ internal sealed class HudController
         ArgumentNullException.ThrowIfNull(bags);
         ArgumentNullException.ThrowIfNull(content);
         var lines = new List<string>(6);
-        // Every equipment slot from Head to Back gets a row, empty or not, so the rows keep a
+        // Every equipment slot from Head to Feet gets a row, empty or not, so the rows keep a
         // fixed order.
-        for (var e = EquipSlot.Head; e <= EquipSlot.Back; e++)
+        for (var e = EquipSlot.Head; e <= EquipSlot.Feet; e++)
         {
             var stack = bags.At(ItemSlot.Equipped(e));
             lines.Add(ItemText.SlotName(e) + ": " + (stack.IsEmpty ? "(empty)" : ItemText.StackName(content, stack)));
@@ -1028,9 +1028,9 @@ internal sealed class HudController
     /// </summary>
     public static HudColor ColorOf(LevelDifficulty difficulty) => difficulty switch
     {
-        LevelDifficulty.Easy => Gray,
-        LevelDifficulty.Hard => Orange,
-        LevelDifficulty.Deadly => Red,
+        LevelDifficulty.Gray => Gray,
+        LevelDifficulty.Orange => Orange,
+        LevelDifficulty.Red => Red,
         _ => White
     };
 
@@ -1101,7 +1101,7 @@ internal sealed class HudController
     {
         ArgumentNullException.ThrowIfNull(world);
         // The no-XP note is only shown for NPCs the world rates Easy for the player's level.
-        var noXp = target.Kind == EntityKind.Npc && world.DifficultyOf(target.Level) == LevelDifficulty.Easy;
+        var noXp = target.Kind == EntityKind.Npc && world.DifficultyOf(target.Level) == LevelDifficulty.Gray;
         return
         [
             $"{NameOf(target, world.LocalPlayerId)}",
@@ -1568,7 +1568,7 @@ internal sealed class HudController
                 AddChatLine(line);
             }
 
-            if (evt.Kind == SimEventKind.Spared && evt.TargetId == me && me > 0)
+            if (evt.Kind == SimEventKind.CheatedDeath && evt.TargetId == me && me > 0)
             {
                 AddChatLine(CombatText.SparedChatLine(evt, Content));
             }
@@ -1657,7 +1657,7 @@ internal sealed class HudController
     public static HudColor? ColorOf(FactionRelation relation) => relation switch
     {
         FactionRelation.Friendly => FriendlyBlue,
-        FactionRelation.Protected => ProtectedViolet,
+        FactionRelation.OpposingProtected => ProtectedViolet,
         FactionRelation.Hostile => HostileRed,
         _ => null
     };
@@ -1736,7 +1736,7 @@ internal sealed class HudController
                 var relation = RelationOf(world, e) switch
                 {
                     FactionRelation.Friendly => "friendly",
-                    FactionRelation.Protected => "protected",
+                    FactionRelation.OpposingProtected => "protected",
                     FactionRelation.Hostile => "hostile",
                     _ => "neutral"
                 };
@@ -1854,7 +1854,7 @@ internal sealed class HudController
         // not asked.
         if (quest.RewardChoices.Count > 0 && !ChosenReward.HasValue)
         {
-            RefusalText = QuestText.Refusal(QuestFailure.NoRewardChosen);
+            RefusalText = QuestText.Refusal(QuestFailure.ChooseReward);
             _refusalLeft = RefusalTime;
             return false;
         }
@@ -2149,7 +2149,7 @@ internal sealed class HudController
         var lines = new List<string>();
         foreach (var e in world.Entities)
         {
-            if (e.Kind != EntityKind.Townsfolk)
+            if (e.Kind != EntityKind.Npc)
             {
                 continue;
             }
@@ -2162,9 +2162,9 @@ internal sealed class HudController
 
             var note = marker switch
             {
-                QuestMarker.LowLevel => " (far below your level)",
+                QuestMarker.AvailableLow => " (far below your level)",
                 QuestMarker.InProgress => " (in progress)",
-                QuestMarker.Ready => " (ready)",
+                QuestMarker.ReadyToTurnIn => " (ready)",
                 _ => string.Empty
             };
             lines.Add($"Quest mark: {e.Name}: {QuestText.MarkerGlyph(marker)}{note}");
@@ -2177,7 +2177,7 @@ internal sealed class HudController
     /// Available and low-level quests show "!"; every other standing shows "?".
     /// </summary>
     public static string StandingGlyph(QuestStanding standing) =>
-        standing is QuestStanding.Available or QuestStanding.LowLevel ? "!" : "?";
+        standing is QuestStanding.Available or QuestStanding.AvailableLow ? "!" : "?";
 
     public QuestStanding? DialogStanding(IWorld world)
     {
@@ -2336,7 +2336,7 @@ internal sealed class HudController
             // Every reset replaces the notice and its full notice time.
             NoticeText = TalentText.Reset(reset.Kind);
             _noticeLeft = NoticeTime;
-            if (reset.Kind == TalentResetKind.TreeChanged)
+            if (reset.Kind == TalentResetKind.ContentChanged)
             {
                 // Only a reset caused by a changed tree adds a chat line; every reset replaces the
                 // notice.

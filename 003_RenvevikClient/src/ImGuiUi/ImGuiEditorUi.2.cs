@@ -7,7 +7,6 @@ using System.Text.Json;
 using ImGuiNET;
 using Renvevik.Client.Editor;
 using Renvevik.Content.Editing;
-using Renvevik.Content.Loading;
 using Renvevik.Content.Typed;
 using Renvevik.Sim;
 using Renvevik.WorldApi;
@@ -132,7 +131,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             {
                 var player = Content.Session.PlayerDefaults;
                 Widgets.TextDisabled(player.Path);
-                Form(player.Path, player.Document, ContentForms.PlayerDefaults);
+                Form(player.Path, player.Player, ContentForms.PlayerDefaults);
                 ImGui.EndTabItem();
             }
 
@@ -320,15 +319,15 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         else
         {
             // Keep the selection on a mob that still exists (after duplicate-save and reloads).
-            if (mobs.All(m => m.Document.Id != _formMobId))
+            if (mobs.All(m => m.Mob.Id != _formMobId))
             {
-                _formMobId = mobs[0].Document.Id;
+                _formMobId = mobs[0].Mob.Id;
             }
 
             MobCombo("Mob##form", () => _formMobId, id => _formMobId = id);
             // Can't fail: the list is non-empty here and the check above made sure _formMobId
             // matches one of its entries.
-            var (path, mob) = mobs.First(m => m.Document.Id == _formMobId);
+            var (path, mob) = mobs.First(m => m.Mob.Id == _formMobId);
             Widgets.TextDisabled(path + (Content.Session.IsUnsaved(path) ? "  (unsaved)" : string.Empty));
 
             Form(path, mob, ContentForms.Mob);
@@ -341,7 +340,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
             if (Widgets.Button("Suggest from level"))
             {
-                Content.Edit(path, ContentForms.SuggestFromLevel(mob, Content.Session.Progression.Document),
+                Content.Edit(path, ContentForms.SuggestFromLevel(mob, Content.Session.Progression.Progression),
                     $"suggest numbers for level {mob.Level} in {path}");
             }
 
@@ -350,7 +349,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                 "the later numbers, so the mob assumes the gear players wear by then). Change them as you like.");
         }
 
-        ImGui.SeparatorText("New mob kind");
+        Widgets.SeparatorText("New mob kind");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newmob", ref _newMobId, 48);
         Tooltip("Lowercase snake_case, e.g. marsh_biter. Saved as content/mobs/<id>.json. Can't be changed later in the editor.");
@@ -369,7 +368,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
         if (Widgets.Button("Duplicate " + _formMobId))
         {
-            CreateMob(mobs.FirstOrDefault(m => m.Document.Id == _formMobId).Document);
+            CreateMob(mobs.FirstOrDefault(m => m.Mob.Id == _formMobId).Mob);
         }
 
         Widgets.EndDisabled();
@@ -393,9 +392,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
         // Same rule as the mob picker: reset a stale selection before the First lookup below,
         // which throws on no match.
-        if (classes.All(c => c.Document.Id != _formClassId))
+        if (classes.All(c => c.Class.Id != _formClassId))
         {
-            _formClassId = classes[0].Document.Id;
+            _formClassId = classes[0].Class.Id;
         }
 
         ImGui.SetNextItemWidth(170);
@@ -413,7 +412,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             ImGui.EndCombo();
         }
 
-        var (path, dto) = classes.First(c => c.Document.Id == _formClassId);
+        var (path, dto) = classes.First(c => c.Class.Id == _formClassId);
         Widgets.TextDisabled(path + (Content.Session.IsUnsaved(path) ? "  (unsaved)" : string.Empty));
         Form(path, dto, ContentForms.Class);
 
@@ -472,7 +471,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The "New class" form: a fresh class file (then duplicate the rest among the list's buttons above).</summary>
     private void NewClass(IReadOnlyList<(string Path, ClassDto Document)> classes)
     {
-        ImGui.SeparatorText("New class");
+        Widgets.SeparatorText("New class");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newclass", ref _newClassId, 48);
         Tooltip("Lowercase snake_case, e.g. vowblade. Saved as content/classes/<id>.json. Can't be changed " +
@@ -523,7 +522,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The class's starter kit, editable: worn where it can be, else in the backpack when handed out.</summary>
     private void StartingItemList(string path, ClassDto cls)
     {
-        ImGui.SeparatorText("Starter kit (given once to a new character: worn where it can be, the rest in the backpack)");
+        Widgets.SeparatorText("Starter kit (given once to a new character: worn where it can be, the rest in the backpack)");
 
         for (var i = 0; i < cls.StartingItems.Count; i++)
         {
@@ -533,7 +532,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             ImGui.PushID(1000 + i);
             // The kit can name an item that no longer exists; FirstOrDefault then gives a null
             // Document, shown as "(missing)".
-            var item = Content.Session.Items.FirstOrDefault(it => it.Document.Id == entry.Item).Document;
+            var item = Content.Session.Items.FirstOrDefault(it => it.Item.Id == entry.Item).Item;
             ImGui.TextUnformatted(entry.Item + " (" + (item?.Name ?? "(missing)") + ")");
             // Copied so the lambda keeps this row's index and not the loop variable's later value.
             var index = i;
@@ -552,7 +551,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
         // Items not already in the kit.
         var addable = Content.Session.Items
-            .Where(it => cls.StartingItems.All(k => k.Item != it.Document.Id))
+            .Where(it => cls.StartingItems.All(k => k.Item != it.Item.Id))
             .ToArray();
 
         if (addable.Length == 0)
@@ -563,9 +562,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
         // Moves the add selection to the first addable item when the remembered one has already
         // been added or no longer exists, so "Add to kit" never adds a duplicate.
-        if (addable.All(it => it.Document.Id != _addKitItemId))
+        if (addable.All(it => it.Item.Id != _addKitItemId))
         {
-            _addKitItemId = addable[0].Document.Id;
+            _addKitItemId = addable[0].Item.Id;
         }
 
         ImGui.SetNextItemWidth(170);

@@ -57,8 +57,8 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
             Form(path, npc, NpcEdits.Fields(
                      npc,
-                     Content.Session.Vendors.Select(v => v.Dto.Id).ToArray(),
-                     Content.Session.Classes.Select(c => c.Dto.Id).ToArray()));
+                     Content.Session.Vendors.Select(v => v.Vendor.Id).ToArray(),
+                     Content.Session.Classes.Select(c => c.Class.Id).ToArray()));
 
             // A zone with no placements is treated as empty, so nothing is placed.
             string spawned = string.Join(", ",
@@ -70,7 +70,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                                      ? "Not placed in the zone yet (Commands > Place NPC)."
                                      : "Placed: " + spawned);
 
-            QuestDto[] quests = Content.Session.Quests.Select(q => q.Dto).ToArray();
+            QuestDto[] quests = Content.Session.Quests.Select(q => q.Quest).ToArray();
             (IReadOnlyList<string> gives, IReadOnlyList<string> ends) = QuestEdits.QuestsOf(npc.Id, quests);
 
             Widgets.TextDisabled(gives.Count == 0
@@ -81,15 +81,15 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                                      ? "No quests end here."
                                      : "Quests end here: " + string.Join(", ", ends));
 
-            foreach (string problem in NpcEdits.Problems(npc, Content.Session.Vendors.Select(v => v.Dto.Id),
-                                                         Content.Session.Classes.Select(c => c.Dto.Id),
+            foreach (string problem in NpcEdits.Problems(npc, Content.Session.Vendors.Select(v => v.Vendor.Id),
+                                                         Content.Session.Classes.Select(c => c.Class.Id),
                                                          NpcEdits.QuestNpcs(quests)))
             {
                 Widgets.TextColored(Error, problem);
             }
         }
 
-        ImGui.SeparatorText("New NPC");
+        Widgets.SeparatorText("New NPC");
         ImGui.SetNextItemWidth(160f);
         InputText("Id##newnpc", ref _newNpcId, 48);
         Tooltip("Lowercase snake_case, e.g. peddler. Saved as content/npcs/<id>.json.");
@@ -146,7 +146,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     private void QuestForm()
     {
         IReadOnlyList<(string Path, QuestDto Dto)> quests = Content.Session.Quests;
-        string[] npcIds = Content.Session.Npcs.Select(n => n.Dto.Id).ToArray();
+        string[] npcIds = Content.Session.Npcs.Select(n => n.Npc.Id).ToArray();
 
         if (quests.Count == 0)
         {
@@ -197,8 +197,8 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
 
             QuestObjectives(path, quest, npcIds);
-            QuestItems(path, quest, QuestItemList.GivenOnAccept, "Given when accepted (a deliver quest's parcel)");
-            QuestItems(path, quest, QuestItemList.RewardItems, "Rewards: always given");
+            QuestItems(path, quest, QuestItemList.Provided, "Given when accepted (a deliver quest's parcel)");
+            QuestItems(path, quest, QuestItemList.Rewards, "Rewards: always given");
             QuestItems(path, quest, QuestItemList.RewardChoices, "Rewards: choose one (2 to 6)");
 
             foreach (string problem in QuestEdits.Problems(quest, Content.Session.QuestReferences(),
@@ -207,7 +207,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                 Widgets.TextColored(Error, problem);
             }
 
-            ImGui.SeparatorText("Chains");
+            Widgets.SeparatorText("Chains");
 
             foreach (QuestChainRow row in QuestEdits.Chains(quests.Select(q => q.Dto)))
             {
@@ -232,7 +232,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
         }
 
-        ImGui.SeparatorText("New quest");
+        Widgets.SeparatorText("New quest");
         ImGui.SetNextItemWidth(160f);
         InputText("Id##newquest", ref _newQuestId, 48);
         Tooltip("Lowercase snake_case, e.g. reedgnaw_cull. Saved as content/quests/<id>.json."
@@ -284,10 +284,10 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The objective list: its fields, reorder, remove, and add one of a chosen kind.</summary>
     private void QuestObjectives(string path, QuestDto quest, IReadOnlyList<string> npcIds)
     {
-        ImGui.SeparatorText("Objectives");
+        Widgets.SeparatorText("Objectives");
 
-        string[] mobIds = Content.Session.Mobs.Select(m => m.Dto.Id).ToArray();
-        string[] itemIds = Content.Session.Items.Select(i => i.Dto.Id).ToArray();
+        string[] mobIds = Content.Session.Mobs.Select(m => m.Mob.Id).ToArray();
+        string[] itemIds = Content.Session.Items.Select(i => i.Item.Id).ToArray();
 
         // A quest with an empty objective list counts as complete the moment it is accepted.
         if (quest.Objectives.Count == 0)
@@ -352,9 +352,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>One reward or accept list: its entries, remove, and add from the item list.</summary>
     private void QuestItems(string path, QuestDto quest, QuestItemList which, string title)
     {
-        ImGui.SeparatorText(title);
+        Widgets.SeparatorText(title);
 
-        string[] itemIds = Content.Session.Items.Select(i => i.Dto.Id).ToArray();
+        string[] itemIds = Content.Session.Items.Select(i => i.Item.Id).ToArray();
         IReadOnlyList<QuestItemDto> items = QuestEdits.Items(quest, which);
 
         for (int i = 0; i < items.Count; i++)
@@ -459,7 +459,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
             // Any NPC whose Vendor field is this list's id counts as selling it.
             string soldBy = string.Join(", ",
-                                        Content.Session.Npcs.Where(n => n.Dto.Vendor == vendor.Id).Select(n => n.Dto.Name));
+                                        Content.Session.Npcs.Where(n => n.Npc.Vendor == vendor.Id).Select(n => n.Npc.Name));
             Widgets.TextDisabled(soldBy.Length == 0
                                      ? "No NPC sells it yet (Content > NPCs > Sells from)."
                                      : "Sold by: " + soldBy);
@@ -467,7 +467,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             VendorItems(path, vendor);
         }
 
-        ImGui.SeparatorText("New vendor list");
+        Widgets.SeparatorText("New vendor list");
         ImGui.SetNextItemWidth(160f);
         InputText("Id##newvendor", ref _newVendorId, 48);
         Tooltip("Lowercase snake_case, e.g. training_field_goods. Saved as content/vendors/<id>.json.");

@@ -21,9 +21,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The cast's rank table and per-rank forms.</summary>
     private void RankTable(string path, AbilityDto ability)
     {
-        ImGui.SeparatorText("Ranks (learned from the class's trainer)");
-        ProgressionDto progression = Content.Session.Progression.Dto;
-        int? classLevel = AbilityEdits.ClassLevel(Content.Session.Classes.Select(c => c.Dto), ability.Id);
+        Widgets.SeparatorText("Ranks (learned from the class's trainer)");
+        ProgressionDto progression = Content.Session.Progression.Progression;
+        int? classLevel = AbilityEdits.ClassLevel(Content.Session.Classes.Select(c => c.Class), ability.Id);
         IReadOnlyList<AbilityRankDto>? ranks = ability.Ranks;
         if (ranks is null)
         {
@@ -137,9 +137,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             move,
             ability.MinRange,
             ability.Range,
-            Content.Session.PlayerDefaults.Dto.AttackRange);
+            Content.Session.PlayerDefaults.Player.AttackRange);
 
-        ImGui.SeparatorText("On arrival (lands on the target)");
+        Widgets.SeparatorText("On arrival (lands on the target)");
         // A missing arrival list is drawn the same as an empty one.
         IReadOnlyList<AbilityEffectDto> arrivals = move.OnArrival ?? Array.Empty<AbilityEffectDto>();
         if (arrivals.Count == 0)
@@ -185,7 +185,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                 AbilityEdits.EffectFields(
                     arrival,
                     ability,
-                    Content.Session.Companions.Select(c => c.Dto.Id).ToList()),
+                    Content.Session.Companions.Select(c => c.Companion.Id).ToList()),
                 changed => AbilityEdits.SetArrival(ability, index, at, changed));
             string auraPreview = AbilityEdits.AuraPreview(arrival);
             if (auraPreview.Length > 0)
@@ -366,7 +366,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// </summary>
     private void RulesForm()
     {
-        ImGui.SeparatorText("Weariness: healing received shrinks the longer a duel's fight lasts");
+        Widgets.SeparatorText("Weariness: healing received shrinks the longer a duel's fight lasts");
         // The form is drawn only when both the path and the DTO are present; otherwise the Create
         // button is offered.
         if (Content.Session.Weariness is var (path, dto) && path is not null && dto is not null)
@@ -477,9 +477,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
         }
 
-        ImGui.SeparatorText("New tree");
+        Widgets.SeparatorText("New tree");
         // Only classes without a tree can get a new one, so a class never gets two trees.
-        var needing = Content.Session.Classes.Select(c => c.Dto.Id)
+        var needing = Content.Session.Classes.Select(c => c.Class.Id)
             .Where(id => !trees.Any(t => t.Dto.Id == id))
             .ToArray();
         if (needing.Length == 0)
@@ -537,7 +537,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
     private void TalentPaths(string path, TalentTreeDto tree)
     {
-        ImGui.SeparatorText("Paths");
+        Widgets.SeparatorText("Paths");
         for (int i = 0; i < tree.Paths.Count; i++)
         {
             if (i > 0)
@@ -598,7 +598,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     private void PathTalents(string path, TalentTreeDto tree, int pathIndex)
     {
         TalentPathDto palettePath = tree.Paths[pathIndex];
-        ImGui.SeparatorText($"Talents of {palettePath.Name}");
+        Widgets.SeparatorText($"Talents of {palettePath.Name}");
         for (int i = 0; i < palettePath.Talents.Count; i++)
         {
             TalentDto talent = palettePath.Talents[i];

@@ -7,13 +7,9 @@ using ImGuiNET;
 using Microsoft.Xna.Framework;
 using Renvevik.Client.Editor;
 using Renvevik.Client.Input;
-using Renvevik.Content.Abilities;
-using Renvevik.Content.Combat;
-using Renvevik.Content.Content;
 using Renvevik.Content.Editing;
 using Renvevik.Content.Typed;
 using Renvevik.Sim;
-using Renvevik.Sim.Combat;
 using Renvevik.WorldApi;
 using Vector2 = System.Numerics.Vector2;
 using Vector4 = System.Numerics.Vector4;
@@ -69,9 +65,9 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     private string _newTreeClassId = string.Empty;
     private string _addChangeAbilityId = string.Empty;
     /// <summary>
-    /// Level -1 and a null draft mark that no tree has been saved yet; no real level is negative.
+    /// Version -1 and a null saved tree mark that no tree has been read yet; no real version is negative.
     /// </summary>
-    private (string Class, int Level, TalentTreeDto Draft) _savedTree = (string.Empty, -1, null!);
+    private (string Path, int Version, TalentTreeDto? Saved) _savedTree = (string.Empty, -1, null);
     private string _newMobMessage;
     private string _newClassMessage;
     private string _newAbilityMessage;
@@ -230,7 +226,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
     private void ContentToolbar()
     {
-        ImGui.SeparatorText("Content (/content)");
+        Widgets.SeparatorText("Content (/content)");
         ContentEditSession session = Content.Session;
         IReadOnlyList<string> unsaved = session.UnsavedFiles;
 
@@ -281,7 +277,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         ImGui.SetNextWindowSize(new Vector2(380f, MathF.Max(300f, display.Y - 260f)), ImGuiCond.FirstUseEver);
         Widgets.Begin("Commands", ImGuiWindowFlags.None);
 
-        ImGui.SeparatorText("Place (content, saved with Save)");
+        Widgets.SeparatorText("Place (content, saved with Save)");
         MobCombo("Mob##place", () => _editor.SpawnMobId, id => _editor.SpawnMobId = id);
         ImGui.SameLine();
         if (Widgets.Button("Place spawn"))
@@ -310,7 +306,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         Widgets.TextDisabled("Click the ground (Shift+click places more). Drag markers to move.");
         Widgets.TextDisabled("Del deletes the selection; R / Shift+R turns a prop or an NPC.");
 
-        ImGui.SeparatorText("Dev commands (not saved)");
+        Widgets.SeparatorText("Dev commands (not saved)");
         if (Widgets.Button("Spawn mob at next click"))
             _editor.BeginSpawn();
         ImGui.SameLine();
@@ -455,8 +451,8 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         if (_editor.Dev.PendingCommands > 0)
             Widgets.TextDisabled($"{_editor.Dev.PendingCommands} command(s) waiting for the next tick.");
 
-        ImGui.SeparatorText("Log");
-        ImGui.BeginChild("log", new Vector2(0f, 0f), ImGuiChildFlags.Borders);
+        Widgets.SeparatorText("Log");
+        ImGui.BeginChild("log", new Vector2(0f, 0f), true);
         foreach (string line in _editor.Log)
         {
             // Lines are colored by matching text. The checks are ordinal and case-sensitive, so

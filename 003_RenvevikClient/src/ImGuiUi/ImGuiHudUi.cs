@@ -54,6 +54,13 @@ internal sealed partial class ImGuiHudUi : IDisposable
     {
     }
 
+    /// <summary>The HUD over a renderer of its own.</summary>
+    public ImGuiHudUi(ImGuiRenderer renderer, HudController hud)
+    {
+        _renderer = renderer;
+        _hud = hud;
+    }
+
     /// <summary>Draws one frame of the interface.</summary>
     public void Draw(Microsoft.Xna.Framework.GameTime gameTime, IWorld world, Func<Vector3, Vector2?> toScreen, Vector3 eye)
     {
@@ -662,6 +669,43 @@ internal sealed partial class ImGuiHudUi : IDisposable
     /// <summary>
     /// The open corpse's contents: a list of names to click, or take all.
     /// </summary>
+    /// <summary>The spirit screen: release, the wait for the automatic return, and a raise offer to answer.</summary>
+    private void DeathWindow(IWorld world, Vector2 display)
+    {
+        _deathOpen = world.Death is not null;
+        if (world.Death is not { } death)
+        {
+            return;
+        }
+
+        ImGui.SetNextWindowPos(new Vector2(display.X * 0.5f, display.Y * 0.3f), ImGuiCond.Always, new Vector2(0.5f, 0.5f));
+        Widgets.Begin("You died###death", InputWindow);
+        Widgets.BeginDisabled(!death.CanRelease);
+        if (Widgets.Button(DeathText.ReleaseButton(death)))
+        {
+            HudController.Release(world);
+        }
+
+        Widgets.EndDisabled();
+        Widgets.Text(DeathText.AutoReturn(death));
+        if (death.RaiseOffered)
+        {
+            Widgets.Text(DeathText.Offer(HudController.RaiserName(world, death)));
+            if (Widgets.Button("Accept###raiseyes"))
+            {
+                HudController.AnswerRaise(world, true);
+            }
+
+            ImGui.SameLine();
+            if (Widgets.Button("Decline###raiseno"))
+            {
+                HudController.AnswerRaise(world, false);
+            }
+        }
+
+        ImGui.End();
+    }
+
     private void LootWindow(IWorld world, Vector2 display)
     {
         // The open flag is kept whether or not content is loaded, so the mouse still goes to the
@@ -825,9 +869,9 @@ internal sealed partial class ImGuiHudUi : IDisposable
             var marker = listing.Standing switch
             {
                 QuestStanding.Ready => QuestMarker.ReadyToTurnIn,
-                QuestStanding.InProgress => QuestMarker.OnTheWayToTurnIn,
-                QuestStanding.TooLow => QuestMarker.TooLowToStart,
-                _ => QuestMarker.ReadyToStart
+                QuestStanding.InProgress => QuestMarker.InProgress,
+                QuestStanding.AvailableLow => QuestMarker.AvailableLow,
+                _ => QuestMarker.Available
             };
             var paint = HudController.MarkerColor(marker);
             Colored(new Vector4(paint.R, paint.G, paint.B, 1f),
@@ -918,7 +962,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
                     case TrainingState.Known:
                         Widgets.TextDisabled(name + "  (known)");
                         break;
-                    case TrainingState.CanLearn:
+                    case TrainingState.Learnable:
                         if (Widgets.Button(string.Create(CultureInfo.InvariantCulture, $"Learn###learn{row.Ability}_{row.Rank}")))
                         {
                             world.Learn(row.Ability, row.Rank);
@@ -999,7 +1043,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
             _ => def.OfferText
         });
         ImGui.PopTextWrapPos();
-        if (standing == QuestStanding.TooLow)
+        if (standing == QuestStanding.AvailableLow)
         {
             Widgets.TextDisabled("This quest is far below your level.");
         }
@@ -1027,7 +1071,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
         ImGui.Separator();
         // A quest too low to matter can still be accepted; only the warning line sets it apart
         // from an ordinary offer.
-        if (standing is QuestStanding.Offered or QuestStanding.TooLow)
+        if (standing is QuestStanding.Available or QuestStanding.AvailableLow)
         {
             if (Widgets.Button("Accept###acceptquest"))
             {
@@ -1187,7 +1231,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
             ImGui.PushStyleColor(ImGuiCol.Text, Ink);
             ImGui.PushStyleColor(ImGuiCol.TextDisabled, InkFaded);
             ImGui.BeginChild("###questdetails",
-                new Vector2(ImGui.GetFontSize() * 26f, 0), ImGuiChildFlags.Border | ImGuiChildFlags.AutoResizeY);
+                new Vector2(ImGui.GetFontSize() * 26f, 0), true);
             // A wrap position of zero wraps at the child's right edge, the fixed 26-font-size
             // width.
             ImGui.PushTextWrapPos(0f);
@@ -1779,7 +1823,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
         if (world.Inventory is { } bags)
         {
             ImGui.Separator();
-            for (var slot = EquipSlot.Head; slot <= EquipSlot.Hands; slot++)
+            for (var slot = EquipSlot.Head; slot <= EquipSlot.Feet; slot++)
             {
                 // Equipment slots are laid two to a row: a slot whose number minus one is odd
                 // joins the row of the one before it.
@@ -1819,7 +1863,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
         }
 
         ImGui.TextUnformatted(HudController.MoneyText(bags));
-        for (var bag = 0; bag < InventoryView.MaxSlots(InventoryArea.Bag); bag++)
+        for (var bag = 0; bag < InventoryView.MaxSlots(InventoryArea.BagSlots); bag++)
         {
             if (bag > 0)
             {
@@ -1834,11 +1878,11 @@ internal sealed partial class ImGuiHudUi : IDisposable
         Places(world, bags, InventoryArea.Backpack);
 
         // Whatever bags are carried, each with its name, size and places.
-        for (var container = 0; container < InventoryView.MaxSlots(InventoryArea.Bag); container++)
+        for (var container = 0; container < InventoryView.MaxSlots(InventoryArea.BagSlots); container++)
         {
             // Carried containers are taken to be consecutive areas starting at Bag0, one for each
             // bag slot.
-            var area = (InventoryArea)((int)InventoryArea.Bag0 + container);
+            var area = (InventoryArea)((int)InventoryArea.Bag1 + container);
             // An empty bag slot has no places and is skipped; so is every bag while content is not
             // loaded.
             if (bags.SlotCount(area) == 0 || _hud.Content is not { } content)
@@ -1898,7 +1942,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
         // container shows no name.
         var label = def is not null
             ? ButtonText(def.Name, stack.Count)
-            : slot.Area == InventoryArea.Bag ? $"Bag {slot.Index + 1}"
+            : slot.Area == InventoryArea.BagSlots ? $"Bag {slot.Index + 1}"
                 : slot.IsContainer ? string.Empty : name;
         var tint = def is null ? new Vector4(0.45f, 0.45f, 0.45f, 1f) : QualityColor(def.Quality);
 

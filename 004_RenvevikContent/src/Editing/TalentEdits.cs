@@ -606,6 +606,13 @@ public static class TalentEdits
         return talent with { Changes = changes };
     }
 
+    /// <summary><paramref name="talent" /> with its passive replaced by <paramref name="passive" />.</summary>
+    public static TalentDto SetPassive(TalentDto talent, TalentPassiveDto passive)
+    {
+        ArgumentNullException.ThrowIfNull(talent);
+        return talent with { Passive = passive };
+    }
+
     /// <summary>
     /// <paramref name="talent" /> with its change row <paramref name="index" /> replaced by <paramref name="row" />,
     /// propagating a changed <c>number</c> or <c>perRank</c> to the talent's other entries (one change, every row).
