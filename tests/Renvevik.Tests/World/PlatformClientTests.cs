@@ -7,7 +7,7 @@ namespace Renvevik.Tests.World;
 /// <summary>PlatformClient through an HttpMessageHandler that answers in place of the login server.</summary>
 public class PlatformClientTests
 {
-    private sealed class Answers(Func<HttpRequestMessage, (HttpStatusCode Status, string Json)> answer) : HttpMessageHandler
+    internal sealed class Answers(Func<HttpRequestMessage, (HttpStatusCode Status, string Json)> answer) : HttpMessageHandler
     {
         public readonly List<string> Paths = [];
 
@@ -22,7 +22,7 @@ public class PlatformClientTests
         }
     }
 
-    private const string Token = """{"accessToken":"a","accessTokenExpiresInSeconds":900,"refreshToken":"r","username":"ash","isAdmin":false}""";
+    internal const string Token = """{"accessToken":"a","accessTokenExpiresInSeconds":900,"refreshToken":"r","username":"ash","isAdmin":false}""";
 
     private static PlatformClient Client(Answers handler) => new(new Uri("http://127.0.0.1:5080/"), handler);
 
