@@ -552,7 +552,10 @@ public sealed partial class NetWorld : IWorld, IWorldClock, IEntityView, IPlayer
     {
         if (State == ConnectionState.Disconnected) return;
         State = ConnectionState.Disconnected;
-        DisconnectReason ??= item.LocalReason;
+        // A realm that refuses or closes the connection says why in a notice; its words come first.
+        DisconnectReason ??= item.Data is { } data && Notice.TryRead(data) is { Message.Length: > 0 } notice
+            ? notice.Message
+            : item.LocalReason;
         End = item.End;
     }
 

@@ -61,7 +61,8 @@ public class NetWorldTests
         var transport = new LoopTransport();
         var world = new NetWorld(Content, "other-hash", "Ash", transport);
         transport.Incoming.Add(new TransportEvent(TransportEventKind.Disconnected,
-            LocalReason: "This realm runs other content.", End: ConnectionEnd.Refused));
+            new Notice(22, NoticeReason.ContentMismatch, "This realm runs other content.").ToBytes(),
+            "The realm refused the connection.", ConnectionEnd.Refused));
         world.Update(TimeSpan.FromMilliseconds(50));
         Assert.Equal(ConnectionState.Disconnected, world.State);
         Assert.Equal(ConnectionEnd.Refused, world.End);

@@ -1,0 +1,242 @@
+// A stand-in for the realm server (not the real one, which is not part of this project): it
+// listens with LiteNetLib on 127.0.0.1:7777 (--port) and runs the project's own Simulation on
+// content/ for everyone connected, as LocalWorld does for one player. The connect payload is read
+// with Handshake: a wrong version or content hash is refused with the Protocol's Notice; a dev
+// name (with its faction) or a join ticket from the login stand-in (TicketStore, unused and not
+// expired) is let in. What clients send goes into the simulation through WireMapping.ToSim; what
+// it computes goes back in the Protocol's messages, built with WireMapping.ToWire and written
+// with WireFormat.Write. GM commands are refused.
+// Start: dotnet run --project stubs/RealmServer [-- --port 7777 --content DIR --tickets DIR]
+using System.Diagnostics;
+using System.Net;
+using LiteNetLib;
+using Renvevik.Content;
+using Renvevik.Protocol;
+using Renvevik.Sim;
+using Renvevik.Stubs;
+
+const ushort Version = 22;
+const string RealmName = "Dev Realm";
+var port = TicketStore.IntSetting(args, "--port", 7777);
+var contentRoot = TicketStore.Setting(args, "--content", ContentPaths.FindContentRoot(AppContext.BaseDirectory));
+var tickets = new TicketStore(TicketStore.Setting(args, "--tickets", TicketStore.DefaultFolder));
+var content = SimContentLoader.LoadFromFolder(contentRoot);
+var hash = ContentHash.Compute(contentRoot);
+var realm = new RealmStandIn(new Simulation(1, content, new WorldRules(RealmType.PvE, true)));
+
+var listener = new EventBasedNetListener();
+var net = new NetManager(listener) { ChannelsCount = 2, IPv6Enabled = false, AutoRecycle = true, DisconnectTimeout = 10000 };
+
+listener.ConnectionRequestEvent += request =>
+{
+    var payload = request.Data.GetRemainingBytes();
+    void Refuse(NoticeReason reason, string message) => request.Reject(new Notice(Version, reason, message).ToBytes());
+    if (!Handshake.TryReadHeader(payload, out var version)) { Refuse(NoticeReason.Unknown, "That is not a Renvevik client."); return; }
+    if (version != Version) { Refuse(NoticeReason.VersionMismatch, $"This realm speaks version {Version}; update your client."); return; }
+    if (!Handshake.TryReadHello(payload, out var hello, out var error)) { Refuse(NoticeReason.Unknown, "Bad hello: " + error); return; }
+    if (hello!.ContentHash != hash) { Refuse(NoticeReason.ContentMismatch, "This realm runs other game data; run the same version as the realm."); return; }
+
+    string name;
+    string? faction;
+    if (hello.JoinTicket is not null)
+    {
+        if (tickets.Take(hello.JoinTicket, DateTimeOffset.UtcNow) is not { } taken)
+        {
+            Refuse(NoticeReason.Unknown, "The join ticket is unknown, used or expired; enter the world again.");
+            return;
+        }
+        name = taken.Fields["name"] ?? "Player";
+        faction = taken.Fields["faction"];
+    }
+    else if (!string.IsNullOrWhiteSpace(hello.DevName))
+    {
+        name = hello.DevName.Trim();
+        faction = hello.DevFaction ?? content.FindFaction("oathbound")?.Id;
+    }
+    else
+    {
+        Refuse(NoticeReason.Unknown, "Join with a ticket from the login server, or a dev name.");
+        return;
+    }
+    if (faction is not null && content.FindFaction(faction) is null) { Refuse(NoticeReason.Unknown, $"There is no faction '{faction}'."); return; }
+    realm.Join(request.Accept(), name, faction);
+};
+listener.NetworkReceiveEvent += (peer, reader, _, _) => realm.Receive(peer, reader.GetRemainingBytes());
+listener.PeerDisconnectedEvent += (peer, _) => realm.Leave(peer);
+
+if (!net.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, port)) { Console.Error.WriteLine($"Port {port} is taken."); return 1; }
+Console.WriteLine($"Realm stand-in on 127.0.0.1:{port}, content {hash[..12]}.");
+var clock = Stopwatch.StartNew();
+long ticks = 0;
+while (true)
+{
+    net.PollEvents();
+    if (clock.Elapsed >= TimeSpan.FromMilliseconds(50) * (ticks + 1))
+    {
+        realm.Tick();
+        ticks++;
+    }
+    Thread.Sleep(2);
+}
+
+/// <summary>The simulation and the players on it, and what goes back to each of them.</summary>
+internal sealed class RealmStandIn(Simulation sim)
+{
+    private sealed class Player(NetPeer peer, int entityId, string name)
+    {
+        public NetPeer Peer { get; } = peer;
+        public int EntityId { get; } = entityId;
+        public string Name { get; } = name;
+        public readonly List<SimInput> Inputs = [];
+        public readonly List<SimAction> Actions = [];
+        public uint LastSequence;
+        public int SheetVersion = -1, InventoryVersion = -2, QuestVersion = -1;
+        public InventoryView? Inventory;
+        public QuestLogView? QuestLog;
+        public int OpenCorpse, OpenVendor;
+        public byte[]? LastLoot, LastVendor;
+    }
+
+    private readonly Dictionary<int, Player> _players = [];
+    private readonly List<EntitySnapshot> _entities = [];
+    private readonly List<BuybackEntry> _buyback = [];
+
+    public void Join(NetPeer peer, string name, string? faction)
+    {
+        var entityId = sim.SpawnPlayer(null, faction);
+        var player = _players[peer.Id] = new Player(peer, entityId, name);
+        var body = sim.GetEntity(entityId);
+        Send(player, MessageType.Welcome, new Welcome
+        {
+            EntityId = entityId, RealmName = "Dev Realm", Tick = sim.Tick, TickRate = Simulation.TickRate,
+            CharacterName = name, Faction = (byte)body.Faction, ServerId = "dev", RealmType = sim.Rules.RealmType,
+        });
+        // Everyone learns everyone's name.
+        var names = new WireEntityNames { Names = _players.Values.Select(p => new WireEntityName { Id = p.EntityId, Name = p.Name }).ToArray() };
+        foreach (var each in _players.Values) Send(each, MessageType.EntityNames, names);
+        Console.WriteLine($"{name} joined as entity {entityId}.");
+    }
+
+    public void Leave(NetPeer peer)
+    {
+        if (!_players.Remove(peer.Id, out var player)) return;
+        sim.RemovePlayer(player.EntityId);
+        Console.WriteLine($"{player.Name} left.");
+    }
+
+    public void Receive(NetPeer peer, byte[] packet)
+    {
+        if (!_players.TryGetValue(peer.Id, out var player) || !WireFormat.TryPeekType(packet, out var type)) return;
+        switch (type)
+        {
+            case MessageType.InputBatch when WireFormat.TryRead<InputBatch>(packet, type, WireLimits.MaxClientPacketBytes, out var batch, out _):
+                foreach (var input in batch.Inputs.Where(i => i is not null && i.Sequence > player.LastSequence).OrderBy(i => i.Sequence))
+                {
+                    player.Inputs.Add(WireMapping.ToSim(input, player.EntityId));
+                    player.LastSequence = input.Sequence;
+                }
+                break;
+            case MessageType.ActionBatch when WireFormat.TryRead<ActionBatch>(packet, type, WireLimits.MaxClientPacketBytes, out var actions, out _):
+                foreach (var action in actions.Actions.Where(a => a is not null))
+                {
+                    try { player.Actions.Add(WireMapping.ToSim(action, player.EntityId)); }
+                    catch (ArgumentException) { }
+                }
+                break;
+            case MessageType.Say when WireFormat.TryRead<WireSay>(packet, type, WireLimits.MaxClientPacketBytes, out var say, out _):
+                var text = FactionSpeech.Clean(say.Text ?? string.Empty);
+                var kind = say.Yell ? ChatKind.Yell : ChatKind.Say;
+                if (text.Length is 0 or > 120) break;
+                var at = sim.GetEntity(player.EntityId).Position;
+                foreach (var listener in _players.Values.Where(l =>
+                             System.Numerics.Vector3.Distance(sim.GetEntity(l.EntityId).Position, at) <= FactionSpeech.RangeOf(kind)))
+                    Send(listener, MessageType.ChatLine, new WireChatLine { SpeakerId = player.EntityId, Kind = kind, Text = text }, chat: true);
+                break;
+            case MessageType.GmCommand:
+                Send(player, MessageType.ChatLine, new WireChatLine { Kind = ChatKind.System, Text = "GM commands are refused on this realm." }, chat: true);
+                break;
+        }
+    }
+
+    public void Tick()
+    {
+        // Each player's inputs of this tick, oldest first; the simulation keeps the newest of each.
+        var inputs = _players.Values.SelectMany(p => p.Inputs).ToArray();
+        var actions = _players.Values.SelectMany(p => p.Actions).ToArray();
+        foreach (var player in _players.Values) { player.Inputs.Clear(); player.Actions.Clear(); }
+        sim.Step(inputs, [], actions);
+
+        sim.CopyEntities(_entities);
+        var events = new EventBatch { Tick = sim.Tick, Events = sim.Events.Select(e => WireMapping.ToWire(in e)).ToArray() };
+        foreach (var player in _players.Values)
+        {
+            var self = sim.GetEntity(player.EntityId);
+            Send(player, MessageType.Snapshot, new Snapshot
+            {
+                Tick = sim.Tick,
+                LastAppliedSequence = player.LastSequence,
+                Self = WireMapping.ToSelf(in self, 0),
+                Others = _entities.Where(e => e.Id != player.EntityId).Select(e => WireMapping.ToWire(in e,
+                    e.MobId is { Length: > 0 } mob ? IndexOf(sim.Content.Mobs, m => m.Id == mob) : 0,
+                    e.NpcId is { } npc ? sim.Content.NpcNumber(npc) : 0, sim.Tick)).ToArray(),
+            }, sequenced: true);
+            foreach (var e in sim.Events.Where(e => e.TargetId == player.EntityId))
+            {
+                if (e.Kind == SimEventKind.LootOpened) player.OpenCorpse = e.SourceId;
+                if (e.Kind == SimEventKind.NpcTalked) player.OpenVendor = e.SourceId;
+            }
+            // The windows go before the events, so a client reading "loot opened" already holds the loot.
+            SendState(player, self);
+            if (events.Events.Length > 0) Send(player, MessageType.EventBatch, events);
+        }
+    }
+
+    // The character sheet, the bags, the quest log and the open loot and vendor windows, each when it changed.
+    private void SendState(Player player, EntitySnapshot self)
+    {
+        int id = player.EntityId;
+        if (self.SheetVersion != player.SheetVersion && sim.TryGetCharacterSheet(id, out var sheet))
+        {
+            player.SheetVersion = self.SheetVersion;
+            var abilities = Enumerable.Range(1, sim.Content.Abilities.Count).Select(n => (byte)sim.KnownRank(id, n)).ToArray();
+            Send(player, MessageType.CharacterSheet, WireMapping.ToWire(in sheet, abilities, sim.TalentRanksOf(id)?[1..]));
+        }
+        if (self.InventoryVersion != player.InventoryVersion && sim.TryGetInventory(id, out var bags))
+        {
+            player.InventoryVersion = self.InventoryVersion;
+            Send(player, MessageType.InventoryState, WireMapping.ToWire(bags, player.Inventory));
+            player.Inventory = bags;
+        }
+        if (self.QuestVersion != player.QuestVersion && sim.TryGetQuestLog(id, out var log))
+        {
+            player.QuestVersion = self.QuestVersion;
+            foreach (var message in WireMapping.ToWire(log, player.QuestLog)) Send(player, MessageType.QuestLog, message);
+            player.QuestLog = log;
+        }
+        if (player.OpenCorpse != 0 && sim.TryGetLoot(player.OpenCorpse, id, out var loot))
+            SendIfChanged(player, MessageType.LootWindow, WireMapping.ToWire(loot), ref player.LastLoot);
+        if (player.OpenVendor != 0)
+        {
+            sim.CopyBuyback(id, _buyback);
+            SendIfChanged(player, MessageType.VendorWindow, WireMapping.ToWire(player.OpenVendor, _buyback), ref player.LastVendor);
+        }
+    }
+
+    private static int IndexOf<T>(IReadOnlyList<T> list, Func<T, bool> match)
+    {
+        for (int i = 0; i < list.Count; i++) if (match(list[i])) return i + 1;
+        return 0;
+    }
+
+    private static void SendIfChanged<T>(Player player, MessageType type, T message, ref byte[]? last)
+    {
+        var packet = WireFormat.Write(type, message);
+        if (last is not null && packet.AsSpan().SequenceEqual(last)) return;
+        last = packet;
+        player.Peer.Send(packet, 0, DeliveryMethod.ReliableOrdered);
+    }
+
+    private static void Send<T>(Player player, MessageType type, T message, bool sequenced = false, bool chat = false) =>
+        player.Peer.Send(WireFormat.Write(type, message), chat ? (byte)1 : (byte)0,
+            sequenced ? DeliveryMethod.Sequenced : DeliveryMethod.ReliableOrdered);
+}
