@@ -179,6 +179,41 @@ public class LocalWorldTests
     }
 
     [Fact]
+    public void AbilitiesOnTheBarStrikeTheTargetAndSpendTheResource()
+    {
+        var world = NewWorld();
+        Run(world, 5);
+        var boar = world.Entities.First(e => e.Kind == EntityKind.Mob && !e.IsCompanion);
+        world.Send(new TeleportCommand(world.LocalPlayerId!.Value, new GroundPoint(boar.Position.X - 1.5f, boar.Position.Z)));
+        Run(world, 5);
+        world.SetMoveIntent(Vector2.Zero, MathF.PI / 2);
+        world.SelectTarget(boar.Id);
+        int KeyOf(string id) => world.ActionBar.Single(slot => slot.Number == Content.AbilityNumber(id)).Key;
+
+        world.UseAbility(KeyOf("cleave"));
+        Run(world, 5);
+        Assert.True(world.Entities.Single(e => e.Id == boar.Id).Health < boar.MaxHealth);
+
+        var resource = world.Resource!.Value.Value;
+        Run(world, 30);
+        world.UseAbility(KeyOf("searing_vow"));
+        Run(world, 40);
+        Assert.True(world.Resource!.Value.Value < resource);
+    }
+
+    [Fact]
+    public void TheClassCallsItsCompanionFromTheActionBar()
+    {
+        var world = NewWorld();
+        Run(world, 5);
+        var key = world.ActionBar.Single(slot => slot.Number == Content.AbilityNumber("call_hound")).Key;
+        world.UseAbility(key);
+        Run(world, 10);
+        Assert.NotNull(world.CompanionId);
+        Assert.Equal(CompanionStance.Guarding, world.Stance);
+    }
+
+    [Fact]
     public void ADeadPlayerReleasesToTheSpiritPoint()
     {
         var world = NewWorld();
