@@ -13,7 +13,8 @@ public class ProgramTests
     private static (int Code, string Error) Run(params string[] args)
     {
         // The crash log and preferences go to a throwaway folder.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "renvevik-data"));
+        var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "renvevik-data")).FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         var error = new StringWriter();
         var before = Console.Error;
         Console.SetError(error);
