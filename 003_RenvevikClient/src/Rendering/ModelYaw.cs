@@ -29,9 +29,11 @@ public sealed class ModelYaw
             float step = TurnRate * deltaTime;
             _yaw[entity.Id] = MathF.Abs(turn) <= step ? entity.Facing : yaw + MathF.Sign(turn) * step;
         }
-        // Bodies that left the view are forgotten.
-        foreach (int id in _yaw.Keys.Where(id => !_seen.Contains(id)).ToList())
-            _yaw.Remove(id);
+        // Bodies that left the view are forgotten. Every body seen has a yaw by now, so the counts
+        // differ only when some yaw belongs to a body no longer there.
+        if (_yaw.Count != _seen.Count)
+            foreach (int id in _yaw.Keys.Where(id => !_seen.Contains(id)).ToList())
+                _yaw.Remove(id);
     }
 
     /// <summary>The yaw to draw <paramref name="id"/> at; its facing when it has not been seen yet.</summary>
