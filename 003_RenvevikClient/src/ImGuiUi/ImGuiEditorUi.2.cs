@@ -349,7 +349,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                 "the later numbers, so the mob assumes the gear players wear by then). Change them as you like.");
         }
 
-        Widgets.SeparatorText("New mob kind");
+        ImGui.SeparatorText("New mob kind");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newmob", ref _newMobId, 48);
         Tooltip("Lowercase snake_case, e.g. marsh_biter. Saved as content/mobs/<id>.json. Can't be changed later in the editor.");
@@ -471,7 +471,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The "New class" form: a fresh class file (then duplicate the rest among the list's buttons above).</summary>
     private void NewClass(IReadOnlyList<(string Path, ClassDto Document)> classes)
     {
-        Widgets.SeparatorText("New class");
+        ImGui.SeparatorText("New class");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newclass", ref _newClassId, 48);
         Tooltip("Lowercase snake_case, e.g. vowblade. Saved as content/classes/<id>.json. Can't be changed " +
@@ -522,7 +522,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The class's starter kit, editable: worn where it can be, else in the backpack when handed out.</summary>
     private void StartingItemList(string path, ClassDto cls)
     {
-        Widgets.SeparatorText("Starter kit (given once to a new character: worn where it can be, the rest in the backpack)");
+        ImGui.SeparatorText("Starter kit (given once to a new character: worn where it can be, the rest in the backpack)");
 
         for (var i = 0; i < cls.StartingItems.Count; i++)
         {

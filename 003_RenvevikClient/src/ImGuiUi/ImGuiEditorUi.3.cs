@@ -58,7 +58,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
 
             if (dto.Kind is "weapon" or "armor" or "bag")
             {
-                Widgets.SeparatorText("Only for (none ticked: every class)");
+                ImGui.SeparatorText("Only for (none ticked: every class)");
                 foreach (var (_, klass) in Content.Session.Classes)
                 {
                     // A null class list counts as no restriction, so every box starts unticked.
@@ -75,7 +75,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
             ItemPreview(dto);
         }
 
-        Widgets.SeparatorText("New item");
+        ImGui.SeparatorText("New item");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newitem", ref _newItemId, 48);
         Tooltip("Lowercase snake_case, e.g. reedgnaw_tooth. Saved as content/items/<id>.json. Can't be changed later in the editor.");
@@ -102,7 +102,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
 
     private void MobAbilities(string path, MobDto mob)
     {
-        Widgets.SeparatorText("Abilities (first ready one first)");
+        ImGui.SeparatorText("Abilities (first ready one first)");
         // A mob with no ability list is treated the same as one with an empty list.
         var abilities = mob.Abilities ?? [];
         if (abilities.Count == 0)
@@ -204,7 +204,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
             LootPreviewPanel(table);
         }
 
-        Widgets.SeparatorText("New loot table");
+        ImGui.SeparatorText("New loot table");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newloot", ref _newLootId, 48);
         Tooltip("Lowercase snake_case, e.g. marsh_biter_common. Saved as content/loot/<id>.json.");
@@ -229,7 +229,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
     /// share a group's single roll.</summary>
     private void LootEntries(string path, LootTableDto table, string[] itemIds)
     {
-        Widgets.SeparatorText("Entries (each drops on its own chance)");
+        ImGui.SeparatorText("Entries (each drops on its own chance)");
         var entryFields = LootEdits.EntryFields(itemIds);
         for (var i = 0; i < table.Entries.Count; i++)
         {
@@ -258,7 +258,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
 
     private void LootGroups(string path, LootTableDto table, string[] itemIds)
     {
-        Widgets.SeparatorText("Groups (each gives exactly one of its items)");
+        ImGui.SeparatorText("Groups (each gives exactly one of its items)");
         var groupItemFields = LootEdits.GroupItemFields(itemIds);
         for (var g = 0; g < table.Groups.Count; g++)
         {
@@ -340,7 +340,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi
     /// <summary>Rolls the table 1,000 times, the way kills would.</summary>
     private void LootPreviewPanel(LootTableDto table)
     {
-        Widgets.SeparatorText("Preview");
+        ImGui.SeparatorText("Preview");
         // Item ids are mapped to their stack sizes for the validator. ToDictionary throws if two
         // items share an id.
         var stackSizes = Content.Session.Items.ToDictionary(i => i.Item2.Id, i => (int?)i.Item2.StackSize, StringComparer.Ordinal);

@@ -89,7 +89,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
         }
 
-        Widgets.SeparatorText("New NPC");
+        ImGui.SeparatorText("New NPC");
         ImGui.SetNextItemWidth(160f);
         InputText("Id##newnpc", ref _newNpcId, 48);
         Tooltip("Lowercase snake_case, e.g. peddler. Saved as content/npcs/<id>.json.");
@@ -207,7 +207,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
                 Widgets.TextColored(Error, problem);
             }
 
-            Widgets.SeparatorText("Chains");
+            ImGui.SeparatorText("Chains");
 
             foreach (QuestChainRow row in QuestEdits.Chains(quests.Select(q => q.Dto)))
             {
@@ -232,7 +232,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
         }
 
-        Widgets.SeparatorText("New quest");
+        ImGui.SeparatorText("New quest");
         ImGui.SetNextItemWidth(160f);
         InputText("Id##newquest", ref _newQuestId, 48);
         Tooltip("Lowercase snake_case, e.g. reedgnaw_cull. Saved as content/quests/<id>.json."
@@ -284,7 +284,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The objective list: its fields, reorder, remove, and add one of a chosen kind.</summary>
     private void QuestObjectives(string path, QuestDto quest, IReadOnlyList<string> npcIds)
     {
-        Widgets.SeparatorText("Objectives");
+        ImGui.SeparatorText("Objectives");
 
         string[] mobIds = Content.Session.Mobs.Select(m => m.Mob.Id).ToArray();
         string[] itemIds = Content.Session.Items.Select(i => i.Item.Id).ToArray();
@@ -352,7 +352,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>One reward or accept list: its entries, remove, and add from the item list.</summary>
     private void QuestItems(string path, QuestDto quest, QuestItemList which, string title)
     {
-        Widgets.SeparatorText(title);
+        ImGui.SeparatorText(title);
 
         string[] itemIds = Content.Session.Items.Select(i => i.Item.Id).ToArray();
         IReadOnlyList<QuestItemDto> items = QuestEdits.Items(quest, which);
@@ -467,7 +467,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             VendorItems(path, vendor);
         }
 
-        Widgets.SeparatorText("New vendor list");
+        ImGui.SeparatorText("New vendor list");
         ImGui.SetNextItemWidth(160f);
         InputText("Id##newvendor", ref _newVendorId, 48);
         Tooltip("Lowercase snake_case, e.g. training_field_goods. Saved as content/vendors/<id>.json.");

@@ -16,7 +16,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The vendor's window: the items in its order, each with its own optional price, then a combo to add one.</summary>
     private void VendorItems(string path, VendorDto vendor)
     {
-        Widgets.SeparatorText("Items (in the window's order)");
+        ImGui.SeparatorText("Items (in the window's order)");
         var catalogue = Content.Session.Items;
         var catalogueIds = catalogue.Select(i => i.Item2.Id).ToArray();
         var prices = VendorEdits.Prices(catalogue.Select(i => i.Item2));
@@ -122,7 +122,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The item's tooltip as the game shows it, or the validator's problems with it.</summary>
     private void ItemPreview(ItemDto item)
     {
-        Widgets.SeparatorText("Preview");
+        ImGui.SeparatorText("Preview");
         var knows = TryProgression()?.MaxLevel;
         var problems = ItemValidator.Problems(item, knows, Content.Session.Classes.Select(c => c.Item2.Id).ToHashSet(StringComparer.Ordinal)).ToArray();
         // The item is only mapped and previewed once it has no problems; mapping an invalid item
@@ -168,7 +168,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The class's abilities, each with its slot and key, plus the combo to add one.</summary>
     private void ClassAbilityList(string path, ClassDto cls)
     {
-        Widgets.SeparatorText("Abilities (slots 1-24: keys 1-9, 0, -, =, then Shift+ the same)");
+        ImGui.SeparatorText("Abilities (slots 1-24: keys 1-9, 0, -, =, then Shift+ the same)");
         for (var i = 0; i < cls.Abilities.Count; i++)
         {
             var entry = cls.Abilities[i];
@@ -238,7 +238,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
         }
 
-        Widgets.SeparatorText("New ability");
+        ImGui.SeparatorText("New ability");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newability", ref _newAbilityId, 48);
         Tooltip("Lowercase snake_case, e.g. shoulder_check. Saved as content/abilities/<id>.json. Can't be changed later in the editor.");
@@ -256,7 +256,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>Each effect of the ability: a combo to change its kind, its fields, and its place in the order.</summary>
     private void EffectList(string path, AbilityDto ability)
     {
-        Widgets.SeparatorText("Effects (in order)");
+        ImGui.SeparatorText("Effects (in order)");
         for (var i = 0; i < ability.Effects.Count; i++)
         {
             var entry = ability.Effects[i];

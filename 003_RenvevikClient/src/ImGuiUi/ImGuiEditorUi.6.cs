@@ -21,7 +21,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>The cast's rank table and per-rank forms.</summary>
     private void RankTable(string path, AbilityDto ability)
     {
-        Widgets.SeparatorText("Ranks (learned from the class's trainer)");
+        ImGui.SeparatorText("Ranks (learned from the class's trainer)");
         ProgressionDto progression = Content.Session.Progression.Progression;
         int? classLevel = AbilityEdits.ClassLevel(Content.Session.Classes.Select(c => c.Class), ability.Id);
         IReadOnlyList<AbilityRankDto>? ranks = ability.Ranks;
@@ -139,7 +139,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             ability.Range,
             Content.Session.PlayerDefaults.Player.AttackRange);
 
-        Widgets.SeparatorText("On arrival (lands on the target)");
+        ImGui.SeparatorText("On arrival (lands on the target)");
         // A missing arrival list is drawn the same as an empty one.
         IReadOnlyList<AbilityEffectDto> arrivals = move.OnArrival ?? Array.Empty<AbilityEffectDto>();
         if (arrivals.Count == 0)
@@ -366,7 +366,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// </summary>
     private void RulesForm()
     {
-        Widgets.SeparatorText("Weariness: healing received shrinks the longer a duel's fight lasts");
+        ImGui.SeparatorText("Weariness: healing received shrinks the longer a duel's fight lasts");
         // The form is drawn only when both the path and the DTO are present; otherwise the Create
         // button is offered.
         if (Content.Session.Weariness is var (path, dto) && path is not null && dto is not null)
@@ -477,7 +477,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
         }
 
-        Widgets.SeparatorText("New tree");
+        ImGui.SeparatorText("New tree");
         // Only classes without a tree can get a new one, so a class never gets two trees.
         var needing = Content.Session.Classes.Select(c => c.Class.Id)
             .Where(id => !trees.Any(t => t.Dto.Id == id))
@@ -537,7 +537,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
     private void TalentPaths(string path, TalentTreeDto tree)
     {
-        Widgets.SeparatorText("Paths");
+        ImGui.SeparatorText("Paths");
         for (int i = 0; i < tree.Paths.Count; i++)
         {
             if (i > 0)
@@ -598,7 +598,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     private void PathTalents(string path, TalentTreeDto tree, int pathIndex)
     {
         TalentPathDto palettePath = tree.Paths[pathIndex];
-        Widgets.SeparatorText($"Talents of {palettePath.Name}");
+        ImGui.SeparatorText($"Talents of {palettePath.Name}");
         for (int i = 0; i < palettePath.Talents.Count; i++)
         {
             TalentDto talent = palettePath.Talents[i];

@@ -19,7 +19,7 @@ internal sealed partial class ImGuiEditorUi
         TalentTreeDto with(TalentDto changed) => TalentEdits.SetTalent(tree, pathIndex, index, changed);
 
         // one form per kind: a passive can't be a new ability, a change is many rows (ADR-0061)
-        Widgets.SeparatorText("Talent " + t.Name);
+        ImGui.SeparatorText("Talent " + t.Name);
         Fields(path, $"{path}#talent{pathIndex}.{index}", t, TalentEdits.TalentFields(t, TalentEdits.Earlier(tree, pathIndex, t.Tier),
             abilityIds), result => with(result), savedIn);
 
@@ -159,12 +159,12 @@ internal sealed partial class ImGuiEditorUi
         Widgets.EndDisabled();
         Tooltip("Its new characters start where your character stands now.");
 
-        Widgets.SeparatorText("Hostile to");
+        ImGui.SeparatorText("Hostile to");
         var hostileTo = FactionEdits.HostileTo(faction.Id, ids);
         Widgets.Text(hostileTo.Count == 0 ? "No other faction." : string.Join(", ", hostileTo));
         Widgets.TextDisabled("The rule, not a setting: every other faction, never its own (ADR-0043).");
 
-        Widgets.SeparatorText("Guards (mobs of this faction)");
+        ImGui.SeparatorText("Guards (mobs of this faction)");
         // Built once per frame and shared, so the guard list and the free-mob list come from the
         // same snapshot.
         var mobs = new System.Collections.ObjectModel.Collection<MobDto>(Content.Session.Mobs.Select(m => m.Item2).ToList());
@@ -193,7 +193,7 @@ internal sealed partial class ImGuiEditorUi
             if (Widgets.Button("Add guard")) Content.SetGuard(_addGuardId, faction.Id);
         }
 
-        Widgets.SeparatorText("Spirit points (edited in the zone)");
+        ImGui.SeparatorText("Spirit points (edited in the zone)");
         var sp = FactionEdits.SpiritPoints(faction.Id, Content.Session.Zones.Select(z => z.Item2));
         Widgets.TextDisabled(sp.Count == 0 ? "None." : string.Join(", ", sp.Select(s => s.Item2)));
 
@@ -201,7 +201,7 @@ internal sealed partial class ImGuiEditorUi
             Widgets.TextColored(Error, p.Message);
 
         // A new faction of its own (ADR-0060)
-        Widgets.SeparatorText("New faction");
+        ImGui.SeparatorText("New faction");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newfaction", ref _newFactionId, 32);
         Tooltip("Lowercase snake_case, at most 32 characters. Saved as content/factions/<id>.json. Can't be changed later: saved characters hold it.");
@@ -247,13 +247,13 @@ internal sealed partial class ImGuiEditorUi
             CompanionAbilities(path, companion);
             CompanionPreview(companion);
 
-            Widgets.SeparatorText("Validator");
+            ImGui.SeparatorText("Validator");
             var yours = Content.Problems.Where(p => p.RelativePath == path).ToArray();
             if (yours.Length == 0) Widgets.TextDisabled("This companion passes the content rules.");
             foreach (var issue in yours) Widgets.TextColored(Error, issue.Message);
         }
 
-        Widgets.SeparatorText("New companion");
+        ImGui.SeparatorText("New companion");
         ImGui.SetNextItemWidth(160);
         Widgets.InputText("Id##newcompanion", ref _newCompanionId, 48);
         Tooltip("Lowercase snake_case, e.g. fen_hound. Saved as content/companions/<id>.json. Can't be changed later in the editor. Needs a summon ability to be whistled.");
@@ -285,7 +285,7 @@ internal sealed partial class ImGuiEditorUi
     /// it fights when in range; a self one always.</summary>
     private void CompanionAbilities(string path, CompanionDto companion)
     {
-        Widgets.SeparatorText("Abilities (first ready one first)");
+        ImGui.SeparatorText("Abilities (first ready one first)");
         var built = companion.Abilities ?? [];
         if (built.Count == 0) Widgets.TextDisabled("None: it only swings.");
         for (var i = 0; i < built.Count; i++)
@@ -321,7 +321,7 @@ internal sealed partial class ImGuiEditorUi
     /// <summary>The companion's numbers at one level of one owner class (ADR-0051), or a note when the content can't build them.</summary>
     private void CompanionPreview(CompanionDto companion)
     {
-        Widgets.SeparatorText("Preview");
+        ImGui.SeparatorText("Preview");
         var classIds = Content.Session.Classes.Select(c => c.Item2.Id).ToArray();
         // Without a class there is no owner to preview against, so the section shows only its
         // heading.

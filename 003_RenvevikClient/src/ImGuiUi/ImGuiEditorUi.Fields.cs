@@ -177,7 +177,7 @@ internal sealed partial class ImGuiEditorUi
         var (path, progression) = Content.Session.Progression;
         Widgets.TextDisabled(path + (Content.Session.IsUnsaved(path) ? "  (unsaved)" : string.Empty));
         Form(path, progression, ContentForms.Progression);
-        Widgets.SeparatorText("Gear guideline");
+        ImGui.SeparatorText("Gear guideline");
         Form(path, progression, ContentForms.GearGuideline);
     }
 

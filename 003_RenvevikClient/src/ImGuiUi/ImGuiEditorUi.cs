@@ -226,7 +226,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
     private void ContentToolbar()
     {
-        Widgets.SeparatorText("Content (/content)");
+        ImGui.SeparatorText("Content (/content)");
         ContentEditSession session = Content.Session;
         IReadOnlyList<string> unsaved = session.UnsavedFiles;
 
@@ -277,7 +277,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         ImGui.SetNextWindowSize(new Vector2(380f, MathF.Max(300f, display.Y - 260f)), ImGuiCond.FirstUseEver);
         Widgets.Begin("Commands", ImGuiWindowFlags.None);
 
-        Widgets.SeparatorText("Place (content, saved with Save)");
+        ImGui.SeparatorText("Place (content, saved with Save)");
         MobCombo("Mob##place", () => _editor.SpawnMobId, id => _editor.SpawnMobId = id);
         ImGui.SameLine();
         if (Widgets.Button("Place spawn"))
@@ -306,7 +306,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         Widgets.TextDisabled("Click the ground (Shift+click places more). Drag markers to move.");
         Widgets.TextDisabled("Del deletes the selection; R / Shift+R turns a prop or an NPC.");
 
-        Widgets.SeparatorText("Dev commands (not saved)");
+        ImGui.SeparatorText("Dev commands (not saved)");
         if (Widgets.Button("Spawn mob at next click"))
             _editor.BeginSpawn();
         ImGui.SameLine();
@@ -451,8 +451,8 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         if (_editor.Dev.PendingCommands > 0)
             Widgets.TextDisabled($"{_editor.Dev.PendingCommands} command(s) waiting for the next tick.");
 
-        Widgets.SeparatorText("Log");
-        ImGui.BeginChild("log", new Vector2(0f, 0f), true);
+        ImGui.SeparatorText("Log");
+        ImGui.BeginChild("log", new Vector2(0f, 0f), ImGuiChildFlags.Borders);
         foreach (string line in _editor.Log)
         {
             // Lines are colored by matching text. The checks are ordinal and case-sensitive, so

@@ -1231,7 +1231,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
             ImGui.PushStyleColor(ImGuiCol.Text, Ink);
             ImGui.PushStyleColor(ImGuiCol.TextDisabled, InkFaded);
             ImGui.BeginChild("###questdetails",
-                new Vector2(ImGui.GetFontSize() * 26f, 0), true);
+                new Vector2(ImGui.GetFontSize() * 26f, 0), ImGuiChildFlags.Borders | ImGuiChildFlags.AutoResizeY);
             // A wrap position of zero wraps at the child's right edge, the fixed 26-font-size
             // width.
             ImGui.PushTextWrapPos(0f);

@@ -132,9 +132,9 @@ internal sealed class ImGuiRenderer : IDisposable
         ImGuiIOPtr io = ImGui.GetIO();
         switch (key)
         {
-            case Keys.LeftControl or Keys.RightControl: io.AddKeyEvent(ImGuiKey.ImGuiMod_Ctrl, down); break;
-            case Keys.LeftShift or Keys.RightShift: io.AddKeyEvent(ImGuiKey.ImGuiMod_Shift, down); break;
-            case Keys.LeftAlt or Keys.RightAlt: io.AddKeyEvent(ImGuiKey.ImGuiMod_Alt, down); break;
+            case Keys.LeftControl or Keys.RightControl: io.AddKeyEvent(ImGuiKey.ModCtrl, down); break;
+            case Keys.LeftShift or Keys.RightShift: io.AddKeyEvent(ImGuiKey.ModShift, down); break;
+            case Keys.LeftAlt or Keys.RightAlt: io.AddKeyEvent(ImGuiKey.ModAlt, down); break;
         }
         if (KeyOf(key) is { } imguiKey) io.AddKeyEvent(imguiKey, down);
     }
@@ -194,7 +194,7 @@ internal sealed class ImGuiRenderer : IDisposable
         int vertexAt = 0, indexAt = 0;
         for (int n = 0; n < drawData.CmdListsCount; n++)
         {
-            ImDrawListPtr list = drawData.CmdListsRange[n];
+            ImDrawListPtr list = drawData.CmdLists[n];
             fixed (byte* vertexDestination = &_vertexData[vertexAt * DrawVertDeclaration.Size])
             fixed (byte* indexDestination = &_indexData[indexAt * sizeof(ushort)])
             {
@@ -228,7 +228,7 @@ internal sealed class ImGuiRenderer : IDisposable
         indexAt = 0;
         for (int n = 0; n < drawData.CmdListsCount; n++)
         {
-            ImDrawListPtr list = drawData.CmdListsRange[n];
+            ImDrawListPtr list = drawData.CmdLists[n];
             for (int c = 0; c < list.CmdBuffer.Size; c++)
             {
                 ImDrawCmdPtr command = list.CmdBuffer[c];

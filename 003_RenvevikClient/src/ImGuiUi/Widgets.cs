@@ -40,13 +40,6 @@ internal static class Widgets
 
     public static void Text(string text) => ImGui.TextUnformatted(text);
 
-    /// <summary>A separator line with a heading under it.</summary>
-    public static void SeparatorText(string text)
-    {
-        ImGui.Separator();
-        ImGui.TextUnformatted(text);
-    }
-
     public static void TextColored(Vector4 color, string text)
     {
         ImGui.PushStyleColor(ImGuiCol.Text, color);
