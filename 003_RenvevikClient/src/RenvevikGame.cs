@@ -229,7 +229,8 @@ internal sealed class RenvevikGame : Game
         bool keysOn = _input.Active && !WantsKeyboard;
         // With the keyboard claimed, every key reads as up, so no movement, bar key or shortcut
         // reacts while typing.
-        KeyboardState keys = keysOn ? _input.Keyboard : default;
+        KeyboardState realKeys = _input.Keyboard;
+        KeyboardState keys = keysOn ? realKeys : default;
         MouseState mouse = _input.Mouse;
 
         bool Pressed(Keys key) => keysOn && _keyPresses.Pressed(key, keys.IsKeyDown(key), _previousKeys.IsKeyDown(key));
@@ -362,7 +363,7 @@ internal sealed class RenvevikGame : Game
 
         // The previous states are kept before keys is cleared, so edge detection next frame sees
         // the real keyboard even in editor fly mode.
-        _previousKeys = keys;
+        _previousKeys = realKeys;
         _previousMouse = mouse;
         _keyPresses.EndFrame();
 

@@ -1060,8 +1060,8 @@ internal sealed class HudController
             return FriendlyBlue;
         }
 
-        // Non-NPCs with no relation colour stay white; only NPCs are coloured by difficulty.
-        return e.Kind != EntityKind.Npc ? White : ColorOf(world.DifficultyOf(e.Level));
+        // Non-mobs with no relation colour stay white; only mobs are coloured by difficulty.
+        return e.Kind != EntityKind.Mob ? White : ColorOf(world.DifficultyOf(e.Level));
     }
 
     /// <summary>
@@ -1101,7 +1101,7 @@ internal sealed class HudController
     {
         ArgumentNullException.ThrowIfNull(world);
         // The no-XP note is only shown for NPCs the world rates Easy for the player's level.
-        var noXp = target.Kind == EntityKind.Npc && world.DifficultyOf(target.Level) == LevelDifficulty.Gray;
+        var noXp = target.Kind == EntityKind.Mob && world.DifficultyOf(target.Level) == LevelDifficulty.Gray;
         return
         [
             $"{NameOf(target, world.LocalPlayerId)}",
@@ -1691,7 +1691,7 @@ internal sealed class HudController
         return target.Kind switch
         {
             EntityKind.Player => relation == FactionRelation.Hostile,
-            EntityKind.Npc => !target.IsCompanion && relation != FactionRelation.Friendly,
+            EntityKind.Mob => !target.IsCompanion && relation != FactionRelation.Friendly,
             _ => false
         };
     }
@@ -1730,8 +1730,8 @@ internal sealed class HudController
                 continue;
             }
 
-            // NPCs without a faction get no nameplate unless they are companions.
-            if (e.Kind == EntityKind.Player || (e.Kind == EntityKind.Npc && (e.Faction != 0 || e.IsCompanion)))
+            // Mobs without a faction get no nameplate unless they are companions.
+            if (e.Kind == EntityKind.Player || (e.Kind == EntityKind.Mob && (e.Faction != 0 || e.IsCompanion)))
             {
                 var relation = RelationOf(world, e) switch
                 {

@@ -1823,11 +1823,11 @@ internal sealed partial class ImGuiHudUi : IDisposable
         if (world.Inventory is { } bags)
         {
             ImGui.Separator();
-            for (var slot = EquipSlot.Head; slot <= EquipSlot.Feet; slot++)
+            for (var slot = EquipSlot.Weapon; slot <= EquipSlot.Feet; slot++)
             {
                 // Equipment slots are laid two to a row: a slot whose number minus one is odd
                 // joins the row of the one before it.
-                if (slot != EquipSlot.Head && ((int)slot - 1) % 2 == 1)
+                if (slot != EquipSlot.Weapon && ((int)slot - 1) % 2 == 1)
                 {
                     ImGui.SameLine();
                 }

@@ -10,7 +10,8 @@ namespace Renvevik.Client.ImGuiUi;
 /// <summary>
 /// ImGui drawn through MonoGame. Each renderer keeps an ImGui context of its own, fed from the
 /// game's input; a frame is laid out between <see cref="BeforeLayout"/> and
-/// <see cref="AfterLayout"/>, which draws it.
+/// <see cref="AfterLayout"/>, which draws it. The context gets only the keys and text of the
+/// frames it is drawn: those that came while it was not drawn are dropped.
 /// </summary>
 internal sealed class ImGuiRenderer : IDisposable
 {
@@ -32,6 +33,8 @@ internal sealed class ImGuiRenderer : IDisposable
     private byte[] _vertexData = [];
     private byte[] _indexData = [];
     private int _lastScroll;
+    private readonly List<Action<ImGuiIOPtr>> _pendingKeys = [];
+    private TimeSpan? _lastLayout;
 
     public ImGuiRenderer(Game game, IInputSource input)
     {
@@ -46,8 +49,7 @@ internal sealed class ImGuiRenderer : IDisposable
         {
             // Tab and the control characters travel as keys, not text.
             if (char.IsControl(c)) return;
-            Activate();
-            ImGui.GetIO().AddInputCharacter(c);
+            _pendingKeys.Add(io => io.AddInputCharacter(c));
         };
         input.KeyDown += key => OnKey(key, true);
         input.KeyUp += key => OnKey(key, false);
@@ -89,6 +91,16 @@ internal sealed class ImGuiRenderer : IDisposable
         io.DisplaySize = new System.Numerics.Vector2(_device.PresentationParameters.BackBufferWidth,
             _device.PresentationParameters.BackBufferHeight);
         io.DisplayFramebufferScale = System.Numerics.Vector2.One;
+        // Keys and text are handed on only if this context was drawn in the frame before, else
+        // they came while another screen had the keyboard, and the keys it saw held are let go.
+        if (_lastLayout != gameTime.TotalGameTime - gameTime.ElapsedGameTime)
+        {
+            _pendingKeys.Clear();
+            io.ClearInputKeys();
+        }
+        foreach (Action<ImGuiIOPtr> key in _pendingKeys) key(io);
+        _pendingKeys.Clear();
+        _lastLayout = gameTime.TotalGameTime;
         MouseState mouse = _input.Mouse;
         io.AddFocusEvent(_input.Active);
         io.AddMousePosEvent(mouse.X, mouse.Y);
@@ -128,15 +140,16 @@ internal sealed class ImGuiRenderer : IDisposable
     private void OnKey(Keys key, bool down)
     {
         if (key == Keys.Tab && TabBelongsToGame?.Invoke() == true) return;
-        Activate();
-        ImGuiIOPtr io = ImGui.GetIO();
-        switch (key)
+        _pendingKeys.Add(io =>
         {
-            case Keys.LeftControl or Keys.RightControl: io.AddKeyEvent(ImGuiKey.ModCtrl, down); break;
-            case Keys.LeftShift or Keys.RightShift: io.AddKeyEvent(ImGuiKey.ModShift, down); break;
-            case Keys.LeftAlt or Keys.RightAlt: io.AddKeyEvent(ImGuiKey.ModAlt, down); break;
-        }
-        if (KeyOf(key) is { } imguiKey) io.AddKeyEvent(imguiKey, down);
+            switch (key)
+            {
+                case Keys.LeftControl or Keys.RightControl: io.AddKeyEvent(ImGuiKey.ModCtrl, down); break;
+                case Keys.LeftShift or Keys.RightShift: io.AddKeyEvent(ImGuiKey.ModShift, down); break;
+                case Keys.LeftAlt or Keys.RightAlt: io.AddKeyEvent(ImGuiKey.ModAlt, down); break;
+            }
+            if (KeyOf(key) is { } imguiKey) io.AddKeyEvent(imguiKey, down);
+        });
     }
 
     private static ImGuiKey? KeyOf(Keys key) => key switch

@@ -28,6 +28,16 @@ public class HudAndEditorTests
     }
 
     [Fact]
+    public void ABoarIsRingedHostileAndTheVendorIsNot()
+    {
+        var world = NewWorld();
+        Run(world, 5);
+        var boar = world.Entities.First(e => e.Kind == EntityKind.Mob && !e.IsCompanion);
+        Assert.True(HudController.IsHostileRing(world, boar));
+        Assert.False(HudController.IsHostileRing(world, world.Entities.Single(e => e.Name == "Hella the Trader")));
+    }
+
+    [Fact]
     public void TheEditorKillsTheSelectedMobAndAppliesASavedEditToTheWorld()
     {
         var root = TestContent.Copy();
