@@ -48,6 +48,27 @@ public class FrontendTests
     }
 
     [Fact]
+    public async Task OnceSignedInTheDevRealmIsJoinedFromTheRealmList()
+    {
+        var frontend = Frontend(new Answers(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/v1/auth/login" => (HttpStatusCode.OK, Token),
+            "/v1/realms" => (HttpStatusCode.OK, Realms),
+            _ => (HttpStatusCode.NotFound, "{}"),
+        }));
+        frontend.Username = "ash";
+        frontend.Password = "a long phrase";
+        frontend.SubmitLogin();
+        await frontend.WaitAsync();
+        Assert.Equal(FrontendScreen.Realms, frontend.Screen);
+
+        frontend.PlayDevRealm();
+        Assert.Equal(FrontendScreen.Joining, frontend.Screen);
+        Assert.Equal(FrontendChoice.DevRealm, frontend.TakeChoice());
+        Assert.Equal("ash", frontend.Session!.Username);
+    }
+
+    [Fact]
     public async Task ARefusedSignInStaysOnTheLoginScreenWithTheServersReason()
     {
         var frontend = Frontend(new Answers(_ => (HttpStatusCode.Unauthorized,
