@@ -901,8 +901,9 @@ internal sealed class EditorController : IDisposable
         // carries one forward.
         _drag = null;
 
-        // Entities are not content, so they are picked but never dragged.
-        if (!Selection.IsContent || PointOf(Selection) is not { } point)
+        // Only what has a spot on the ground is dragged: placements, the player spawn and the
+        // zone corner. Entities are picked but never dragged.
+        if (PointOf(Selection) is not { } point)
         {
             return;
         }

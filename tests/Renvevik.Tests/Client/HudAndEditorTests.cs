@@ -4,6 +4,7 @@ using Renvevik.Content;
 using Renvevik.Content.Editing;
 using Renvevik.Sim;
 using Renvevik.World.Local;
+using Microsoft.Xna.Framework.Input;
 using static Renvevik.Tests.World.LocalWorldTests;
 
 namespace Renvevik.Tests.Client;
@@ -55,5 +56,25 @@ public class HudAndEditorTests
         Assert.Equal(1, world.ReloadCount);
         Assert.True(editor.Content.Save());
         Assert.Equal("Tusked Boar", SimContentLoader.LoadFromFolder(root).Mobs.Single(m => m.Id == "boar").Name);
+    }
+
+    [Fact]
+    public void DraggingThePlayerSpawnFlagMovesItInTheZone()
+    {
+        var root = TestContent.Copy();
+        var editor = new EditorController(new LocalWorld(SimContentLoader.LoadFromFolder(root), 1, null, "oathbound"),
+            ContentEditSession.Open(root));
+        var spawn = editor.Content.Zone!.PlayerSpawn;
+        MouseState Mouse(int x, ButtonState left) => new(x, 100, 0, left, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        MouseState down = Mouse(100, ButtonState.Pressed), moved = Mouse(200, ButtonState.Pressed), up = Mouse(200, ButtonState.Released);
+        void Frame(MouseState mouse, MouseState previous, float x, float z) => editor.Update(
+            new EditorInput(default, _ => false, mouse, previous, true, new System.Numerics.Vector3(x, 20f, z), -System.Numerics.Vector3.UnitY, 0.05f),
+            (_, _) => null);
+
+        Frame(down, up, spawn.X, spawn.Z);
+        Frame(moved, down, spawn.X + 3f, spawn.Z + 2f);
+        Frame(up, moved, spawn.X + 3f, spawn.Z + 2f);
+        Assert.Equal(spawn.X + 3f, editor.Content.Zone!.PlayerSpawn.X, 2);
+        Assert.Equal(spawn.Z + 2f, editor.Content.Zone!.PlayerSpawn.Z, 2);
     }
 }
