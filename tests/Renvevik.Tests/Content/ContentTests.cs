@@ -48,4 +48,8 @@ public class ContentTests
         var mob = reloaded.Mobs.Single(m => m.Id == "boar");
         Assert.Equal(("Tusked Boar", 55), (mob.Name, mob.Combat.MaxHealth));
     }
+
+    [Fact]
+    public void TheGamesContentOpensInTheEditorWithNothingUnsaved() =>
+        Assert.Empty(ContentEditSession.Open(TestContent.Root).UnsavedFiles);
 }

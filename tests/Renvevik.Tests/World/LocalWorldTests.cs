@@ -202,7 +202,7 @@ public class LocalWorldTests
     }
 
     [Fact]
-    public void TheClassCallsItsCompanionFromTheActionBar()
+    public void TheClassCallsItsCompanionFromTheActionBarAndSendsItAway()
     {
         var world = NewWorld();
         Run(world, 5);
@@ -211,6 +211,11 @@ public class LocalWorldTests
         Run(world, 10);
         Assert.NotNull(world.CompanionId);
         Assert.Equal(CompanionStance.Guarding, world.Stance);
+
+        Run(world, 30);
+        world.UseAbility(world.ActionBar.Single(slot => slot.Number == Content.AbilityNumber("dismiss_hound")).Key);
+        Run(world, 10);
+        Assert.Null(world.CompanionId);
     }
 
     [Fact]
@@ -222,6 +227,8 @@ public class LocalWorldTests
         Run(world, 5);
         Assert.NotNull(world.Death);
         for (var i = 0; i < 100 && world.Death is { CanRelease: false }; i++) Run(world, 5);
+        // Release can be pressed while the automatic return is still to come.
+        Assert.True(world.Death!.Value.AutoReturnTicksLeft > 0);
         world.ReleaseSpirit();
         Run(world, 10);
         Assert.Null(world.Death);
