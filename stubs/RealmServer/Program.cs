@@ -5,7 +5,8 @@
 // name (with its faction) or a join ticket from the login stand-in (TicketStore, unused and not
 // expired) is let in. What clients send goes into the simulation through WireMapping.ToSim; what
 // it computes goes back in the Protocol's messages, built with WireMapping.ToWire and written
-// with WireFormat.Write. GM commands are refused.
+// with WireFormat.Write. GM commands are refused. How many players it holds is written into the
+// tickets folder, for the login stand-in's realm line.
 // Start: dotnet run --project stubs/RealmServer [-- --port 7777 --content DIR --tickets DIR]
 using System.Diagnostics;
 using System.Net;
@@ -22,7 +23,8 @@ var contentRoot = TicketStore.Setting(args, "--content", ContentPaths.FindConten
 var tickets = new TicketStore(TicketStore.Setting(args, "--tickets", TicketStore.DefaultFolder));
 var content = SimContentLoader.LoadFromFolder(contentRoot);
 var hash = ContentHash.Compute(contentRoot);
-var realm = new RealmStandIn(new Simulation(1, content, new WorldRules(RealmType.PvE, true)));
+var realm = new RealmStandIn(new Simulation(1, content, new WorldRules(RealmType.PvE, true)), tickets);
+tickets.Players = 0;
 
 var listener = new EventBasedNetListener();
 var net = new NetManager(listener) { ChannelsCount = 2, IPv6Enabled = false, AutoRecycle = true, DisconnectTimeout = 10000 };
@@ -80,7 +82,7 @@ while (true)
 }
 
 /// <summary>The simulation and the players on it, and what goes back to each of them.</summary>
-internal sealed class RealmStandIn(Simulation sim)
+internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
 {
     private sealed class Player(NetPeer peer, int entityId, string name)
     {
@@ -105,6 +107,8 @@ internal sealed class RealmStandIn(Simulation sim)
     {
         var entityId = sim.SpawnPlayer(null, faction);
         var player = _players[peer.Id] = new Player(peer, entityId, name);
+        // The login stand-in reads how full the realm is from the shared folder.
+        tickets.Players = _players.Count;
         var body = sim.GetEntity(entityId);
         Send(player, MessageType.Welcome, new Welcome
         {
@@ -121,6 +125,7 @@ internal sealed class RealmStandIn(Simulation sim)
     {
         if (!_players.Remove(peer.Id, out var player)) return;
         sim.RemovePlayer(player.EntityId);
+        tickets.Players = _players.Count;
         Console.WriteLine($"{player.Name} left.");
     }
 

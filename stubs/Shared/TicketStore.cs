@@ -2,7 +2,9 @@
 // two stand-ins share join tickets through. The login stand-in writes one file per ticket, named
 // by JoinTickets.StoreKey and holding JoinTicketRecord's fields (plus the character's name,
 // faction and class); the realm stand-in takes a ticket by reading and deleting its file, so a
-// ticket is used once, and refuses it past JoinTickets.Lifetime.
+// ticket is used once, and refuses it past JoinTickets.Lifetime. The realm stand-in also writes
+// there how many players it holds, which, with the tickets not yet used, is how full the login
+// stand-in finds the realm.
 using System.Globalization;
 using Renvevik.Protocol.Platform;
 
@@ -26,11 +28,52 @@ public sealed class TicketStore(string folder)
     {
         if (!JoinTickets.IsWellFormed(ticket)) return null;
         var path = PathOf(ticket!);
+        var taken = Read(path, now);
+        try
+        {
+            File.Delete(path);
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+        return taken;
+    }
+
+    /// <summary>The tickets handed out and neither used nor expired.</summary>
+    public int Outstanding(DateTimeOffset now) => Directory.Exists(folder)
+        ? Directory.EnumerateFiles(folder, "*.ticket").Count(path => Read(path, now) is not null)
+        : 0;
+
+    /// <summary>How many players the realm stand-in holds, as it wrote it last; 0 before it has.</summary>
+    public int Players
+    {
+        get
+        {
+            try
+            {
+                return int.Parse(File.ReadAllText(PlayersPath), CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is IOException or FormatException)
+            {
+                return 0;
+            }
+        }
+        set
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(PlayersPath, value.ToString(CultureInfo.InvariantCulture));
+        }
+    }
+
+    private string PlayersPath => Path.Combine(folder, "realm-players");
+
+    private static (JoinTicketRecord Record, IReadOnlyDictionary<string, string?> Fields)? Read(string path, DateTimeOffset now)
+    {
         string[] lines;
         try
         {
             lines = File.ReadAllLines(path);
-            File.Delete(path);
         }
         catch (IOException)
         {
