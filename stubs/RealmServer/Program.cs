@@ -3,9 +3,13 @@
 // content/ for everyone connected, as LocalWorld does for one player. The connect payload is read
 // with Handshake: a wrong version or content hash is refused with the Protocol's Notice; a dev
 // name (with its faction) or a join ticket from the login stand-in (TicketStore, unused and not
-// expired) is let in. What clients send goes into the simulation through WireMapping.ToSim; what
+// expired) is let in, a ticket's character as the class the ticket names. What clients send goes
+// into the simulation through WireMapping.ToSim, each player's inputs in order, one a tick; what
 // it computes goes back in the Protocol's messages, built with WireMapping.ToWire and written
-// with WireFormat.Write. GM commands are refused. How many players it holds is written into the
+// with WireFormat.Write: to each player a snapshot of itself (with its auras and its duel), of
+// the others, and of its target's target and auras; the events, where those addressed to one
+// side of a duel go to that player only; the sheet, bags, quest log and open windows as they
+// change. GM commands are refused. How many players it holds is written into the
 // tickets folder, for the login stand-in's realm line.
 // Start: dotnet run --project stubs/RealmServer [-- --port 7777 --content DIR --tickets DIR]
 using System.Diagnostics;
@@ -39,7 +43,7 @@ listener.ConnectionRequestEvent += request =>
     if (hello!.ContentHash != hash) { Refuse(NoticeReason.ContentMismatch, "This realm runs other game data; run the same version as the realm."); return; }
 
     string name;
-    string? faction;
+    string? faction, classId = null;
     if (hello.JoinTicket is not null)
     {
         if (tickets.Take(hello.JoinTicket, DateTimeOffset.UtcNow) is not { } taken)
@@ -49,6 +53,7 @@ listener.ConnectionRequestEvent += request =>
         }
         name = taken.Fields["name"] ?? "Player";
         faction = taken.Fields["faction"];
+        classId = taken.Fields.GetValueOrDefault("class");
     }
     else if (!string.IsNullOrWhiteSpace(hello.DevName))
     {
@@ -61,7 +66,7 @@ listener.ConnectionRequestEvent += request =>
         return;
     }
     if (faction is not null && content.FindFaction(faction) is null) { Refuse(NoticeReason.Unknown, $"There is no faction '{faction}'."); return; }
-    realm.Join(request.Accept(), name, faction);
+    realm.Join(request.Accept(), name, faction, classId);
 };
 listener.NetworkReceiveEvent += (peer, reader, _, _) => realm.Receive(peer, reader.GetRemainingBytes());
 listener.PeerDisconnectedEvent += (peer, _) => realm.Leave(peer);
@@ -89,9 +94,9 @@ internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
         public NetPeer Peer { get; } = peer;
         public int EntityId { get; } = entityId;
         public string Name { get; } = name;
-        public readonly List<SimInput> Inputs = [];
+        public readonly Queue<(uint Sequence, SimInput Input)> Inputs = new();
         public readonly List<SimAction> Actions = [];
-        public uint LastSequence;
+        public uint LastReceived, LastApplied;
         public int SheetVersion = -1, InventoryVersion = -2, QuestVersion = -1;
         public InventoryView? Inventory;
         public QuestLogView? QuestLog;
@@ -102,10 +107,13 @@ internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
     private readonly Dictionary<int, Player> _players = [];
     private readonly List<EntitySnapshot> _entities = [];
     private readonly List<BuybackEntry> _buyback = [];
+    private readonly List<AuraView> _auras = [];
 
-    public void Join(NetPeer peer, string name, string? faction)
+    public void Join(NetPeer peer, string name, string? faction, string? classId)
     {
-        var entityId = sim.SpawnPlayer(null, faction);
+        // A character of a class enters as that class, as LocalWorld spawns one.
+        var entityId = sim.SpawnPlayer(classId is null ? null
+            : new PlayerRestore(sim.Content.Zone.Id, sim.Content.Zone.PlayerSpawn, 0f, int.MaxValue, false, classId), faction);
         var player = _players[peer.Id] = new Player(peer, entityId, name);
         // The login stand-in reads how full the realm is from the shared folder.
         tickets.Players = _players.Count;
@@ -135,10 +143,10 @@ internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
         switch (type)
         {
             case MessageType.InputBatch when WireFormat.TryRead<InputBatch>(packet, type, WireLimits.MaxClientPacketBytes, out var batch, out _):
-                foreach (var input in batch.Inputs.Where(i => i is not null && i.Sequence > player.LastSequence).OrderBy(i => i.Sequence))
+                foreach (var input in batch.Inputs.Where(i => i is not null && i.Sequence > player.LastReceived).OrderBy(i => i.Sequence))
                 {
-                    player.Inputs.Add(WireMapping.ToSim(input, player.EntityId));
-                    player.LastSequence = input.Sequence;
+                    player.Inputs.Enqueue((input.Sequence, WireMapping.ToSim(input, player.EntityId)));
+                    player.LastReceived = input.Sequence;
                 }
                 break;
             case MessageType.ActionBatch when WireFormat.TryRead<ActionBatch>(packet, type, WireLimits.MaxClientPacketBytes, out var actions, out _):
@@ -165,22 +173,37 @@ internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
 
     public void Tick()
     {
-        // Each player's inputs of this tick, oldest first; the simulation keeps the newest of each.
-        var inputs = _players.Values.SelectMany(p => p.Inputs).ToArray();
+        // One input a tick of each player, the oldest not yet applied: the simulation keeps one
+        // input per entity a step, so two in a tick would drop one.
+        var inputs = new List<SimInput>();
+        foreach (var player in _players.Values)
+        {
+            if (!player.Inputs.TryDequeue(out var next)) continue;
+            inputs.Add(next.Input);
+            player.LastApplied = next.Sequence;
+        }
         var actions = _players.Values.SelectMany(p => p.Actions).ToArray();
-        foreach (var player in _players.Values) { player.Inputs.Clear(); player.Actions.Clear(); }
+        foreach (var player in _players.Values) player.Actions.Clear();
         sim.Step(inputs, [], actions);
 
         sim.CopyEntities(_entities);
-        var events = new EventBatch { Tick = sim.Tick, Events = sim.Events.Select(e => WireMapping.ToWire(in e)).ToArray() };
         foreach (var player in _players.Values)
         {
             var self = sim.GetEntity(player.EntityId);
+            var state = WireMapping.ToSelf(in self, 0);
+            sim.CopyAuras(player.EntityId, _auras);
+            state.Auras = WireMapping.ToWire(_auras, sim.Tick);
+            if (sim.TryGetDuel(player.EntityId, out var duel)) state.Duel = WireMapping.ToWire(in duel, player.EntityId, sim.Tick);
+            // The target's own target and auras, while the player has a target.
+            TargetInfo? target = null;
+            if (self.TargetId != 0 && sim.CopyAuras(self.TargetId, _auras))
+                target = new TargetInfo { TargetOfTarget = sim.GetEntity(self.TargetId).TargetId, Auras = WireMapping.ToWire(_auras, sim.Tick) };
             Send(player, MessageType.Snapshot, new Snapshot
             {
                 Tick = sim.Tick,
-                LastAppliedSequence = player.LastSequence,
-                Self = WireMapping.ToSelf(in self, 0),
+                LastAppliedSequence = player.LastApplied,
+                Self = state,
+                Target = target,
                 Others = _entities.Where(e => e.Id != player.EntityId).Select(e => WireMapping.ToWire(in e,
                     e.MobId is { Length: > 0 } mob ? IndexOf(sim.Content.Mobs, m => m.Id == mob) : 0,
                     e.NpcId is { } npc ? sim.Content.NpcNumber(npc) : 0, sim.Tick)).ToArray(),
@@ -192,7 +215,8 @@ internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
             }
             // The windows go before the events, so a client reading "loot opened" already holds the loot.
             SendState(player, self);
-            if (events.Events.Length > 0) Send(player, MessageType.EventBatch, events);
+            var events = sim.Events.Where(e => !ForOneSide(in e) || e.TargetId == player.EntityId).Select(e => WireMapping.ToWire(in e)).ToArray();
+            if (events.Length > 0) Send(player, MessageType.EventBatch, new EventBatch { Tick = sim.Tick, Events = events });
         }
     }
 
@@ -226,6 +250,11 @@ internal sealed class RealmStandIn(Simulation sim, TicketStore tickets)
             SendIfChanged(player, MessageType.VendorWindow, WireMapping.ToWire(player.OpenVendor, _buyback), ref player.LastVendor);
         }
     }
+
+    // A challenge and a decline are emitted once for each side of a duel, and a refusal for the
+    // one refused; each is addressed to its TargetId and read by that player as its own.
+    private static bool ForOneSide(in SimEvent e) =>
+        e.Kind is SimEventKind.DuelChallenged or SimEventKind.DuelDeclined or SimEventKind.DuelRefused;
 
     private static int IndexOf<T>(IReadOnlyList<T> list, Func<T, bool> match)
     {
