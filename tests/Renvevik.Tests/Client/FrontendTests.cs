@@ -17,8 +17,8 @@ public class FrontendTests
         new ClientPreferences(Path.Combine(Path.GetTempPath(), "renvevik-" + Guid.NewGuid().ToString("N"), "client.json")),
         "127.0.0.1:7777", "hash");
 
-    [Fact]
-    public async Task SigningInListsTheRealmsThenTheCharactersThenJoinsWithATicket()
+    /// <summary>A front screen signed in at a platform that answers every call of the way into a realm.</summary>
+    private static async Task<FrontendController> SignedIn()
     {
         var frontend = Frontend(new Answers(request => request.RequestUri!.AbsolutePath switch
         {
@@ -33,6 +33,13 @@ public class FrontendTests
         frontend.SubmitLogin();
         await frontend.WaitAsync();
         Assert.Equal(FrontendScreen.Realms, frontend.Screen);
+        return frontend;
+    }
+
+    [Fact]
+    public async Task SigningInListsTheRealmsThenTheCharactersThenJoinsWithATicket()
+    {
+        var frontend = await SignedIn();
         Assert.Equal("Oath Meadow", Assert.Single(frontend.RealmList).Name);
 
         frontend.OpenRealm(frontend.RealmList[0]);
@@ -50,18 +57,7 @@ public class FrontendTests
     [Fact]
     public async Task OnceSignedInTheDevRealmIsJoinedFromTheRealmList()
     {
-        var frontend = Frontend(new Answers(request => request.RequestUri!.AbsolutePath switch
-        {
-            "/v1/auth/login" => (HttpStatusCode.OK, Token),
-            "/v1/realms" => (HttpStatusCode.OK, Realms),
-            _ => (HttpStatusCode.NotFound, "{}"),
-        }));
-        frontend.Username = "ash";
-        frontend.Password = "a long phrase";
-        frontend.SubmitLogin();
-        await frontend.WaitAsync();
-        Assert.Equal(FrontendScreen.Realms, frontend.Screen);
-
+        var frontend = await SignedIn();
         frontend.PlayDevRealm();
         Assert.Equal(FrontendScreen.Joining, frontend.Screen);
         Assert.Equal(FrontendChoice.DevRealm, frontend.TakeChoice());
