@@ -666,9 +666,6 @@ internal sealed partial class ImGuiHudUi : IDisposable
         ImGui.End();
     }
 
-    /// <summary>
-    /// The open corpse's contents: a list of names to click, or take all.
-    /// </summary>
     /// <summary>The spirit screen: release, the wait for the automatic return, and a raise offer to answer.</summary>
     private void DeathWindow(IWorld world, Vector2 display)
     {
@@ -706,6 +703,9 @@ internal sealed partial class ImGuiHudUi : IDisposable
         ImGui.End();
     }
 
+    /// <summary>
+    /// The open corpse's contents: a list of names to click, or take all.
+    /// </summary>
     private void LootWindow(IWorld world, Vector2 display)
     {
         // The open flag is kept whether or not content is loaded, so the mouse still goes to the
