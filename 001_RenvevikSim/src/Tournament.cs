@@ -56,7 +56,7 @@ public static class DuelRules
     /// <summary>How many tournament crowd-control categories there are.</summary>
     public const int ControlCategories = 6;
 
-    /// <summary>The flag's ground position, read from a DuelBegan event — Amount and Item are centimeters per axis.</summary>
+    /// <summary>The flag's ground position, read from a DuelStarted event — Amount and Item are centimeters per axis.</summary>
     public static GroundPoint FlagOf(in SimEvent e) =>
         new(e.Amount / 100f, e.Item / 100f);
 

@@ -36,7 +36,7 @@ public sealed class AttackerTracker
             switch (e.Kind)
             {
                 case SimEventKind.Hit: // a mob hit something
-                    if (e.TargetId == me)
+                    if (e.TargetId == me && IsMob(entities, e.SourceId))
                     {
                         _attackers.Add(e.SourceId);
                     }

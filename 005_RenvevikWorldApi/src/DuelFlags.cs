@@ -20,9 +20,9 @@ public sealed class DuelFlags
         switch (e.Kind)
         {
             // Removing by either id before adding keeps at most one flag per combatant.
-            case SimEventKind.DuelChallenged:
-                // One flag per combatant: a fresh challenge or duel by either of them
-                // replaces the one they hold (`docs/features.md`, "Dueling").
+            case SimEventKind.DuelStarted:
+                // One flag per combatant: a fresh duel by either of them replaces the one
+                // they hold (`docs/features.md`, "Dueling").
                 var a = e.SourceId;
                 var b = e.TargetId;
                 _flags.RemoveAll(f => f.Involves(a) || f.Involves(b));

@@ -1,4 +1,5 @@
 using System.Numerics;
+using Renvevik.Content;
 using Renvevik.Sim;
 using Renvevik.WorldApi;
 using static Renvevik.Tests.World.LocalWorldTests;
@@ -42,6 +43,38 @@ public class WorldApiTests
         Assert.Equal(3, TargetCycler.Next(entities, 1, 2));
         Assert.Equal(6, TargetCycler.NextFriendly(entities, 1, null));
         Assert.Null(TargetCycler.Next(entities, 99, null));
+    }
+
+    [Fact]
+    public void WhenTheTargetDiesOnlyAMobThatHitThePlayerIsOffered()
+    {
+        EntityView[] entities =
+        [
+            new(1, EntityKind.Player, Vector3.Zero, 0, 10, 10, false), new(2, EntityKind.Player, new Vector3(2, 0, 0), 0, 10, 10, false),
+            new(3, EntityKind.Mob, new Vector3(9, 0, 0), 0, 10, 10, false), new(4, EntityKind.Mob, new Vector3(1, 0, 0), 0, 0, 10, true),
+        ];
+        SimEvent[] hitsThenTheTargetDies =
+        [
+            new(1, SimEventKind.Hit, 2, 1, 5), new(1, SimEventKind.Hit, 3, 1, 5), new(1, SimEventKind.Died, 1, 4),
+        ];
+        Assert.Equal(3, new AttackerTracker().Update(hitsThenTheTargetDies, 1, 4, entities));
+    }
+
+    [Fact]
+    public void AnAcceptedDuelRaisesOneFlagHalfwayBetweenThePlayers()
+    {
+        var sim = new Simulation(1, SimContentLoader.LoadFromFolder(TestContent.Root));
+        int ash = sim.SpawnPlayer(), birch = sim.SpawnPlayer();
+        var flags = new DuelFlags();
+        void Step(SimCommand[] commands, SimAction[] actions)
+        {
+            sim.Step([], commands, actions);
+            foreach (var e in sim.Events) flags.OnEvent(in e);
+        }
+        Step([new TeleportCommand(ash, new GroundPoint(100f, 100f)), new TeleportCommand(birch, new GroundPoint(104f, 106f))], []);
+        Step([], [new ChallengeDuelAction(ash, 1, birch)]);
+        Step([], [new AnswerDuelAction(birch, 1, true)]);
+        Assert.Equal(new DuelFlag(ash, birch, new GroundPoint(102f, 103f)), Assert.Single(flags.Flags));
     }
 
     [Fact]
