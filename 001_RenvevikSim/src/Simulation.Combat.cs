@@ -218,7 +218,8 @@ public sealed partial class Simulation
                 if (!ReferenceEquals(e.Auras, auras) || index >= auras.Count || !ReferenceEquals(auras[index], aura))
                 {
                     // the tick changed the list (cheat death used up the last one, or a handler applied or dropped one)
-                    var again = auras.IndexOf(aura);
+                    auras = e.Auras;
+                    var again = auras?.IndexOf(aura) ?? -1;
                     if (again < 0)
                     {
                         continue;
