@@ -86,9 +86,9 @@ public static class TalentRules
             if (def is null || ranks[n] > def.MaxRank) return false;
             int need = 0;
             // Only rows strictly below the cell count here, which is stricter than CanSpend; a
-            // tree that passes one check can fail this one. ByNumber is assumed to find every m up
-            // to the span length, so a span longer than the tree can throw here.
-            for (int m = 1; m < ranks.Length; m++)
+            // tree that passes one check can fail this one. The loop stops at whichever is
+            // shorter, the span or the tree, as in SpentInPath.
+            for (int m = 1; m < ranks.Length && m <= tree.All.Count; m++)
                 if (tree.PathOf(m) == tree.PathOf(n) && tree.ByNumber(m)!.Tier < def.Tier)
                     need += ranks[m];
             int prereq = def.Requires is { } keyword ? tree.NumberOf(keyword) : 0;
