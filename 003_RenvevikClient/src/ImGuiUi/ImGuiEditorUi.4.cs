@@ -249,7 +249,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
 
         EndDisabled();
         ImGui.SameLine();
-        BeginDisabled(quests.Count == 0);
+        BeginDisabled(quests.Count == 0 || npcIds.Length == 0);
 
         if (Button("Duplicate " + _formQuestId))
         {
@@ -268,8 +268,8 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     {
         string id = _newQuestId.Trim();
         // New quests are given by the NPC open in the NPC form when it still exists, and otherwise
-        // by the first NPC. The New button is disabled when there are no NPCs, so npcIds[0] is
-        // there for that path.
+        // by the first NPC. The New and Duplicate buttons are disabled when there are no NPCs, so
+        // npcIds[0] is there.
         string giver = npcIds.Contains(_formNpcId) ? _formNpcId : npcIds[0];
         _newQuestMessage = Content.CreateQuest(id, _newQuestName, giver, copyOf);
 
