@@ -101,9 +101,11 @@ public sealed partial class AbilityValidator
         var cap = ContentJson.ReadValid<ProgressionDto>(content, "progression")
             .Select(p => (int?)p.Value.MaxLevel).FirstOrDefault();
         // Every ability by id, with ordinal matching, so detonate and fasterCast references are
-        // looked up exactly as written. Two abilities with the same id make ToDictionary throw.
+        // looked up exactly as written. When two abilities share an id, the first one is kept; the
+        // duplicate-id check reports the others.
         var all = ContentJson.ReadValid<AbilityDto>(content, "abilities")
-            .ToDictionary(a => a.Value.Id, a => a.Value, StringComparer.Ordinal);
+            .GroupBy(a => a.Value.Id, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.Ordinal);
 
         // The abilities are read a second time so each file's path is there for its report lines.
         foreach (var (file, ability) in ContentJson.ReadValid<AbilityDto>(content, "abilities"))
