@@ -23,8 +23,10 @@ public sealed class FactionValidator : IContentValidator
         // Zones and props are keyed by exact id, so a case-differing startZone or prop reference
         // is not found.
         Dictionary<string, ZoneDto> zones = ContentJson.ReadValid<ZoneDto>(content, "zones")
+            .DistinctBy(z => z.Item2.Id, StringComparer.Ordinal)
             .ToDictionary(z => z.Item2.Id, z => z.Item2, StringComparer.Ordinal);
         Dictionary<string, PropDef> props = ContentJson.ReadValid<PropDto>(content, "props")
+            .DistinctBy(p => p.Item2.Id, StringComparer.Ordinal)
             .ToDictionary(p => p.Item2.Id, p => SimContentLoader.MapProp(p.Item2), StringComparer.Ordinal);
         // Paths from all talent trees are flattened, so a clash with any tree's path is reported.
         TalentPathDto[] paths = ContentJson.ReadValid<TalentTreeDto>(content, "talents")
