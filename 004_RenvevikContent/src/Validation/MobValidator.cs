@@ -22,11 +22,12 @@ public sealed class MobValidator : IContentValidator
             .Select(p => (int?)p.Value.MaxLevel).FirstOrDefault();
         HashSet<string> lootTableIds = ZoneValidator.RawIds(content, "loot");
         HashSet<string> factionIds = ZoneValidator.RawIds(content, "factions");
-        // ToDictionary throws on a duplicate ability id, so two ability files sharing an id would
-        // stop this validator rather than report.
+        // When two ability files share an id, the first one read is kept, so this validator
+        // still runs and reports.
         Dictionary<string, AbilityDto> abilities = ContentJson
             .ReadValid<AbilityDto>(content, "abilities")
-            .ToDictionary(a => a.Value.Id, a => a.Value, StringComparer.Ordinal);
+            .GroupBy(a => a.Value.Id, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.Ordinal);
 
         foreach ((ContentFile file, MobDto mob) in ContentJson.ReadValid<MobDto>(content, "mobs"))
         {
