@@ -19,10 +19,11 @@ public sealed class CompanionValidator : IContentValidator
 
     public void Validate(ContentSet content, ContentValidationReport report)
     {
-        // Keyed by id with ordinal comparison; ToDictionary throws if two valid abilities share an
-        // id, so this relies on duplicates being filtered out before ReadValid yields them.
+        // Keyed by id with ordinal comparison; when two valid abilities share an id, the first one
+        // is kept and the duplicate-id check reports the others.
         Dictionary<string, AbilityDto> abilities = ContentJson.ReadValid<AbilityDto>(content, "abilities")
-            .ToDictionary(a => a.Item2.Id, a => a.Item2, StringComparer.Ordinal);
+            .GroupBy(a => a.Item2.Id, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First().Item2, StringComparer.Ordinal);
         // Raw ids rather than typed reads, so a mob file that fails typed reading still counts as
         // a clash.
         HashSet<string> mobIds = ZoneValidator.RawIds(content, "mobs");
