@@ -36,6 +36,17 @@ public class ContentTests
     }
 
     [Fact]
+    public void ACopiedFileWhoseIdWasNotChangedIsRefusedWithTheDuplicateNamed()
+    {
+        var root = TestContent.Copy();
+        foreach (var (category, file) in new[] { ("abilities", "cleave"), ("zones", "meadow"), ("props", "oak") })
+            File.Copy(Path.Combine(root, category, file + ".json"), Path.Combine(root, category, file + "_copy.json"));
+        var error = Assert.Throws<ContentValidationException>(() => SimContentLoader.LoadFromFolder(root));
+        Assert.Contains(error.Report.Issues, i => i.RelativePath == "abilities/cleave_copy.json" && i.Message.Contains("Duplicate id"));
+        Assert.Contains(error.Report.Issues, i => i.RelativePath == "zones/meadow_copy.json" && i.Message.Contains("Duplicate id"));
+    }
+
+    [Fact]
     public void AnEditSavedByTheEditorIsReadByTheNextLoad()
     {
         var root = TestContent.Copy();
