@@ -137,7 +137,7 @@ internal class Program
             int exitCode = 0;
             FrontendController? frontend = null;
             PlatformClient? platform = null;
-            Func<FrontendChoice, IWorld?>? connect2 = null;
+            Func<FrontendChoice, IWorld?>? openWorld = null;
             IWorld? connectedWorld;
             if (joinAddress == null && !editor)
             {
@@ -155,7 +155,7 @@ internal class Program
                 // The frontend calls this for its choice. Offline play is always PvE whatever
                 // --realm-type says. A realm join without a ticket yields null, and any other
                 // choice joins the dev realm.
-                connect2 = choice =>
+                openWorld = choice =>
                 {
                     if (choice == FrontendChoice.PlayOffline)
                     {
@@ -199,7 +199,7 @@ internal class Program
 
             try
             {
-                using var game = new RenvevikGame(world: connectedWorld, debugTitle: args.Contains("--debug"), editorSession: editorContent, frontend: frontend, openWorld: connect2, content: content, barLayouts: new ActionBarLayouts(ActionBarLayouts.NextTo(preferencesPath)), options: new GameOptions(GameOptions.NextTo(preferencesPath)), trackedQuests: new TrackedQuests(TrackedQuests.NextTo(preferencesPath)));
+                using var game = new RenvevikGame(world: connectedWorld, debugTitle: args.Contains("--debug"), editorSession: editorContent, frontend: frontend, openWorld: openWorld, content: content, barLayouts: new ActionBarLayouts(ActionBarLayouts.NextTo(preferencesPath)), options: new GameOptions(GameOptions.NextTo(preferencesPath)), trackedQuests: new TrackedQuests(TrackedQuests.NextTo(preferencesPath)));
                 try
                 {
                     game.Run();

@@ -562,15 +562,15 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         // Clamped because the index can point past the end after a removal or from another tree.
         _formPathIndex = Math.Clamp(_formPathIndex, 0, tree.Paths.Count - 1);
         int index = _formPathIndex;
-        TalentPathDto path0 = tree.Paths[index];
-        string what = $"path '{path0.Id}'";
+        TalentPathDto talentPath = tree.Paths[index];
+        string what = $"path '{talentPath.Id}'";
 
         // Path field edits go through Ruled so the version tick follows the change at once.
-        Fields(path, $"{path}#path{index}", path0, TalentEdits.PathFields, changed => Ruled(path, TalentEdits.SetPath(tree, index, changed)), what);
+        Fields(path, $"{path}#path{index}", talentPath, TalentEdits.PathFields, changed => Ruled(path, TalentEdits.SetPath(tree, index, changed)), what);
         Widgets.BeginDisabled(index == 0);
         if (Widgets.Button("Move path left"))
         {
-            Content.EditTalentTree(path, TalentEdits.MovePath(tree, index, -1), $"move path {path0.Id} left in {path}");
+            Content.EditTalentTree(path, TalentEdits.MovePath(tree, index, -1), $"move path {talentPath.Id} left in {path}");
             // The selection follows the moved path so the same path stays open.
             _formPathIndex--;
         }
@@ -579,14 +579,14 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         Widgets.BeginDisabled(index == tree.Paths.Count - 1);
         if (Widgets.Button("Move path right"))
         {
-            Content.EditTalentTree(path, TalentEdits.MovePath(tree, index, 1), $"move path {path0.Id} right in {path}");
+            Content.EditTalentTree(path, TalentEdits.MovePath(tree, index, 1), $"move path {talentPath.Id} right in {path}");
             _formPathIndex++;
         }
         Widgets.EndDisabled();
         ImGui.SameLine();
-        if (Widgets.Button($"Remove path {path0.Id}"))
+        if (Widgets.Button($"Remove path {talentPath.Id}"))
         {
-            Content.EditTalentTree(path, TalentEdits.RemovePath(tree, index), $"remove path {path0.Id} from {path}");
+            Content.EditTalentTree(path, TalentEdits.RemovePath(tree, index), $"remove path {talentPath.Id} from {path}");
             // The tree drawn this frame still holds the removed path, so its talents are not
             // drawn.
             return;

@@ -2056,8 +2056,8 @@ internal sealed partial class ImGuiHudUi : IDisposable
 
         // A stack shows just its first word, so the count fits on the second line; a name with no
         // words after splitting falls back to the whole name.
-        var count0 = Fit(words.Length > 0 ? words[0] : name);
-        return count0 + "\n" + FormattableString.Invariant($"x{count}");
+        var firstWord = Fit(words.Length > 0 ? words[0] : name);
+        return firstWord + "\n" + FormattableString.Invariant($"x{count}");
     }
 
     /// <summary>
