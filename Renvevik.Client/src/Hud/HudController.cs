@@ -59,7 +59,7 @@ internal sealed class HudController
     /// <summary>
     /// Flash time left for each key, indexed by key - 1.
     /// </summary>
-    private readonly TimeSpan[] _keyFlash = new TimeSpan[36];
+    private readonly TimeSpan[] _keyFlash = new TimeSpan[AbilityBar.Keys];
 
     /// <summary>The most recent observations kept for the read-back.</summary>
     public const int TimingsKept = 8;
@@ -838,7 +838,7 @@ internal sealed class HudController
     /// <summary>The slot under a point, or null.</summary>
     public static int? SlotAt(Vector2 point, Vector2 display)
     {
-        for (var slot = 1; slot <= 36; slot++)
+        for (var slot = 1; slot <= AbilityBar.Keys; slot++)
         {
             var (min, max) = SlotRect(slot, display);
             // The left and top edges are inside and the right and bottom edges outside, so a point
@@ -858,7 +858,7 @@ internal sealed class HudController
         ArgumentNullException.ThrowIfNull(world);
         // The range check comes first so that the slot - 1 index into the bar is only made for
         // 1..36.
-        if (slot is < 1 or > 36 || world.ActionBar[slot - 1].Ability == null)
+        if (slot is < 1 or > AbilityBar.Keys || world.ActionBar[slot - 1].Ability == null)
         {
             return false;
         }
@@ -881,7 +881,7 @@ internal sealed class HudController
     /// </summary>
     public void OnKeyPressed(int key)
     {
-        if (key is < 1 or > 36)
+        if (key is < 1 or > AbilityBar.Keys)
         {
             return;
         }
@@ -897,7 +897,7 @@ internal sealed class HudController
     /// Whether a key should be drawn lit: it is held, or was pressed within the flash time.
     /// </summary>
     public bool IsLit(ActionSlot slot) => slot.Pressed ||
-        (slot.Key is >= 1 and <= 36 && _keyFlash[slot.Key - 1] > TimeSpan.Zero);
+        (slot.Key is >= 1 and <= AbilityBar.Keys && _keyFlash[slot.Key - 1] > TimeSpan.Zero);
 
     public static string ResourceText(ResourceView r) => string.Create(CultureInfo.InvariantCulture, $"{r.Name} {r.Value} / {r.Max}");
 
@@ -950,7 +950,7 @@ internal sealed class HudController
     {
         // Empty slots and keys outside 1..36 give no line, so the action bar may give fewer than
         // 36 lines.
-        if (slot.Ability is not { } ability || slot.Key is < 1 or > 36)
+        if (slot.Ability is not { } ability || slot.Key is < 1 or > AbilityBar.Keys)
         {
             return null;
         }

@@ -377,7 +377,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
         var lines = HudController.BuffLines(world, content);
         // Slot 25 gives the left edge of the action bar and slot 12 its right edge; the buff row,
         // cast bar and resource bar are placed against the left slot's top.
-        var first = HudController.SlotRect(25, display).Item1;
+        var first = HudController.SlotRect(HudController.TopRowFirstSlot, display).Item1;
         ImGui.SetNextWindowPos(new Vector2(display.X / 2f, first.Y - 76), ImGuiCond.Always, new Vector2(0.5f, 1f));
 
         Widgets.Begin("###buffs", Overlay);
@@ -417,7 +417,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
 
         var clock = world.AbilityClock;
         var global = world.GlobalCooldown;
-        var first = HudController.SlotRect(25, display).Item1;
+        var first = HudController.SlotRect(HudController.TopRowFirstSlot, display).Item1;
         var last = HudController.SlotRect(12, display).Item2;
         var width = last.X - first.X;
 
@@ -554,7 +554,7 @@ internal sealed partial class ImGuiHudUi : IDisposable
             return;
         }
 
-        var action = HudController.SlotRect(25, display).Item1;
+        var action = HudController.SlotRect(HudController.TopRowFirstSlot, display).Item1;
         ImGui.SetNextWindowPos(new Vector2(display.X / 2f, action.Y - 40), ImGuiCond.Always, new Vector2(0.5f, 1f));
 
         Widgets.Begin("###castbar", Overlay);

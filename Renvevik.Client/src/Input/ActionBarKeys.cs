@@ -1,5 +1,6 @@
 using System.Linq;
 using Microsoft.Xna.Framework.Input;
+using Renvevik.WorldApi;
 
 namespace Renvevik.Client.Input;
 
@@ -18,7 +19,7 @@ internal sealed class ActionBarKeys
             Keys.D0, Keys.OemMinus, Keys.OemPlus];
 
     /// <summary>The default map: the number row (0, -, =); shift for the second row; ctrl for the third.</summary>
-    public static ActionBarKeys Default { get; } = new(Enumerable.Range(0, 36)
+    public static ActionBarKeys Default { get; } = new(Enumerable.Range(0, AbilityBar.Keys)
         .Select(i => new KeyChord(RowKeys[i % 12], i / 12 == 1, i / 12 == 2)).ToArray());
 
     private readonly KeyChord[] _chords;
@@ -28,8 +29,8 @@ internal sealed class ActionBarKeys
     {
         System.ArgumentNullException.ThrowIfNull(chords);
         // Exactly 36 chords, one per slot, so slot index arithmetic never runs past the array.
-        if (chords.Count != 36)
-            throw new System.ArgumentException($"A key map has one chord per slot ({36}).", nameof(chords));
+        if (chords.Count != AbilityBar.Keys)
+            throw new System.ArgumentException($"A key map has one chord per slot ({AbilityBar.Keys}).", nameof(chords));
         // Copied so a caller that later changes its list cannot change the map.
         _chords = chords.ToArray();
     }

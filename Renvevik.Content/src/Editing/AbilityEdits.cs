@@ -496,7 +496,7 @@ public static class AbilityEdits
     /// with Shift, 25-36 (the second bar) with Ctrl. Anything else is "?".</summary>
     public static string KeyName(int slot)
     {
-        if (slot is < 1 or > 36)
+        if (slot is < 1 or > ClassValidator.ActionBarSlots)
         {
             return "?";
         }
@@ -556,7 +556,7 @@ public static class AbilityEdits
         ArgumentNullException.ThrowIfNull(cls);
         // This takes the lowest slot from 1 to 36 that no entry uses. When all are taken it falls
         // back to 36, which duplicates that slot, and saving reports it.
-        var slot = Enumerable.Range(1, 36).FirstOrDefault(s => cls.Abilities.All(a => a.Slot != s), 36);
+        var slot = Enumerable.Range(1, ClassValidator.ActionBarSlots).FirstOrDefault(s => cls.Abilities.All(a => a.Slot != s), ClassValidator.ActionBarSlots);
         return cls with { Abilities = [.. cls.Abilities, new ClassAbilityDto { Ability = abilityId, Level = 1, Slot = slot }] };
     }
 
