@@ -516,14 +516,15 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
         }
     }
 
-    /// <summary>A tree's file on disk as last read, cached per path and session version.</summary>
+    /// <summary>A tree's file on disk as last read, cached per path, session version and unsaved state.</summary>
     private TalentTreeDto? SavedTree(string path)
     {
-        // The disk copy is reread only when the path or the session version changes, not on every
-        // frame.
-        if (_savedTree.Path != path || _savedTree.Version != Content.Session.Version)
+        // The disk copy is reread only when the path, the session version or the unsaved state
+        // changes, not on every frame. A save leaves the version alone but clears the unsaved state.
+        bool unsaved = Content.Session.IsUnsaved(path);
+        if (_savedTree.Path != path || _savedTree.Version != Content.Session.Version || _savedTree.Unsaved != unsaved)
         {
-            _savedTree = (path, Content.Session.Version, Content.Session.Saved<TalentTreeDto>(path));
+            _savedTree = (path, Content.Session.Version, unsaved, Content.Session.Saved<TalentTreeDto>(path));
         }
         return _savedTree.Saved;
     }

@@ -67,7 +67,7 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
     /// <summary>
     /// Version -1 and a null saved tree mark that no tree has been read yet; no real version is negative.
     /// </summary>
-    private (string Path, int Version, TalentTreeDto? Saved) _savedTree = (string.Empty, -1, null);
+    private (string Path, int Version, bool Unsaved, TalentTreeDto? Saved) _savedTree = (string.Empty, -1, false, null);
     private string _newMobMessage;
     private string _newClassMessage;
     private string _newAbilityMessage;
