@@ -428,11 +428,12 @@ internal sealed partial class ImGuiEditorUi : IEditorUi, IDisposable
             }
 
             (string path, TalentTreeDto tree) = trees.First(t => t.Dto.Id == _formTreeId);
-            Widgets.TextDisabled(path + (Content.Session.IsUnsaved(path) ? "  (unsaved)" : string.Empty));
+            // SavedTree has just asked whether the file is unsaved, so the label reads its answer.
+            TalentTreeDto? saved = SavedTree(path);
+            Widgets.TextDisabled(path + (_savedTree.Unsaved ? "  (unsaved)" : string.Empty));
 
             // The version rule on the read-only tick box, so the author sees it
             // move without being asked to make it.
-            TalentTreeDto? saved = SavedTree(path);
             bool bump = TalentEdits.NeedsNewVersion(saved, tree);
             // The tick box is disabled so its value is only ever the computed version rule, never
             // an author's choice.
