@@ -22,7 +22,7 @@ public static class QuestRules
         var def = content.QuestByNumber(quest);
         if (def is null)
             return QuestFailure.NotThere;
-        // Completion is checked before the log, so a finished quest reports Repeat rather than
+        // Completion is checked before the log, so a finished quest reports AlreadyDone rather than
         // AlreadyOnQuest.
         if (log.IsCompleted(quest))
             return QuestFailure.AlreadyDone;

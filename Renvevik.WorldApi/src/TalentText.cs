@@ -76,8 +76,8 @@ public static class TalentText
     }
 
     /// <summary>
-    /// Range values are printed as they come, with no conversion, even though the kind is in
-    /// centimetres and the text says metres.
+    /// Range and radius values are printed as they come: they are metres, which TalentRules adds
+    /// to the ability's range and radius as they are.
     /// </summary>
     private static string Change(string ability, Sim.TalentChangeKind kind, int v, Sim.AbilityDef? def, string resource) => kind switch
     {
